@@ -1,0 +1,7 @@
+namespace QuataTra.Client
+{
+    public class APIVersion : APIBase
+    {
+        public APIVersionDetails Results { get; set; }
+    }
+}

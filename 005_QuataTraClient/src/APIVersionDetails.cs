@@ -1,0 +1,7 @@
+namespace QuataTra.Client
+{
+    public class APIVersionDetails
+    {
+        public string Version { get; set; }
+    }
+}

@@ -54,6 +54,21 @@ namespace QuataTra.Common
             }
         }
 
+        /// <summary>
+        /// The Azure AD domain chosen in the configuration utility, kept in the registry so the
+        /// agent sees it.
+        /// </summary>
+        public static string CurrentMSOLDomain
+        {
+            get { return Microsoft.Win32.Registry.GetValue(SYRENIA_KEYPATH, "CurrentMSOLDomain", null) as string; }
+            set { Microsoft.Win32.Registry.SetValue(SYRENIA_KEYPATH, "CurrentMSOLDomain", value ?? ""); }
+        }
+
+        public static bool AgentMSOLConfigured
+        {
+            get { return !string.IsNullOrEmpty(CurrentMSOLDomain); }
+        }
+
         public static PrincipalContext GetPrincipalContext(string domain)
         {
             // principal context for creating a domain account (and related operations

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 namespace QuataTra.Common {
@@ -7,7 +8,12 @@ namespace QuataTra.Common {
 
         public void ResetComputerMachineAccount(string distinguishedName)
         {
-            
+            using (var context = new PrincipalContext(ContextType.Domain, AuthenticationServices.CurrentDomain))
+            using (var computer = ComputerPrincipal.FindByIdentity(context, IdentityType.DistinguishedName, distinguishedName))
+            {
+                computer.SetPassword(AESEncryption.GenerateRandomPassword(AESEncryption.GetRandomInt(64, 120)));
+                computer.Save();
+            }
         }
 
 

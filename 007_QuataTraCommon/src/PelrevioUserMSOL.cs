@@ -287,6 +287,17 @@ namespace QuataTra.Common
         }
 
         /// <summary>
+        /// False when the password never expires or no tenant policy could be read.
+        /// </summary>
+        public bool PasswordExpires
+        {
+            get
+            {
+                return this.PasswordExpirationDate.HasValue;
+            }
+        }
+
+        /// <summary>
         /// Maps a sign-in attempt to a logon status. A successful Connect-MsolService means
         /// Success. A "Bad username or password" error leads to an admin lookup of the user: if any
         /// returned entry has BlockCredential set, the status is AccountLocked, otherwise
@@ -344,7 +355,7 @@ namespace QuataTra.Common
             errorMsg = null;
             var cmd = new System.Management.Automation.Runspaces.Command("Set-MsolUserPassword");
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
-            cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("NewPassword", newPassword));
+            cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("NewPassword", Encryption.Secure.ReadSecureString(newPassword)));
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("ForceChangePassword", oneTimeUsePassword));
             var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 

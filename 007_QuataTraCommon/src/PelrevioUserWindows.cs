@@ -1,5 +1,4 @@
 using QuataTra.Common.Encryption;
-using QuataTra.DirectoryServices;
 using QuataTra.Services.Base;
 using System;
 using System.Collections.Generic;

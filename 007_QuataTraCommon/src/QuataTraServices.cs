@@ -12,7 +12,7 @@ namespace QuataTra.Common
         public const string ADPasswordChangeService = "ADPasswordChangeService";
         public const string QuataTraProcessName = "PelrevioAgentConfigUtility";
 
-        public enum ServiceCommands { FileUpdate = 128, PasswordUpdate = 129, RestartAgentWithDelay = 130, ForceFileUpdateWithDelay = 131, RevertToPreviousAgent = 132 };
+        public enum ServiceCommands { FileUpdate = 128, PasswordUpdate = 129, RestartAgentWithDelay = 130, ForceFileUpdateWithDelay = 131, RevertToPreviousAgent = 132, RecheckAccess = 133, AgentUpdateComplete = 134 };
 
         public static string QuataTraAPIClientFile
         {

@@ -4,10 +4,21 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
-namespace GarbeVioUpdater
+namespace QuataTra.Services
 {
     public class AgentHelper
     {
+        /// <summary>
+        /// The version of the running program (the updater), as HTTPMonitor.CurrentVersion gives it.
+        /// </summary>
+        public static Version CurrentVersion
+        {
+            get
+            {
+                return System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
+            }
+        }
+
         public static void UpateAgentCredentials()
         {
             try
@@ -27,7 +38,7 @@ namespace GarbeVioUpdater
                 }
 
                 Logger.Current.Info("Updating agent credentials...");
-                if (QuataTra.Services.Base.ServiceHelper.ChangeServiceCredentials("Pelrevio", domain, secureString, login))
+                if (QuataTra.Services.Base.ServiceHelper.ChangeServiceCredentials("Pelrevio", login, secureString, domain))
                 {
                     Logger.Current.Info("Restarting agent...");
                     // RecheckAccess is sent only after a successful start, so the agent picks up

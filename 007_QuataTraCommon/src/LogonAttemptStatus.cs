@@ -1,0 +1,12 @@
+namespace QuataTra.Common
+{
+    public enum LogonAttemptStatus
+    {
+        Success,
+        UserNotExist,
+        PasswordMismatch,
+        GeneralFailure,
+        AccountLocked,
+        AccountDisabled
+    }
+}

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using QuataTra.Client;
 using System.ServiceProcess;
 using QuataTra.Common;
-using QuataTra.Client.Properties;
 
 namespace QuataTra.Controls
 {

@@ -8,7 +8,7 @@ using QuataTra.Client.Database.Entities;
 using System.ServiceProcess;
 using QuataTra.Common;
 using QuataTra.Client;
-using QuataTra.Client.Properties;
+using QuataTra.Common.Client;
 using System.Security;
 using QuataTra.Common.Encryption;
 using QuataTra.Client.Database.Controllers;
@@ -161,7 +161,7 @@ namespace QuataTra.Controls
             // An empty result means success; any returned text is treated as a failed logon.
             if (String.IsNullOrEmpty(logonResult))
             {
-                ControllersFactory.Log.Save("AzureAD/Office 365 admin successfully authenticated", MessageType.Information);
+                ControllersFactory.Log.Save("AzureAD/Office 365 admin successfully authenticated", MessageType.Good);
                 // The chosen domain is remembered only after a successful check.
                 AuthenticationServices.CurrentMSOLDomain = Domain;
                 return true;
@@ -178,14 +178,10 @@ namespace QuataTra.Controls
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                //Get org auth
-                OrganizationAuthenticationEntity orgAuth = ControllersFactory.OrganizationAuthentication.Load()[0];
-                orgAuth.Decrypt();
-                APIProvider apiProvider = new APIProvider(orgAuth.Server.Domain, orgAuth.Email, orgAuth.Passphrase, orgAuth.Password, false, orgAuth.NewKey);
-                if (apiProvider.Initialize(ref errorMsg))
+                APIProvider apiProvider = new APIProvider(null);
+                if (apiProvider.Authenticate(ref errorMsg))
                 {
-                    List<APIAuthorization> authList = apiProvider.GetAuthorizationList(ref errorMsg, orgAuth.NewKey);
-                    APICredentialList credentialsList = apiProvider.GetListOfCredentials(authList, true);
+                    APICredentialList credentialsList = apiProvider.GetListOfCredentials(true, APIKeyDatastore.Keys);
                     APICredential azureCreds = null;
                     if (credentialsList != null && credentialsList.Results != null && credentialsList.Results.Values != null && credentialsList.Results.Values.Count > 0)
                     {
@@ -219,14 +215,10 @@ namespace QuataTra.Controls
         /// </summary>
         private bool CreateOrUpdateMSOLAdminAccount(ref string errorMsg)
         {
-            //Get org auth
-            OrganizationAuthenticationEntity orgAuth = ControllersFactory.OrganizationAuthentication.Load()[0];
-            orgAuth.Decrypt();
-            APIProvider apiProvider = new APIProvider(orgAuth.Server.Domain, orgAuth.Email, orgAuth.Passphrase, orgAuth.Password, false, orgAuth.NewKey);
-            if (apiProvider.Initialize(ref errorMsg))
+            APIProvider apiProvider = new APIProvider(null);
+            if (apiProvider.Authenticate(ref errorMsg))
             {
-                List<APIAuthorization> authList = apiProvider.GetAuthorizationList(ref errorMsg, orgAuth.NewKey);
-                APICredentialList credentialsList = apiProvider.GetListOfCredentials(authList, true);
+                APICredentialList credentialsList = apiProvider.GetListOfCredentials(true, APIKeyDatastore.Keys);
                 APICredential azureCreds = null;
                 if (credentialsList != null && credentialsList.Results != null && credentialsList.Results.Values != null && credentialsList.Results.Values.Count > 0)
                 {
@@ -245,11 +237,10 @@ namespace QuataTra.Controls
                     azureCreds.Is_Azure = true;
                     azureCreds.Description = "AzureAD/Office365 Admin";
                     azureCreds.Credential_name = "AzureAD/Office365 Admin";
-                    // A new credential takes its client id and token from the first authorization;
-                    // an empty list or a non-numeric id throws here.
-                    azureCreds.Client_id = long.Parse(authList[0].Results.Client_id);
+                    // A new credential takes its client id and token from the stored keys.
+                    azureCreds.Client_id = APIKeyDatastore.ClientId;
                     azureCreds.AD = "Change Password";
-                    azureCreds.Token = authList[0].Results.Token;
+                    azureCreds.Token = APIKeyDatastore.Keys.ClientToken;
 
                     isNonDefaultMSOLCredential = true; 
                 }
@@ -265,11 +256,11 @@ namespace QuataTra.Controls
 
                 if ( isNonDefaultMSOLCredential )
                 {                
-                    returnVal = apiProvider.SavePassword(azureCreds, Password, apiProvider.apiRequest.EncryptedPassphrase, ADSyncFlag.AzureAD);
+                    returnVal = apiProvider.SavePassword_v1(azureCreds, Password, apiProvider.EncryptedPassphrase, ADSyncFlag.AzureAD);
                 
                     if (returnVal.Status)
                     {
-                        ControllersFactory.Log.Save("AzureAD/Office 365 admin successfully authenticated", MessageType.Information);
+                        ControllersFactory.Log.Save("AzureAD/Office 365 admin successfully authenticated", MessageType.Good);
                         return true;
                     }
                 }
@@ -302,6 +293,9 @@ namespace QuataTra.Controls
 
         private void BindDomains()
         {
+            string errorMessage = null;
+            var pelrevioUser = (PelrevioUserMSOL)PelrevioUserFactory.GetPelrevioUser(Login, Password, Domain, true, true);
+            cmbDomain.ItemsSource = pelrevioUser.GetMSOLDomains(ref errorMessage);
         }
 
         private void cmbDomain_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -1,9 +1,8 @@
-using Pelrevio.Common.Crypto;
 using QuataTra.Client;
+using QuataTra.Client.Database.Controllers;
+using QuataTra.Client.Database.Entities;
 using QuataTra.Common;
-using QuataTra.Common.Controllers;
-using QuataTra.Common.Entities;
-using QuataTra.Common.Extensions;
+using QuataTra.Common.Client;
 using QuataTra.Controls.Events;
 using QuataTra.Controls.Properties;
 using QuataTra.Services.Base;
@@ -184,7 +183,7 @@ namespace QuataTra.Controls
                     errorMsg = "Agent Install Key is not not correct.";
                     OnAuthenticationResult(errorMsg);
                     Logger.Current.ErrorFormat(errorMsg);
-                    LogController.Save(errorMsg, MessageType.Error);
+                    ControllersFactory.Log.Save(errorMsg, MessageType.Error);
                     return false;
                 }
 
@@ -192,19 +191,19 @@ namespace QuataTra.Controls
                 if (this.ApiKeys == null)
 				{
                     OnAuthenticationResult(errorMsg);
-                    LogController.Save(errorMsg, MessageType.Error);
+                    ControllersFactory.Log.Save(errorMsg, MessageType.Error);
                     return false;
                 }
 
                 errorMsg = "Successfully authenticated.";
                 OnAuthenticationResult(errorMsg);
-                LogController.Save(errorMsg, MessageType.Message);
+                ControllersFactory.Log.Save(errorMsg, MessageType.Good);
             }
             catch (Exception ex)
 			{
                 OnAuthenticationResult(ex.Message);
                 Logger.Current.ErrorFormat(ex.Message);
-                LogController.Save(ex.Message, MessageType.Error);
+                ControllersFactory.Log.Save(ex.Message, MessageType.Error);
                 return false;
 			}
 
@@ -248,7 +247,7 @@ namespace QuataTra.Controls
 		{ 
 			bool result = false;
 
-			LogController.Save(errorMsg, MessageType.Error);
+			ControllersFactory.Log.Save(errorMsg, MessageType.Error);
 
 			return result;
 		}

@@ -45,14 +45,14 @@ namespace QuataTra.Controls
 
         private void BtnGenerateSecondaryCommmand_Click(object sender, RoutedEventArgs e)
         {
-            // The Copy and Show buttons differ only in the copy type they send: COPY here, NONE
+            // The Copy and Show buttons differ only in the copy type they send: Clipboard here, Modal
             // for Show.
-            GenerateCommand(SecondaryAgentInstaller.CopyCommandType.COPY);
+            GenerateCommand(SecondaryAgentInstaller.CopyCommandType.Clipboard);
         }
 
         private void BtnGenerateSecondaryCommmandShow_Click(object sender, RoutedEventArgs e)
         {
-            GenerateCommand(SecondaryAgentInstaller.CopyCommandType.NONE);
+            GenerateCommand(SecondaryAgentInstaller.CopyCommandType.Modal);
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

@@ -1,9 +1,10 @@
 using InterAgent.NetworkService;
 using QuataTra.Common;
-using QuataTra.Common.Controllers;
+using QuataTra.Client.Database.Controllers;
 using QuataTra.Common.Encryption;
-using QuataTra.Common.Entities;
+using QuataTra.Client.Database.Entities;
 using QuataTra.Client;
+using QuataTra.Common.Client;
 using QuataTra.Client.v2;
 using QuataTra.Services.Base;
 using System;
@@ -84,10 +85,10 @@ namespace QuataTra.Controls
             string authorizeKey = GetAPIKeysFromArgs();
             // Quotation marks arrive encoded as a placeholder token so they survive command-line
             // quoting. Both the short datacenter and the key string are restored before use.
-            string shortDc = CmdArgs.GetArgument(CmdArgs.ArgKey.ShortDc).Replace("~QuotationMarkReplacement~", "\"");
+            string shortDc = CmdArgs.GetArgument(CmdArgs.ArgKey.ORGKEY).Replace("~QuotationMarkReplacement~", "\"");
             authorizeKey = authorizeKey.Replace("~QuotationMarkReplacement~", "\"");
 
-            APIProvider api = new APIProvider();
+            APIProvider api = new APIProvider(null);
             if (ServiceSettings.IsPrimaryAgent == false)
             {
                 APIKeyDatastore.FromString(authorizeKey);
@@ -123,7 +124,7 @@ namespace QuataTra.Controls
 
             // An explicit domain argument wins. An empty one falls back to the computer's domain
             // or the machine name, the same as in the constructor.
-            TbxDomain.Text = CmdArgs.GetArgument(CmdArgs.ArgKey.Domain);
+            TbxDomain.Text = CmdArgs.GetArgument(CmdArgs.ArgKey.DOMAIN);
 
             if (string.IsNullOrEmpty(TbxDomain.Text))
             {
@@ -137,15 +138,15 @@ namespace QuataTra.Controls
                 }
             }
 
-            string secondaryServer = CmdArgs.GetArgument(CmdArgs.ArgKey.BaseUrl);
-            string sharedKey = CmdArgs.GetArgument(CmdArgs.ArgKey.SharedKey);
+            string secondaryServer = CmdArgs.GetArgument(CmdArgs.ArgKey.PRIMARYIP);
+            string sharedKey = CmdArgs.GetArgument(CmdArgs.ArgKey.SHAREDKEY);
             if (!string.IsNullOrEmpty(secondaryServer) && !string.IsNullOrEmpty(sharedKey))
             {
                 ServiceSettings.IsPrimaryAgent = false;
-                string name = CmdArgs.GetArgument(CmdArgs.ArgKey.Agent_Name);
+                string name = CmdArgs.GetArgument(CmdArgs.ArgKey.SECONDARYID);
                 string authID = CmdArgs.GetArgument(CmdArgs.ArgKey.AUTH_ID);
-                this.SharedKey = CmdArgs.GetArgument(CmdArgs.ArgKey.SharedKey);
-                string baseUrl = CmdArgs.GetArgument(CmdArgs.ArgKey.BaseUrl);
+                this.SharedKey = CmdArgs.GetArgument(CmdArgs.ArgKey.SHAREDKEY);
+                string baseUrl = CmdArgs.GetArgument(CmdArgs.ArgKey.PRIMARYIP);
                 // Returns before the login and password are read, because Authenticate takes the
                 // secondary path and only starts services.
                 ServiceSettings.InstallSecondaryAgentConfig(name, authID, baseUrl);
@@ -153,8 +154,8 @@ namespace QuataTra.Controls
                 
             }
             
-            this.TbxLogin.Text = CmdArgs.GetArgument(CmdArgs.ArgKey.Login);
-            this.TbxPassword.Password = CmdArgs.GetArgument(CmdArgs.ArgKey.Pass);
+            this.TbxLogin.Text = CmdArgs.GetArgument(CmdArgs.ArgKey.DOMAINUSER);
+            this.TbxPassword.Password = CmdArgs.GetArgument(CmdArgs.ArgKey.DOMAINPASSWORD);
         }
 
         /// <summary>
@@ -166,12 +167,12 @@ namespace QuataTra.Controls
             string jsonKeys = null;
             try
             {
-                jsonKeys = Encoding.UTF8.GetString(Convert.FromBase64String(CmdArgs.GetArgument(CmdArgs.ArgKey.Keys)));
+                jsonKeys = Encoding.UTF8.GetString(Convert.FromBase64String(CmdArgs.GetArgument(CmdArgs.ArgKey.APIKEYS)));
 
             }
             catch (Exception)
             {
-                jsonKeys = CmdArgs.GetArgument(CmdArgs.ArgKey.Keys);
+                jsonKeys = CmdArgs.GetArgument(CmdArgs.ArgKey.APIKEYS);
 
             }
             return jsonKeys;
@@ -218,18 +219,18 @@ namespace QuataTra.Controls
                     bool interAgentServiceStarted = ServiceHelper.StartService("PelrevioUpdater");
                     if (primaryServiceStarted == false || interAgentServiceStarted == false)
                     {
-                        LogController.Save("Unable to start the services", MessageType.Failed);
+                        ControllersFactory.Log.Save("Unable to start the services", MessageType.Error);
                         Logger.Current.Warn("Unable able to Automatically start the Pelrevio Service and Updater Service. Please manually set start to Automatic and start the services.");
                         return false;
                     }
                 }
                 else
                 {
-                    LogController.Save("Unable to start the services", MessageType.Failed);
+                    ControllersFactory.Log.Save("Unable to start the services", MessageType.Error);
                     Logger.Current.Warn("Unable able to Automatically start the Pelrevio Service and Updater Service. Please manually set start to Automatic and start the services.");
                     return false;
                 }
-                LogController.Save("Succesfully start services", MessageType.Success);
+                ControllersFactory.Log.Save("Succesfully start services", MessageType.Good);
                 Logger.Current.Info("Succesfully start services");
                 return true;
             }
@@ -278,7 +279,7 @@ namespace QuataTra.Controls
                 Logger.Current.InfoFormat("Domain Login={0}, Domain={1}", Login, Domain);
                 Logger.Current.Error(message);
 
-                LogController.Save(message, MessageType.Failed);
+                ControllersFactory.Log.Save(message, MessageType.Error);
                 Mouse.OverrideCursor = Cursors.Arrow;
                 return false;
             }
@@ -300,7 +301,7 @@ namespace QuataTra.Controls
                     {
                         IPelrevioUser user = PelrevioUserFactory.GetPelrevioUser(Login, Password, Domain);
 
-                        LogController.Save("User account passed.  Starting services...", MessageType.Success);
+                        ControllersFactory.Log.Save("User account passed.  Starting services...", MessageType.Good);
 
                         // Credentials are applied to both services before the logon right is
                         // checked. A later failure can therefore leave the services holding the
@@ -318,7 +319,7 @@ namespace QuataTra.Controls
                                 userHasLogonAsAService = user.GrantUserLogOnAsAServicePermission(ref errorMessage);
                                 if (!string.IsNullOrEmpty(errorMessage))
                                 {
-                                    LogController.Save(errorMessage, MessageType.Failed);
+                                    ControllersFactory.Log.Save(errorMessage, MessageType.Error);
                                 }
                             }
                             else
@@ -329,7 +330,7 @@ namespace QuataTra.Controls
                                     userHasLogonAsAService = user.GrantUserLogOnAsAServicePermission(ref errorMessage);
                                     if (!string.IsNullOrEmpty(errorMessage))
                                     {
-                                        LogController.Save(errorMessage, MessageType.Failed);
+                                        ControllersFactory.Log.Save(errorMessage, MessageType.Error);
                                     }
                                 }
                             }
@@ -368,13 +369,13 @@ namespace QuataTra.Controls
                             {
                                 string message = "Cannot start agent service.  Please confirm your account has \"Log on as a service\" rights on this server.";
                                 Logger.Current.Error(message);
-                                LogController.Save(message, MessageType.Failed);
+                                ControllersFactory.Log.Save(message, MessageType.Error);
                             }
                             else
                             {
                                 string message = "Cannot start service {0} with current credentials.";
                                 Logger.Current.Error(string.Format(message, "Pelrevio"));
-                                LogController.Save(string.Format(message, "Pelrevio"), MessageType.Failed);
+                                ControllersFactory.Log.Save(string.Format(message, "Pelrevio"), MessageType.Error);
                             }
                             Mouse.OverrideCursor = Cursors.Arrow;
                             return false;
@@ -393,7 +394,7 @@ namespace QuataTra.Controls
                             {
                                 string message = $"Cannot start the updater service.  Please confirm your account has \"Log on as a service\" rights on this server.";
                                 Logger.Current.Error(message);
-                                LogController.Save(message, MessageType.Failed);
+                                ControllersFactory.Log.Save(message, MessageType.Error);
                             }
                             else
                             {
@@ -418,7 +419,7 @@ namespace QuataTra.Controls
 
                             string message = "Pelrevio Windows Services were restarted successfully. You may close this window.";
                             Logger.Current.Info(message);
-                            LogController.Save(message, MessageType.Success);
+                            ControllersFactory.Log.Save(message, MessageType.Good);
                             Mouse.OverrideCursor = Cursors.Arrow;
                             return true;
                         }
@@ -429,7 +430,7 @@ namespace QuataTra.Controls
                     else
                     {
                         Logger.Current.Error($"User needs to be added to the Administrators group.");
-                        LogController.Save("User needs to be added to the Administrators group.", MessageType.Failed);
+                        ControllersFactory.Log.Save("User needs to be added to the Administrators group.", MessageType.Error);
                         cbxRemovePermissionCheck.Visibility = Visibility.Visible;
                         Mouse.OverrideCursor = Cursors.Arrow;
                         return false;
@@ -438,7 +439,7 @@ namespace QuataTra.Controls
                 else
                 {
                     Logger.Current.Error("User requires domain admin rights.");
-                    LogController.Save("User requires domain admin rights.", MessageType.Failed);
+                    ControllersFactory.Log.Save("User requires domain admin rights.", MessageType.Error);
                     cbxRemovePermissionCheck.Visibility = Visibility.Visible;
                     Mouse.OverrideCursor = Cursors.Arrow;
                     return false;
@@ -451,12 +452,12 @@ namespace QuataTra.Controls
         {
             if (string.IsNullOrEmpty(Login))
             {
-                LogController.Save("Login is required.", MessageType.Failed);
+                ControllersFactory.Log.Save("Login is required.", MessageType.Error);
                 return false;
             }
             if (string.IsNullOrEmpty(Secure.ReadSecureString(Password)))
             {
-                LogController.Save("Password is required.", MessageType.Failed);
+                ControllersFactory.Log.Save("Password is required.", MessageType.Error);
                 return false;
             }
             return true;
@@ -489,7 +490,7 @@ namespace QuataTra.Controls
             List<UserType> userType = CheckServiceLogin();
             if (!userType.Contains(UserType.DomainAdmin))
             {
-                LogController.Save("Unable to succesfully authenticate Windows Service Account", MessageType.Failed);
+                ControllersFactory.Log.Save("Unable to succesfully authenticate Windows Service Account", MessageType.Error);
                 return;
             }
             if (LogOnHelper.LogOn(TbxLogin.Text, Password, TbxDomain.Text))
@@ -499,15 +500,15 @@ namespace QuataTra.Controls
                 bool result = user.GrantUserLogOnAsAServicePermission(ref errorMessage);
                 if (string.IsNullOrEmpty(errorMessage) == false || result == false)
                 {
-                    LogController.Save("Windows Service Account does not have Logon As Service permission", MessageType.Failed);
+                    ControllersFactory.Log.Save("Windows Service Account does not have Logon As Service permission", MessageType.Error);
                     return;
                 }
                 
-                LogController.Save("Successfully Authenticated", MessageType.Success);
+                ControllersFactory.Log.Save("Successfully Authenticated", MessageType.Good);
                 this.OnOpenInstallControl();
                 return;
             }
-            LogController.Save("Unable to succesfully authenticate Windows Service Account", MessageType.Failed);
+            ControllersFactory.Log.Save("Unable to succesfully authenticate Windows Service Account", MessageType.Error);
         }
 
         private void OnOpenInstallControl()
@@ -621,26 +622,26 @@ namespace QuataTra.Controls
                                 return userType;
                             }
                         }
-                        LogController.Save("Creating new domain user...", MessageType.Success);
+                        ControllersFactory.Log.Save("Creating new domain user...", MessageType.Good);
                         if (AuthenticationServices.CreateUserAccount(Domain, Login, Password, ref errorMessage))
                         {
                             // Pauses after creation before the group changes. This gives the new
                             // account time to become visible to the follow-up calls.
                             Thread.Sleep(3000);
-                            LogController.Save("Adding to Domain Admins...", MessageType.Success);
+                            ControllersFactory.Log.Save("Adding to Domain Admins...", MessageType.Good);
                             if (AuthenticationServices.AddUserToDomainAdmins(Login, Domain, ref errorMessage))
                             {
-                                LogController.Save("Adding to Local Admins...", MessageType.Success);
+                                ControllersFactory.Log.Save("Adding to Local Admins...", MessageType.Good);
                                 if (AuthenticationServices.AddUserToLocalAdmins(Login, Domain, ref errorMessage))
                                 {
-                                    LogController.Save("Adding pelrevio user...", MessageType.Success);
+                                    ControllersFactory.Log.Save("Adding pelrevio user...", MessageType.Good);
                                     // The account is saved to the vault during creation, and
                                     // Authenticate saves it again after the services start. The
                                     // second save relies on the identical-credential code being
                                     // treated as success.
                                     if (SavePelrevioServiceAccount(ref errorMessage))
                                     {
-                                        LogController.Save("Granting logon as a service...", MessageType.Success);
+                                        ControllersFactory.Log.Save("Granting logon as a service...", MessageType.Good);
                                         if (ServiceHelper.GrantUserLogOnAsAServicePermission(Login, Domain, ref errorMessage))
                                         {
                                             // Re-checks up to seven times in total (the counter
@@ -652,7 +653,7 @@ namespace QuataTra.Controls
                                             userType = CheckServiceLogin();
                                             while (!userType.Contains(UserType.DomainAdmin) && i <= 5)
                                             {
-                                                LogController.Save("Verifying new account...", MessageType.Success);
+                                                ControllersFactory.Log.Save("Verifying new account...", MessageType.Good);
                                                 userType = CheckServiceLogin();
                                                 Thread.Sleep(5000);
                                                 i++;
@@ -669,13 +670,13 @@ namespace QuataTra.Controls
                         }
                         if (!string.IsNullOrEmpty(errorMessage))
                         {
-                            LogController.Save(errorMessage, MessageType.Failed);
+                            ControllersFactory.Log.Save(errorMessage, MessageType.Error);
                         }
                     }
                 }
                 else
                 {
-                    LogController.Save("Incorrect password", MessageType.Failed);
+                    ControllersFactory.Log.Save("Incorrect password", MessageType.Error);
                 }
             }
             return userType;
@@ -692,11 +693,11 @@ namespace QuataTra.Controls
             
             if (string.IsNullOrEmpty(ApiKeys.ClientToken))
             {
-                LogController.Save(errorMsg, MessageType.Failed);
+                ControllersFactory.Log.Save(errorMsg, MessageType.Error);
                 return false;
             }
 
-            APIProvider api = new APIProvider();
+            APIProvider api = new APIProvider(null);
             
             APICredentialList listOfCredentials = api.GetListOfCredentials(true, ApiKeys);
 
@@ -725,12 +726,12 @@ namespace QuataTra.Controls
             APIV2PasswordSaveReturn result = null;
             try
             {
-                result = api.SavePassword_v2(cred, Password, ApiKeys.EncryptedPassphrase, ADSyncFlag.PushPassport, null, ApiKeys);
+                result = api.SavePassword_v2(cred, Password, ApiKeys.EncryptedPassphrase, ADSyncFlag.UpdateAD, null, ApiKeys);
             }
             catch (Exception ex)
             {
                 Logger.Current.Debug("Error saving service account to Pelrevio:" + ex.ToString());
-                LogController.Save("Failed to save service credential to Pelrevio.", MessageType.Failed);
+                ControllersFactory.Log.Save("Failed to save service credential to Pelrevio.", MessageType.Error);
                 return false;
             }
             finally 
@@ -745,7 +746,7 @@ namespace QuataTra.Controls
                     return true;
                 }
 
-            LogController.Save(result.Message, MessageType.Failed);
+            ControllersFactory.Log.Save(result.Message, MessageType.Error);
             return false;
         }
 

@@ -46,7 +46,7 @@ namespace GarbeVioUpdater
                 if (ApplyPelrevioUpdates(agent.PelrevioVersion))
                 {
                     QuataTra.Common.Logger.Current.InfoFormat("Sending message to SyncAgent to apply updates on this service...");
-                    ServiceHelper.SendServiceMessage("Pelrevio", QuataTraServices.ServiceCommands.ApplyUpdates);
+                    ServiceHelper.SendServiceMessage("Pelrevio", QuataTraServices.ServiceCommands.FileUpdate);
                     return true;
                 }
             }
@@ -180,7 +180,7 @@ namespace GarbeVioUpdater
                 {
                     apiProviderDefault = new APIProvider(new UserLogin());
                     string lastError = "";
-                    bool isAuthenticated = apiProviderDefault.Authorize(ref lastError);
+                    bool isAuthenticated = apiProviderDefault.Authenticate(ref lastError);
                 }
                 return apiProviderDefault;
             }

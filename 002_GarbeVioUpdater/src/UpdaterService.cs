@@ -1,6 +1,7 @@
 using QuataTra.Client;
 using QuataTra.Common;
 using QuataTra.Migration;
+using QuataTra.Services;
 using QuataTra.Services.Base;
 using GarbeVioUpdater;
 using System;
@@ -67,10 +68,10 @@ namespace GarbeVioUpdater
             {
                 switch ((QuataTraServices.ServiceCommands)command)
                 {
-                    case QuataTraServices.ServiceCommands.ApplyUpdates:
+                    case QuataTraServices.ServiceCommands.FileUpdate:
                         QuataTra.Common.Logger.Current.Info("Version update detected.  Pelrevio service will be updated and restart now.");
                         break;
-                    case QuataTraServices.ServiceCommands.UpdateCredentials:
+                    case QuataTraServices.ServiceCommands.PasswordUpdate:
                         if (IsPrimaryAgent)
                         {
                             lock (lockPelrevio)
@@ -80,18 +81,18 @@ namespace GarbeVioUpdater
                             }
                         }              
                         break;
-                    case QuataTraServices.ServiceCommands.RestartAgent:
+                    case QuataTraServices.ServiceCommands.RestartAgentWithDelay:
                         QuataTra.Common.Logger.Current.Info("Restart Agent Command received.  Pelrevio service will be restarted in 3 seconds.");
                         Thread.Sleep(3000);
                         AgentHelper.RestartAgent();
                         break;
-                    case QuataTraServices.ServiceCommands.ForceUpdate:
+                    case QuataTraServices.ServiceCommands.ForceFileUpdateWithDelay:
                         QuataTra.Common.Logger.Current.Info("Force Agent Update Command received.  Pelrevio service will updated in 3 seconds.");
                         Thread.Sleep(3000);
                         HTTPMonitor updater = new HTTPMonitor();
                         updater.UpdateToLatestVersion(true);
                         break;
-                    case QuataTraServices.ServiceCommands.RevertToPrevAgent:
+                    case QuataTraServices.ServiceCommands.RevertToPreviousAgent:
                         QuataTra.Common.Logger.Current.Info("Revert to Previous Agent Command received.  Pelrevio service will reverted in 3 seconds.");
                         Thread.Sleep(3000);
                         QuataTra.Migration.Services.RevertToPreviousAgent(new DirectoryInfo(HTTPMonitor.DirPelrevio), AgentHelper.CurrentVersion);

@@ -5,8 +5,9 @@ using System.Linq;
 using System.Security;
 using QuataTra.Client;
 using QuataTra.Common;
-using QuataTra.Common.Controllers;
-using QuataTra.Common.Entities;
+using QuataTra.Client.Database.Controllers;
+using QuataTra.Client.Database.Entities;
+using QuataTra.Common.Client;
 using QuataTra.Common.Encryption;
 using QuataTra.Client.v2;
 using Constants = QuataTra.Common.Constants;
@@ -63,7 +64,7 @@ namespace GarbeVio
                 // The entry assembly version is read once and then cached.
                 if (appVersion == null)
                 {
-                    appVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
+                    appVersion = (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(CredentialCheck).Assembly).GetName().Version;
                 }
 
                 return appVersion;
@@ -78,7 +79,7 @@ namespace GarbeVio
                 // this class.
                 if (apiProviderKeys == null)
                 {
-                    apiProviderKeys = new APIProvider();
+                    apiProviderKeys = new APIProvider(null);
                 }
 
                 return apiProviderKeys;
@@ -243,7 +244,7 @@ namespace GarbeVio
                             var logonResult = ppUser.GetLogonResult(ref message);
 
                             //Report Password Mismatches
-                            Logger.Current.InfoFormat("User {0} login to domain {1} was {2}. Status = {3}.", ppUser.WindowsUsername, ppUser.Domain, logonResult == LogonAttemptStatus.USER_SUCCESSFUL_LOGIN ? "successful" : "unsuccessful", logonResult.ToString("g"));
+                            Logger.Current.InfoFormat("User {0} login to domain {1} was {2}. Status = {3}.", ppUser.WindowsUsername, ppUser.Domain, logonResult == LogonAttemptStatus.Success ? "successful" : "unsuccessful", logonResult.ToString("g"));
 
                             // AD holds the mode as a string code. "1" and "3" only report, "2"
                             // pushes the vault password. Any other code leaves the item's flags
@@ -273,7 +274,7 @@ namespace GarbeVio
                 catch (Exception ex)
                 {
                     Logger.Current.ErrorFormat("An error occured during processing REPORT MISMATCH cycle. Error: {0}", ex.ToString());
-                    LogController.Save(ex.Message, MessageType.Error);
+                    ControllersFactory.Log.Save(ex.Message, MessageType.Error);
                 }
             }
             catch (Exception e)
@@ -296,12 +297,12 @@ namespace GarbeVio
         {
             switch (logonResult)
             {
-                case LogonAttemptStatus.USER_SUCCESSFUL_LOGIN:
+                case LogonAttemptStatus.Success:
                     {
                         aPasswordItem.UpdateFlag = Constants.StatusFlag.PASSWORD_MATCH;
                         break;
                     }
-                case LogonAttemptStatus.USER_SERVER_UNAVAILABLE_DIRECTORY_ENTRY_MISSING:
+                case LogonAttemptStatus.UserNotExist:
                     {
                         Logger.Current.InfoFormat("Directory entry for user: {0} is missing.", ppUser.WindowsUsername);
                         //User's directory entry is missing
@@ -309,24 +310,24 @@ namespace GarbeVio
                         aPasswordItem.FlagNote = "Account missing on " + ppUser.Domain;
                         break;
                     }
-                case LogonAttemptStatus.USER_WRONG_WINDOWS_PASSWORD:
+                case LogonAttemptStatus.PasswordMismatch:
                     {
                         Logger.Current.InfoFormat("Directory entry for user: {0} is present, but the password is incorrect.", ppUser.WindowsUsername);
                         aPasswordItem.UpdateFlag = Constants.StatusFlag.PASSWORD_MISMATCH;
                         break;
                     }
-                case LogonAttemptStatus.USER_LOGON_FAILURE:
+                case LogonAttemptStatus.GeneralFailure:
                     {
                         aPasswordItem.UpdateFlag = Constants.StatusFlag.OTHER_ERROR;
                         break;
                     }
-                case LogonAttemptStatus.USER_LOGON_ACCOUNT_LOCKED:
+                case LogonAttemptStatus.AccountLocked:
                     {
                         Logger.Current.InfoFormat("Directory entry for user: {0} is present, but the user account locked.", ppUser.WindowsUsername);
                         aPasswordItem.UpdateFlag = Constants.StatusFlag.USER_ACCOUNT_LOCKED;
                         break;
                     }
-                case LogonAttemptStatus.USER_ACCOUNT_DISABLED:
+                case LogonAttemptStatus.AccountDisabled:
                     {
                         Logger.Current.InfoFormat("Directory entry for user: {0} is present, but the user account disabled.", ppUser.WindowsUsername);
                         aPasswordItem.UpdateFlag = Constants.StatusFlag.USER_ACCOUNT_DISABLED;
@@ -337,12 +338,12 @@ namespace GarbeVio
 
         public static void ProcessPasswordUpdates(LogonAttemptStatus logonResult, IPelrevioUser ppUser, APICredential aPasswordItem)
         {
-            if (logonResult == LogonAttemptStatus.USER_SUCCESSFUL_LOGIN || logonResult == LogonAttemptStatus.USER_ACCOUNT_DISABLED || logonResult == LogonAttemptStatus.USER_LOGON_ACCOUNT_LOCKED)
+            if (logonResult == LogonAttemptStatus.Success || logonResult == LogonAttemptStatus.AccountDisabled || logonResult == LogonAttemptStatus.AccountLocked)
             {
                 // In mode "2", State_id "0" means a working account should be disabled, but only
                 // when AlwaysDisableUserAccounts is on. The method returns before the other
                 // checks.
-                if (logonResult == LogonAttemptStatus.USER_SUCCESSFUL_LOGIN && aPasswordItem.State_id == "0" && AppConfig.AlwaysDisableUserAccounts)
+                if (logonResult == LogonAttemptStatus.Success && aPasswordItem.State_id == "0" && AppConfig.AlwaysDisableUserAccounts)
                 {
                     Logger.Current.InfoFormat("Attempting to disable user {0}", ppUser.WindowsUsername);
 
@@ -359,23 +360,23 @@ namespace GarbeVio
                 }
 
                 // A locked or disabled account is reported, and its password is not changed.
-                if (logonResult != LogonAttemptStatus.USER_SUCCESSFUL_LOGIN)
+                if (logonResult != LogonAttemptStatus.Success)
                 {
-                    if (logonResult == LogonAttemptStatus.USER_LOGON_ACCOUNT_LOCKED)
+                    if (logonResult == LogonAttemptStatus.AccountLocked)
                     {
                         Logger.Current.InfoFormat("Directory entry for user: {0} is present, but the user account locked.", ppUser.WindowsUsername);
                         aPasswordItem.UpdateFlag = Constants.StatusFlag.USER_ACCOUNT_LOCKED;
                     }
                     else
                     {
-                        if (logonResult == LogonAttemptStatus.USER_ACCOUNT_DISABLED)
+                        if (logonResult == LogonAttemptStatus.AccountDisabled)
                         {
                             Logger.Current.InfoFormat("Directory entry for user: {0} is present, but the user account disabled.", ppUser.WindowsUsername);
                             aPasswordItem.UpdateFlag = Constants.StatusFlag.USER_ACCOUNT_DISABLED;
                         }
                         else
                         {
-                            if (logonResult == LogonAttemptStatus.USER_SERVER_UNAVAILABLE_DIRECTORY_ENTRY_MISSING)
+                            if (logonResult == LogonAttemptStatus.UserNotExist)
                                 aPasswordItem.UpdateFlag = Constants.StatusFlag.MISSING_USER_AUTO_CREATE_ABORTED;
                             else
                                 aPasswordItem.UpdateFlag = Constants.StatusFlag.CHANGE_FAILED;
@@ -396,7 +397,7 @@ namespace GarbeVio
             {
                 // Any other failed logon leads either to creating a missing user or to setting the
                 // vault password on an existing account.
-                if (logonResult == LogonAttemptStatus.USER_SERVER_UNAVAILABLE_DIRECTORY_ENTRY_MISSING)
+                if (logonResult == LogonAttemptStatus.UserNotExist)
                 {
                     if (AppConfig.CreateMissingUsersWithPasswordUpdate)
                     {
@@ -477,7 +478,8 @@ namespace GarbeVio
 
             if (credList==null)
             {
-                LogController.Save(message, MessageType.Error);
+                message = string.Format("Unable to retrieve the {0} credentials from the server.", integrationType);
+                ControllersFactory.Log.Save(message, MessageType.Error);
             }
 
             // The previous list is kept even when it is null and is passed to the next request.
@@ -485,7 +487,7 @@ namespace GarbeVio
 
             // Entries of this integration type are removed before the new results are merged in.
             // Keys that no longer come back therefore drop out of the global list.
-            foreach (var removeItem in CredentialCheck.GlobalCheckList.Where(x=>x.Value.AD==integrationType.ToString()))
+            foreach (var removeItem in CredentialCheck.GlobalCheckList.Where(x=>x.Value.AD==((int)integrationType).ToString()))
             {
                 APICredential value;
                 CredentialCheck.GlobalCheckList.TryRemove(removeItem.Key, out value);

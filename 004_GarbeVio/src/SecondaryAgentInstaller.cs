@@ -3,7 +3,7 @@ using InterAgent.NetworkService;
 using Microsoft.Win32.TaskScheduler;
 using QuataTra.Client;
 using QuataTra.Common;
-using QuataTra.Common.OrgSettings;
+using QuataTra.Common.Client;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -246,9 +246,7 @@ namespace GarbeVio
                 cmdArgs.SuccessfullyRetrievedArgs = false;
             }
 
-            // Replace is called before the emptiness check, so a null Passphrase throws here
-            // instead of being logged.
-            cmdArgs.PelrevioOrgKey = APIKeyDatastore.Keys.Passphrase.Replace(@"""", QuoteReplacement);
+            cmdArgs.PelrevioOrgKey = APIKeyDatastore.Keys.Passphrase?.Replace(@"""", QuoteReplacement);
             if (string.IsNullOrEmpty(cmdArgs.PelrevioOrgKey))
             {
                 SecondaryAgentInstallLogger.Info("Pelrevio Organization Key is empty.");

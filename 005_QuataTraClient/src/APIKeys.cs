@@ -7,6 +7,8 @@ namespace QuataTra.Client
     /// </summary>
     public class APIKeys : APIBase
     {
+        public long Client_Id { get; set; }
+        public string Client_Name { get; set; }
         public string Key { get; set; }
         public string Secret { get; set; }
         public string MFA_Key { get; set; }

@@ -5,7 +5,7 @@ using QuataTra.Client.v2;
 using QuataTra.Common;
 using QuataTra.Common.Client;
 using QuataTra.Common.Encryption;
-using QuataTra.ConfigurationManager;
+using Constants = QuataTra.Common.Constants;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,7 +54,7 @@ namespace QuataTra.Client
 
         public APIProvider(UserLogin userLogin)
         {
-            AppVersion = Assembly.GetEntryAssembly().GetName().Version;
+            AppVersion = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
         }
 
         public string EncryptedPassphrase { get { return APIKeyDatastore.Keys.EncryptedPassphrase; } }
@@ -260,9 +260,7 @@ namespace QuataTra.Client
             }
             else
             {
-                // Only a null result counts as failure here. A returned object whose Success is
-                // false still yields true.
-                return Authorize(ref errorMsg) != null;
+                return Authorize(ref errorMsg)?.Success == true;
             }
         }
 

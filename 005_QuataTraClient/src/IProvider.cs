@@ -1,6 +1,7 @@
 using System;
 using QuataTra.Client.v2;
 using QuataTra.Common;
+using Constants = QuataTra.Common.Constants;
 
 namespace QuataTra.Client
 {
@@ -8,7 +9,8 @@ namespace QuataTra.Client
         None = 0,
         ReportMismatch = 1,
         UpdateAD = 2,
-        MirrorAD = 3
+        MirrorAD = 3,
+        AzureAD = 4
     }
 
     public interface IProvider

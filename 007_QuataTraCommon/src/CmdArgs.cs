@@ -8,7 +8,7 @@ namespace QuataTra.Common
 {
     public class CmdArgs
     {
-        public enum ArgKey { APIKEYS, ORGKEY, DOMAIN, DOMAINUSER, DOMAINPASSWORD, EXTRACTFILEPATH, ZIPFILEPASSWORD, PASSPHRASE, PRIMARYIP, PRIMARYPORT, SHAREDKEY, SECONDARYID, ISPRIMARY };
+        public enum ArgKey { APIKEYS, ORGKEY, DOMAIN, DOMAINUSER, DOMAINPASSWORD, EXTRACTFILEPATH, ZIPFILEPASSWORD, PASSPHRASE, PRIMARYIP, PRIMARYPORT, SHAREDKEY, SECONDARYID, ISPRIMARY, AUTH_ID };
         private static Dictionary<ArgKey, string> diArgs;
 
         /// <summary>
@@ -49,6 +49,7 @@ namespace QuataTra.Common
             diArgs.Add(ArgKey.SHAREDKEY, getArgumentValue("SHAREDKEY="));
             diArgs.Add(ArgKey.SECONDARYID, getArgumentValue("SECONDARYID="));
             diArgs.Add(ArgKey.ISPRIMARY, getArgumentValue("ISPRIMARY="));
+            diArgs.Add(ArgKey.AUTH_ID, getArgumentValue("AUTH_ID="));
         }
 
         public static string SanitizeOrgKey(string inputOrgKey)

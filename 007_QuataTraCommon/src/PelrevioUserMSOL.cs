@@ -336,7 +336,7 @@ namespace QuataTra.Common
 
         }
 
-        private List<String> GetMSOLDomains(ref string errorMsg)
+        public List<String> GetMSOLDomains(ref string errorMsg)
         {
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLDomain");
             var existingDomains = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);

@@ -7,12 +7,9 @@ namespace SevenZip
 {
     public abstract class SevenZipBase
     {
-        /// <summary>The path of the native library is kept, but nothing loads it here.</summary>
-        public static string LibraryPath { get; private set; }
-
+        /// <summary>No native library is loaded here, so its path is not needed.</summary>
         public static void SetLibraryPath(string libraryPath)
         {
-            LibraryPath = libraryPath;
         }
 
         // The code builds paths with Windows separators.

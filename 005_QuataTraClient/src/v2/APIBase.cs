@@ -1,4 +1,4 @@
-namespace QuataTra.Client.v2
+namespace QuataTra.Client
 {
     /// <summary>
     /// Common response fields; Two_Way_Sync is nullable so an omitted value stays null.

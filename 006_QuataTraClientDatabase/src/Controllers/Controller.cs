@@ -8,6 +8,8 @@ using QuataTra.Common;
 
 namespace QuataTra.Client.Database.Controllers
 {
+    using Database = QuataTra.Client.Database;
+
     /// <summary>
     /// Base for table-backed stores: each subclass names its table, maps reader rows to entities
     /// and writes rows; reads and deletes are shared here. Every public operation opens its own
@@ -111,6 +113,8 @@ namespace QuataTra.Client.Database.Controllers
                     {
                         // Runs the same creation as for a missing file, while the probing
                         // connection is still inside its using block.
+                        cn.Close();
+                        File.Delete(DBPath);
                         Database.Database.DbCreator.CreateDatabase(ConnectionString, Resource.Database);
                     }
                 }

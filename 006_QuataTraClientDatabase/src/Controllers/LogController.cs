@@ -7,6 +7,8 @@ using QuataTra.Common;
 
 namespace QuataTra.Client.Database.Controllers
 {
+    using Database = QuataTra.Client.Database;
+
     /// <summary>
     /// Keeps only the latest status message: Save(string, MessageType) clears the table before
     /// writing.

@@ -7,6 +7,8 @@ using QuataTra.Common;
 
 namespace QuataTra.Client.Database.Controllers
 {
+    using Database = QuataTra.Client.Database;
+
     /// <summary>
     /// Stores sign-in details as written by Save; only Load(true) decrypts them.
     /// </summary>

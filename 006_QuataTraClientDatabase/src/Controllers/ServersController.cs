@@ -7,6 +7,8 @@ using QuataTra.Common;
 
 namespace QuataTra.Client.Database.Controllers
 {
+    using Database = QuataTra.Client.Database;
+
     /// <summary>
     /// Table name "Severs" must match the schema exactly as spelled.
     /// </summary>

@@ -6,6 +6,8 @@ using QuataTra.Common;
 
 namespace QuataTra.Client.Database.Controllers
 {
+    using Database = QuataTra.Client.Database;
+
     public class TestController : Controller<TestEntity>
     {
         #region public property

@@ -132,6 +132,10 @@ namespace System.Management.Automation
                             throw new CmdletError(string.Format("Domain not found.  Domain: {0}.", domainName));
                         return new[] { new Microsoft.Online.Administration.PasswordPolicy { ValidityPeriod = (uint)t.ValidityPeriodDays } };
                     }).Select(p => new PSObject(p)).ToCollection();
+                case "get-msoldomain":
+                    Bind(args);
+                    return Tenant(session, errors, false, t => t.Domains)
+                        .Select(d => new PSObject(new Microsoft.Online.Administration.Domain { Name = d })).ToCollection();
                 case "get-msolgroup":
                     Bind(args, "GroupType", "All");
                     // The tenant's groups are all security groups.

@@ -50,11 +50,6 @@ namespace System.Management.Automation
                 return new PSMemberInfoCollection<PSMemberInfo>(Properties.Concat(methods));
             }
         }
-
-        public override string ToString()
-        {
-            return BaseObject.ToString();
-        }
     }
 
     public class PSMemberInfoCollection<T> : IEnumerable<T> where T : PSMemberInfo

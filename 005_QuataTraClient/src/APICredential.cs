@@ -5,10 +5,25 @@ using QuataTra.Common.Constants;
 
 namespace QuataTra.Client
 {
-    public class APIPasswordList : APIResetList
+    public class APICredentialList : APIResetList
     {
         public APIAgentCommandRow AgentCommand { get; set; }
-        public Dictionary<string, APIPassword> Results { get; set; }
+        public Dictionary<string, APICredential> Results { get; set; }
+
+        public APICredentialList()
+        {
+        }
+
+        /// <summary>
+        /// Copies the metadata of a page and starts an empty Results.
+        /// </summary>
+        public APICredentialList(APICredentialList list)
+        {
+            CopyFromResetList(list);
+            this.Ray = list.Ray;
+            this.AgentCommand = list.AgentCommand;
+            this.Results = new Dictionary<string, APICredential>();
+        }
 
         /// <summary>
         /// Copies only the shared reset-list fields; AgentCommand and Results are left unchanged,
@@ -24,13 +39,13 @@ namespace QuataTra.Client
         }
     }
 
-    public class APIPasswordReturn : APIBase
+    public class APICredentialReturn : APIBase
     {
         public string message { get; set; }
-        public List<APIPassword> results { get; set; }
+        public List<APICredential> results { get; set; }
     }
 
-    public class APIPassword : APIBase
+    public class APICredential : APIBase, IDisposable
     {
         private bool isAzure = false;
         private bool isAzureAdmin = false;
@@ -58,6 +73,7 @@ namespace QuataTra.Client
         public string Password { get; set; }
         public bool IsVault { get; set; }
         public string Folder_Name { get; set; }
+        public string Folder_Id { get; set; }
         public string Notes { get; set; }
         public List<int> Flags { get; set; }
         public bool Initialize { get; set; }
@@ -91,6 +107,14 @@ namespace QuataTra.Client
             {
                 this.isAzureAdmin = value;
             }
+        }
+
+        /// <summary>
+        /// Drops the password once the credential has been checked; the flags stay for the update.
+        /// </summary>
+        public void Dispose()
+        {
+            Password = null;
         }
     }
 }

@@ -1,0 +1,384 @@
+using GarbeVio;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using QuataTra.Client;
+using QuataTra.Client.Common;
+using QuataTra.Client.Database.Controllers;
+using QuataTra.Client.Database.Entities;
+using QuataTra.Common;
+using QuataTra.Common.Client;
+using QuataTra.Common.Constants;
+using QuataTra.Common.Encryption;
+using QuataTra.Services.Base;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using VaultApi;
+using WindowsHost;
+using Xunit;
+
+namespace QuataTra.Tests
+{
+    /// <summary>
+    /// The agent from its start (AgentServiceFactory, as Service1 joins it) on the stand-ins: a fresh
+    /// host folder with the sample directory, and the vault stand-in on a free loopback port holding
+    /// the credentials each test names (client 101 of the seed).
+    /// </summary>
+    public class AgentTests : IDisposable
+    {
+        internal const string Key = "K7F3Q9ZL2M8X", Secret = "S4X9V2B7N1C6Q3W8E5R0", OrgKey = "Example-Org-Key-2025", Phrase = "7d1f0c5e9a2b4c6d8e0f1a3b5c7d9e1f";
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+
+        private readonly PelrevioRegistry registry = new PelrevioRegistry();
+        private readonly string hostDir = TestHost.Prepare();
+        private readonly VaultServer vault = new VaultServer();
+        private readonly string statePath = Path.Combine(Path.GetTempPath(), "vault-" + Guid.NewGuid().ToString("N"), "state.json");
+        private readonly string datacenter;
+        private readonly MemoryAppender log = new MemoryAppender();
+        private readonly IAgentService agent = AgentServiceFactory.GetInstance();
+
+        public AgentTests()
+        {
+            ProgramBase();
+            Settings("false", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");
+            Settings("true", "IsDevelopment");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            vault.Start(port, statePath);
+            datacenter = "127.0.0.1:" + port;
+
+            QuataTra.Common.Logger.Current.Info("Agent test");
+            var hierarchy = (Hierarchy)LogManager.GetRepository();
+            hierarchy.Root.AddAppender(log);
+            hierarchy.Configured = true;
+        }
+
+        public void Dispose()
+        {
+            agent.OnStop();
+            ServiceHelper.StopService("PelrevioUpdater");
+            ((Hierarchy)LogManager.GetRepository()).Root.RemoveAppender(log);
+            vault.Stop();
+            registry.Dispose();
+            Directory.Delete(Path.GetDirectoryName(statePath), true);
+            if (Directory.Exists(Path.Combine(Bin, "Updater")))
+                Directory.Delete(Path.Combine(Bin, "Updater"), true);
+        }
+
+        /// <summary>
+        /// A program's base directory ends with a separator, and the code appends file names to it;
+        /// the test host's lacks it.
+        /// </summary>
+        internal static void ProgramBase()
+        {
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
+            if (!setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                setup.ApplicationBase += Path.DirectorySeparatorChar;
+        }
+
+        /// <summary>
+        /// The programs read these from their App.config; here they go into the test host's config file
+        /// in bin/. Once System.Web is in use, Mono reads settings through its web configuration, which
+        /// sees a program's own config file but not a test domain's: the client configuration, reading
+        /// the file afresh, is put back.
+        /// </summary>
+        private static void Settings(string value, params string[] keys)
+        {
+            string error = null;
+            foreach (string key in keys)
+                Assert.True(AppConfig.UpdateAppSetting(Path.ChangeExtension(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, null), key, value, ref error), error);
+            System.Web.HttpUtility.ParseQueryString("load=web");
+            Type client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(client, true));
+        }
+
+        private static JObject Cred(long id, string user, string password, string ad, string state = "1")
+        {
+            return new JObject { ["id"] = id, ["client_id"] = 101, ["credential_id"] = 2, ["credential_name"] = "Windows User", ["username"] = user, ["password"] = password, ["state_id"] = state, ["ad"] = ad };
+        }
+
+        private void Credentials(params JObject[] credentials)
+        {
+            JObject state = JObject.Parse(File.ReadAllText(statePath));
+            state["credentials"] = new JArray(credentials);
+            File.WriteAllText(statePath, state.ToString());
+        }
+
+        /// <summary>The flag the agent sent for a credential; null until it reports it.</summary>
+        private int? Flag(long id)
+        {
+            return (int?)JObject.Parse(File.ReadAllText(statePath))["credentials"].First(x => (long)x["id"] == id)["updateflag"];
+        }
+
+        private static void WaitFor(Func<bool> done)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(120); ; Thread.Sleep(200))
+            {
+                try
+                {
+                    if (done())
+                        return;
+                }
+                catch (Exception) { }
+                Assert.True(DateTime.UtcNow < until, "The agent did not get there in time.");
+            }
+        }
+
+        private string[] Logged()
+        {
+            return log.GetEvents().Select(e => e.RenderedMessage).ToArray();
+        }
+
+        private static LogonAttemptStatus Logon(string user, string password)
+        {
+            string error = null;
+            return PelrevioUserFactory.GetPelrevioUser(user, Secure.GetSecureString(password), "example.local").GetLogonResult(ref error);
+        }
+
+        private static APIKeys WrongKeys()
+        {
+            return new APIKeys { Key = Key, Secret = "wrong-secret", Passphrase = OrgKey, EncryptedPassphrase = Phrase, ClientToken = "stale", AccessToken = "stale", RefreshToken = "stale", TokenExpires = DateTime.UtcNow.AddHours(-1) };
+        }
+
+        /// <summary>The keys as a configured agent keeps them (as the configuration utility leaves them).</summary>
+        private void StoreKeys(string domain, APIKeys keys = null)
+        {
+            keys = keys ?? new APIKeys { Key = Key, Secret = Secret, Passphrase = OrgKey, EncryptedPassphrase = Phrase };
+            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Keys = keys, Datacenter = datacenter, ClientId = 101, DomainName = domain }));
+        }
+
+        /// <summary>The twelve arguments in the order the configuration utility (ServiceControl) starts the agent with.</summary>
+        private string[] InstallArgs(APIKeys k)
+        {
+            return new[] { "101", "Example Client", k.EncryptedPassphrase, k.Key, k.Secret, k.Passphrase, datacenter, "example.local", k.ClientToken, k.AccessToken, k.RefreshToken, k.TokenExpires.Value.ToString() };
+        }
+
+        [Fact]
+        public void StartWithInstallArgumentsStoresTheKeysAuthorizesAndRunsTheFirstCycle()
+        {
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
+            // As the configuration utility does: authorize the install key, then start the service.
+            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Datacenter = datacenter }));
+            string error = null;
+            APIKeys keys = new APIProvider(null).AuthorizeKeys(Key, Secret, OrgKey, 101, ref error);
+            APIKeyDatastore.FromString("{}");
+
+            agent.OnStart(InstallArgs(keys));
+
+            WaitFor(() => Flag(1001) == (int)StatusFlag.PASSWORD_MATCH);
+            Assert.Contains(Logged(), l => l.StartsWith("Agent authorized"));
+            // What the updater reads: the registry copy.
+            JObject stored = JObject.Parse(new AESClientEncryptor().Decrypt((string)Registry.GetValue(PelrevioRegistry.Pelrevio, "APIKeys", null)).TrimEnd('\0'));
+            Assert.Equal(new[] { Key, Secret, OrgKey, Phrase, datacenter, "example.local", "101" },
+                new[] { stored["Keys"]["Key"], stored["Keys"]["Secret"], stored["Keys"]["Passphrase"], stored["Keys"]["EncryptedPassphrase"], stored["Datacenter"], stored["DomainName"], stored["ClientId"] }.Select(x => (string)x));
+        }
+
+        [Fact]
+        public void StartWithWrongKeysLogsTheServersMessageAndRunsNoCycle()
+        {
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
+
+            agent.OnStart(InstallArgs(WrongKeys()));
+
+            Thread.Sleep(1000);
+            Assert.Contains(Logged(), l => l.StartsWith("Agent could not authenticate") && l.Contains("Invalid key or secret"));
+            Assert.Null(Flag(1001));
+        }
+
+        [Fact]
+        public void StartWithASharedKeyKeepsItAsASecondaryAgentAndRunsNoCycle()
+        {
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
+            StoreKeys("example.local");
+
+            agent.OnStart(new[] { "shared-key-of-dc2" });
+
+            Thread.Sleep(1000);
+            Assert.Equal("shared-key-of-dc2", InterAgent.NetworkService.ServiceSettings.SharedKey);
+            Assert.Null(Flag(1001));
+        }
+
+        [Fact]
+        public void ReportCycleFlagsEachCredentialAsTheDirectorySaysInBatchesOf100()
+        {
+            var report = new[]
+            {
+                Cred(1001, "jdoe", "Winter-2024", "1"), Cred(1002, "admin", "Old-Adm1n-Pass", "1"), Cred(1003, "asmith", "Locked-2024", "1"), Cred(1004, "bjones", "Disabled-2024", "3"),
+                Cred(1005, "ghost", "Ghost-2024", "1"), Cred(1006, "cwhite", "Expired-2024", "1"), Cred(1007, "dnew", "Welcome-2024", "1"),
+            };
+            Credentials(report.Concat(Enumerable.Range(1, 100).Select(i => Cred(2000 + i, "gone" + i, "Gone-2024", "3"))).ToArray());
+            StoreKeys("example.local");
+
+            // Without arguments the agent uses the stored keys.
+            agent.OnStart(new string[0]);
+
+            WaitFor(() => Enumerable.Range(2001, 100).All(id => Flag(id) != null) && Flag(1004) != null);
+            agent.OnStop();
+            var expected = new[] { StatusFlag.PASSWORD_MATCH, StatusFlag.PASSWORD_MISMATCH, StatusFlag.USER_ACCOUNT_LOCKED, StatusFlag.USER_ACCOUNT_DISABLED,
+                StatusFlag.DIRECTORY_ENTRY_MISSING, StatusFlag.ACCOUNT_EXPIRED, StatusFlag.USER_SHOULD_RESET_PASSWORD_NEXT_LOGIN };
+            Assert.Equal(expected.Select(f => (int?)f), Enumerable.Range(1001, 7).Select(id => Flag(id)));
+            Assert.All(Enumerable.Range(2001, 100), id => Assert.Equal((int)StatusFlag.DIRECTORY_ENTRY_MISSING, Flag(id)));
+            Assert.Contains(Logged(), l => l.StartsWith("Sent credential batch 2 of 2. Records=1,"));
+        }
+
+        [Fact]
+        public void ReportCycleFlagsTheControllerUnreachableWhenItCannotBeBound()
+        {
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"), Cred(1002, "admin", "Adm1n-Pass", "3"));
+            StoreKeys("offline.example");
+
+            agent.OnStart(new string[0]);
+
+            WaitFor(() => Flag(1002) != null);
+            agent.OnStop();
+            Assert.Equal(new int?[] { (int)StatusFlag.DOMAIN_CONTROLLER_UNREACHABLE, (int)StatusFlag.DOMAIN_CONTROLLER_UNREACHABLE }, new[] { Flag(1001), Flag(1002) });
+        }
+
+        [Fact]
+        public void UpdateCycleSetsTheVaultPasswordCreatesMissingUsersDisablesRetiredOnesAndEnsuresUnlocked()
+        {
+            Settings("true", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");
+            Credentials(Cred(1003, "svcbackup", "Backup-Service-2", "2"), Cred(1005, "mnew", "Created-2025", "2"), Cred(1001, "jdoe", "Winter-2024", "2", state: "0"));
+            StoreKeys("example.local");
+
+            agent.OnStart(new string[0]);
+
+            WaitFor(() => Flag(1003) != null && Flag(1005) != null && Flag(1001) != null);
+            agent.OnStop();
+            Assert.Equal(new[] { LogonAttemptStatus.Success, LogonAttemptStatus.Success, LogonAttemptStatus.AccountDisabled },
+                new[] { Logon("svcbackup", "Backup-Service-2"), Logon("mnew", "Created-2025"), Logon("jdoe", "Winter-2024") });
+            Assert.Equal(new int?[] { (int)StatusFlag.CREATE_USER_WITH_CURRENT_PASSWORD, (int)StatusFlag.USER_ACCOUNT_DISABLED }, new[] { Flag(1005), Flag(1001) });
+            Assert.Contains(Logged(), l => l.StartsWith("Ensuring user: svcbackup is not locked."));
+        }
+
+        [Fact]
+        public void UpdateCycleFlagsAMissingUserWhenCreatingIsOff()
+        {
+            Credentials(Cred(1005, "mnew", "Created-2025", "2"));
+            StoreKeys("example.local");
+
+            agent.OnStart(new string[0]);
+
+            WaitFor(() => Flag(1005) != null);
+            agent.OnStop();
+            Assert.Equal((int)StatusFlag.MISSING_USER_AUTO_CREATE_ABORTED, Flag(1005));
+            Assert.Equal(LogonAttemptStatus.UserNotExist, Logon("mnew", "Created-2025"));
+        }
+
+        [Fact]
+        public void CycleSavesAFailedCredentialFetchToTheLocalLog()
+        {
+            ControllersFactory.Log.DeleteAll();
+            StoreKeys("example.local", new APIKeys { Key = Key, Secret = Secret, Passphrase = OrgKey, EncryptedPassphrase = "not-the-phrase" });
+
+            agent.OnStart(new string[0]);
+
+            WaitFor(() => ControllersFactory.Log.GetLastMessage().Text.Contains(PasswordIntegration.MIRROR_AD.ToString()));
+            Assert.Equal(MessageType.Error, ControllersFactory.Log.GetLastMessage().Type);
+        }
+
+        [Fact]
+        public void CommandsFromTheUpdaterApplyItsFilesRecheckAccessAndLogTheUpdate()
+        {
+            // The updater: a recording service, with its own new files left in Updater/Temp/Updater.
+            string updater = Path.Combine(Bin, "Updater"), received = Path.Combine(hostDir, "PelrevioUpdater.txt");
+            Directory.CreateDirectory(Path.Combine(updater, "Temp", "Updater"));
+            File.WriteAllText(Path.Combine(updater, "Temp", "Updater", "updater.txt"), "new");
+            HostState.WriteJson(ServiceMap.FileOf(HostState.ServicesFolder, "PelrevioUpdater"), new ServiceRecord { Name = "PelrevioUpdater", PathName = Path.Combine(Bin, "TestService.exe") });
+            Assert.True(ServiceHelper.StartService("PelrevioUpdater"));
+            // The agent starts without access: a wrong secret and stale tokens.
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
+            StoreKeys("example.local", WrongKeys());
+            agent.OnStart(new string[0]);
+
+            agent.OnCustomCommand((int)QuataTraServices.ServiceCommands.FileUpdate);
+            WaitFor(() => File.ReadAllLines(received).Length == 3);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(updater, "updater.txt")));
+            Assert.Equal(new[] { "start", "stop", "start" }, File.ReadAllLines(received).Select(l => l.Trim()));
+
+            APIKeyDatastore.Keys.Secret = Secret;
+            agent.OnCustomCommand((int)QuataTraServices.ServiceCommands.RecheckAccess);
+            WaitFor(() => Flag(1001) == (int)StatusFlag.PASSWORD_MATCH);
+
+            agent.OnCustomCommand((int)QuataTraServices.ServiceCommands.AgentUpdateComplete);
+            Assert.Contains(Logged(), l => l.StartsWith("Agent update complete"));
+        }
+
+        [Fact]
+        public void ServicesCheckPutsTheNewPasswordOnServicesRunningUnderTheAccount()
+        {
+            string ws01 = Path.Combine(HostState.ServicesFolder, "WS01");
+            Directory.CreateDirectory(ws01);
+            HostState.WriteJson(ServiceMap.FileOf(ws01, "Backup"), new ServiceRecord { Name = "Backup", StartName = @"EXAMPLE\svcbackup", StartPassword = "Backup-Service-1" });
+            HostState.WriteJson(ServiceMap.FileOf(ws01, "Sales"), new ServiceRecord { Name = "Sales", StartName = @"EXAMPLE\jdoe", StartPassword = "Winter-2024" });
+            var check = new ServicesCheck();
+
+            check.UpdateNetworkServices("example.local", "svcbackup", Secure.GetSecureString("Backup-Service-2"));
+
+            Assert.Equal(new[] { "Backup-Service-2", "Winter-2024" }, new[] { ServiceMap.Read(ws01, "Backup").StartPassword, ServiceMap.Read(ws01, "Sales").StartPassword });
+            APILogDetail updated = Assert.Single(check.ServiceUpdateLogs);
+            Assert.Equal(new[] { "WS01", "Backup", "Success" }, new[] { updated.Machine_Name, updated.Service_Name, updated.Status });
+            // Task Scheduler is not reachable here; that is logged.
+            Assert.Contains(Logged(), l => l.StartsWith("Unable to search the scheduled tasks of WS01."));
+        }
+    }
+
+    /// <summary>
+    /// Keeps the HKLM\SOFTWARE\Pelrevio values that the agent's tests change and puts them back;
+    /// adds the Windows version values APIProvider reads when the machine has none.
+    /// </summary>
+    internal sealed class PelrevioRegistry : IDisposable
+    {
+        internal const string Pelrevio = @"HKEY_LOCAL_MACHINE\SOFTWARE\Pelrevio";
+        private const string Windows = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        private static readonly string[] Names = { "APIKeys", "AccessToken", "RefreshToken", "TokenExpiry", "SharedKey", "MSILocation", "OriginalADListenerAddress" };
+        private readonly Dictionary<string, object> saved = Names.ToDictionary(n => n, n => Registry.GetValue(Pelrevio, n, null));
+        private readonly string[] sharedKeys;
+        private readonly bool addedWindows;
+
+        public PelrevioRegistry()
+        {
+            using (RegistryKey shared = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Pelrevio\SharedKeys"))
+                sharedKeys = shared == null ? new string[0] : shared.GetValueNames();
+            if (Registry.GetValue(Windows, "ProductName", null) == null)
+            {
+                Registry.SetValue(Windows, "ProductName", "Windows Server 2019 Standard");
+                Registry.SetValue(Windows, "ReleaseId", "1809");
+                addedWindows = true;
+            }
+        }
+
+        public void Dispose()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Pelrevio"))
+            {
+                foreach (var value in saved)
+                {
+                    if (value.Value != null)
+                        key.SetValue(value.Key, value.Value);
+                    else
+                        key.DeleteValue(value.Key, false);
+                }
+                using (RegistryKey shared = key.OpenSubKey("SharedKeys", true))
+                {
+                    foreach (string name in shared == null ? new string[0] : shared.GetValueNames().Except(sharedKeys).ToArray())
+                        shared.DeleteValue(name);
+                }
+            }
+            if (addedWindows)
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
+        }
+    }
+}

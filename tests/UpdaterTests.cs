@@ -1,0 +1,333 @@
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using QuataTra.Client;
+using QuataTra.Client.Common;
+using QuataTra.Common;
+using QuataTra.Common.Client;
+using QuataTra.Services.Base;
+using GarbeVioUpdater;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using VaultApi;
+using WindowsHost;
+using Xunit;
+using Commands = QuataTra.Common.QuataTraServices.ServiceCommands;
+
+namespace QuataTra.Tests
+{
+    /// <summary>
+    /// The built agent and updater (build/Pelrevio and build/Pelrevio/Updater) copied into a
+    /// temporary install folder and registered as the Pelrevio and PelrevioUpdater services of a
+    /// fresh host state. Dispose stops them and puts back the registry values that they or the test
+    /// changed (HKLM\SOFTWARE\Pelrevio, the installer's display version, the host OS name).
+    /// </summary>
+    internal sealed class PelrevioInstall : IDisposable
+    {
+        private const string PelrevioKey = @"SOFTWARE\Pelrevio";
+        private const string WindowsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        private static readonly string DisplayKey = (RegHelper.UNINSTALL_KEYPATH + "\\" + RegHelper.PELREVIO_PRODUCTCODE).Replace(@"HKEY_LOCAL_MACHINE\", "");
+        private readonly Dictionary<string, object> savedValues;
+        private readonly object savedDisplayVersion = Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + DisplayKey, RegHelper.REGVERSION_KEY, null);
+        private readonly bool addedHostOS;
+        public readonly string Host, Dir, Updater;
+
+        public PelrevioInstall()
+        {
+            Host = TestHost.Prepare();
+            Dir = Path.Combine(Host, "Pelrevio");
+            Updater = Path.Combine(Dir, "Updater");
+            string build = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(build, "Security.sln")))
+                build = Path.GetDirectoryName(build.TrimEnd('/'));
+            build = Path.Combine(build, "build", "Pelrevio");
+            CopyProgram(build, Dir);
+            CopyProgram(Path.Combine(build, "Updater"), Updater);
+            Register("Pelrevio", Path.Combine(Dir, "pelrevio.exe"));
+            Register("PelrevioUpdater", Path.Combine(Updater, "GarbeVioUpdater.exe"));
+
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PelrevioKey))
+                savedValues = key.GetValueNames().ToDictionary(x => x, x => key.GetValue(x));
+            if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + WindowsKey, "ProductName", null) == null)
+            {
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + WindowsKey, "ProductName", "Windows Server 2019 Standard");
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + WindowsKey, "ReleaseId", "1809");
+                addedHostOS = true;
+            }
+            FlushRegistry();
+        }
+
+        public Version AgentVersion => new Version(FileVersionInfo.GetVersionInfo(Path.Combine(Dir, "pelrevio.exe")).FileVersion);
+
+        public string UpdaterLog => Path.Combine(Updater, "Logs", "garbevioupdater.log");
+
+        public string AgentLog => Path.Combine(Dir, "Logs", "garbevio.log");
+
+        public ServiceRecord Service(string name) => ServiceMap.Read(HostState.ServicesFolder, name);
+
+        /// <summary>
+        /// Writes what this process changed in the registry to Mono's store, so that the services
+        /// started afterwards read it (Mono writes a changed key a few seconds later otherwise).
+        /// </summary>
+        public static void FlushRegistry()
+        {
+            foreach (string path in new[] { PelrevioKey, WindowsKey })
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
+                    key.Flush();
+        }
+
+        /// <summary>
+        /// Waits until the file holds the text (at most the given seconds) and gives its content.
+        /// </summary>
+        public static string WaitFor(string file, string text, int seconds)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(250))
+            {
+                string content = "";
+                if (File.Exists(file))
+                    using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        content = reader.ReadToEnd();
+                if (content.Contains(text) || DateTime.UtcNow > until)
+                    return content;
+            }
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < until; )
+                Thread.Sleep(250);
+        }
+
+        public void Dispose()
+        {
+            var pids = new[] { "Pelrevio", "PelrevioUpdater" }.Select(x => Service(x).ProcessId).Where(x => x != 0).ToList();
+            ServiceHelper.StopService("PelrevioUpdater");
+            ServiceHelper.StopService("Pelrevio");
+            // Mono writes a process's registry changes when it exits: put the values back after that.
+            WaitUntil(() => pids.All(x => !Directory.Exists("/proc/" + x)), 30);
+
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PelrevioKey))
+            {
+                foreach (string name in key.GetValueNames().Where(x => !savedValues.ContainsKey(x)))
+                    key.DeleteValue(name);
+                foreach (var saved in savedValues)
+                    key.SetValue(saved.Key, saved.Value);
+                key.Flush();
+            }
+            if (savedDisplayVersion == null)
+                Registry.LocalMachine.DeleteSubKeyTree(DisplayKey, false);
+            else
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + DisplayKey, RegHelper.REGVERSION_KEY, savedDisplayVersion);
+            if (addedHostOS)
+                Registry.LocalMachine.DeleteSubKeyTree(WindowsKey, false);
+            Directory.Delete(Host, true);
+        }
+
+        private static void CopyProgram(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from).Where(x => new[] { ".exe", ".dll", ".config" }.Contains(Path.GetExtension(x))))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        }
+
+        private static void Register(string name, string exe)
+        {
+            HostState.WriteJson(ServiceMap.FileOf(HostState.ServicesFolder, name), new ServiceRecord { Name = name, PathName = exe, StartMode = "Automatic" });
+        }
+    }
+
+    /// <summary>
+    /// The updater as users run it: the PelrevioUpdater service (Program.Main -> Service1 ->
+    /// UpdaterService) started through the service-control stand-in, beside the agent service, with
+    /// the vault stand-in on a free loopback port holding the stable versions and their zips.
+    /// </summary>
+    public class UpdaterTests : IDisposable
+    {
+        private readonly PelrevioInstall install = new PelrevioInstall();
+        private readonly VaultServer vault = new VaultServer();
+        private readonly string statePath;
+
+        public UpdaterTests()
+        {
+            statePath = Path.Combine(install.Host, "vault", "state.json");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            vault.Start(port, statePath);
+
+            // The keys the agent was installed with; the updater authorizes with them.
+            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new
+            {
+                Keys = new APIKeys() { Key = "K7F3Q9ZL2M8X", Secret = "S4X9V2B7N1C6Q3W8E5R0", Passphrase = "Example-Org-Key-2025" },
+                Datacenter = "127.0.0.1:" + port,
+                ClientId = 101,
+                DomainName = "example.local",
+            }));
+            PelrevioInstall.FlushRegistry();
+        }
+
+        public void Dispose()
+        {
+            install.Dispose();
+            vault.Stop();
+        }
+
+        /// <summary>
+        /// The vault's only stable version, with its zip of Pelrevio/ and Updater/ files beside the state.
+        /// </summary>
+        private void Publish(Version version, params string[] files)
+        {
+            string staging = Path.Combine(install.Host, "release");
+            foreach (string file in files)
+            {
+                Directory.CreateDirectory(Path.Combine(staging, Path.GetDirectoryName(file)));
+                File.WriteAllText(Path.Combine(staging, file), version.ToString());
+            }
+            string zipName = "agent-" + version + ".zip";
+            ZipFile.CreateFromDirectory(staging, Path.Combine(Path.GetDirectoryName(statePath), zipName));
+            JObject state = JObject.Parse(File.ReadAllText(statePath));
+            state["versions"] = new JArray(new JObject { ["version"] = version.ToString(), ["stable"] = true, ["file"] = zipName });
+            File.WriteAllText(statePath, state.ToString());
+        }
+
+        private void Start(params string[] services)
+        {
+            foreach (string service in services)
+                Assert.True(ServiceHelper.StartService(service), service);
+        }
+
+        [Fact]
+        public void VersionCheckAppliesANewerVersionAndNotifiesTheAgent()
+        {
+            Publish(new Version(9, 1, 0, 0), "Pelrevio/release.txt", "Updater/release.txt");
+            Start("Pelrevio", "PelrevioUpdater");
+            Version agentVersion = install.AgentVersion;
+
+            // The first check runs a minute after the start.
+            string log = PelrevioInstall.WaitFor(install.UpdaterLog, "Sending message to SyncAgent", 120);
+            Assert.Contains("Stopping pelrevio service", log);
+            Assert.Contains("Attempting to update registry with version " + agentVersion, log);
+            Assert.True(File.Exists(Path.Combine(install.Dir, "Backup", agentVersion.ToString(), "Agent", "pelrevio.exe")));
+            Assert.True(File.Exists(Path.Combine(install.Dir, "Backup", agentVersion.ToString(), "Updater", "GarbeVioUpdater.exe")));
+            Assert.Equal("9.1.0.0", File.ReadAllText(Path.Combine(install.Dir, "release.txt")));
+            // FileUpdate: the agent copies the updater's new files over it and restarts it.
+            PelrevioInstall.WaitUntil(() => File.Exists(Path.Combine(install.Updater, "release.txt")), 60);
+            Assert.True(File.Exists(Path.Combine(install.Updater, "release.txt")));
+            Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("Pelrevio"));
+            PelrevioInstall.WaitUntil(() => ServiceHelper.GetServiceStatus("PelrevioUpdater") == ServiceControllerStatus.Running, 30);
+            Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("PelrevioUpdater"));
+        }
+
+        [Fact]
+        public void ForcedUpdateAppliesTheCurrentVersionThenTheTimedCheckOnlyLogs()
+        {
+            Publish(install.AgentVersion, "Pelrevio/release.txt");
+            Start("Pelrevio", "PelrevioUpdater");
+
+            Assert.True(ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.ForceFileUpdateWithDelay));
+            PelrevioInstall.WaitFor(install.UpdaterLog, "Sending message to SyncAgent", 60);
+            Assert.Equal(install.AgentVersion.ToString(), File.ReadAllText(Path.Combine(install.Dir, "release.txt")));
+            int agentPid = install.Service("Pelrevio").ProcessId;
+
+            string log = PelrevioInstall.WaitFor(install.UpdaterLog, "Current version is the latest", 120);
+            Assert.Contains("Current version is the latest", log);
+            Assert.Single(log.Split('\n').Where(x => x.Contains("Succesfully downloaded")));
+            Assert.Equal(agentPid, install.Service("Pelrevio").ProcessId);
+        }
+
+        [Fact]
+        public void RevertToPreviousAgentInTheRegistryRefusesUpdates()
+        {
+            ADPasswordChangeService.RegistrySettings.RevertToPreviousAgent = true;
+            PelrevioInstall.FlushRegistry();
+            Publish(new Version(9, 1, 0, 0), "Pelrevio/release.txt");
+            Start("PelrevioUpdater");
+
+            ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.ForceFileUpdateWithDelay);
+
+            Assert.Contains("No updating permitted", PelrevioInstall.WaitFor(install.UpdaterLog, "No updating permitted", 30));
+            Assert.False(Directory.Exists(Path.Combine(install.Dir, "Backup")));
+            Assert.False(File.Exists(Path.Combine(install.Dir, "release.txt")));
+        }
+
+        [Fact]
+        public void PasswordUpdateChangesTheAgentLogonAccountAndRechecksAccess()
+        {
+            var encryptor = new AESClientEncryptor();
+            File.WriteAllLines(Path.Combine(install.Updater, QuataTraServices.QuataTraMsgFile), new[] { "svcbackup", "EXAMPLE", "N3w-Service-Pass" }.Select(x => encryptor.Encrypt(x)));
+            Start("Pelrevio", "PelrevioUpdater");
+
+            Assert.True(ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.PasswordUpdate));
+
+            PelrevioInstall.WaitUntil(() => install.Service("Pelrevio").StartName == @"EXAMPLE\svcbackup", 30);
+            Assert.Equal("N3w-Service-Pass", install.Service("Pelrevio").StartPassword);
+            // RecheckAccess: the running agent authenticates a second time.
+            PelrevioInstall.WaitUntil(() => PelrevioInstall.WaitFor(install.AgentLog, "", 0).Split('\n').Count(x => x.Contains("Agent authorized on")) == 2, 30);
+            Assert.Equal(2, PelrevioInstall.WaitFor(install.AgentLog, "", 0).Split('\n').Count(x => x.Contains("Agent authorized on")));
+        }
+
+        [Fact]
+        public void RestartAgentWithDelayRestartsTheAgent()
+        {
+            Start("Pelrevio", "PelrevioUpdater");
+            int agentPid = install.Service("Pelrevio").ProcessId;
+
+            Assert.True(ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.RestartAgentWithDelay));
+
+            PelrevioInstall.WaitUntil(() => install.Service("Pelrevio").ProcessId != agentPid && ServiceHelper.GetServiceStatus("Pelrevio") == ServiceControllerStatus.Running, 60);
+            Assert.NotEqual(agentPid, install.Service("Pelrevio").ProcessId);
+            Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("Pelrevio"));
+        }
+
+        [Fact]
+        public void RevertToPreviousAgentRestoresTheHighestOlderBackup()
+        {
+            foreach (string version in new[] { "1.0.0.0", "1.5.0.0" })
+            {
+                Directory.CreateDirectory(Path.Combine(install.Dir, "Backup", version, "Agent"));
+                File.WriteAllText(Path.Combine(install.Dir, "Backup", version, "Agent", "release.txt"), version);
+            }
+            Start("Pelrevio", "PelrevioUpdater");
+
+            Assert.True(ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.RevertToPreviousAgent));
+
+            Assert.Contains("Agent update complete", PelrevioInstall.WaitFor(install.AgentLog, "Agent update complete", 60));
+            Assert.Equal("1.5.0.0", File.ReadAllText(Path.Combine(install.Dir, "release.txt")));
+            Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("Pelrevio"));
+        }
+
+        [Fact]
+        public void KeepAliveStartsAStoppedAgent()
+        {
+            // In this process, so that the keep-alive timer (70 minutes) can be brought forward.
+            var updater = new UpdaterService();
+            updater.OnStart(new string[0]);
+            var timers = new[] { "timerVersionCheck", "timerPelrevioCheck" }.Select(x => (System.Timers.Timer)typeof(UpdaterService).GetField(x, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).ToArray();
+            timers[0].Stop();
+            try
+            {
+                Assert.Equal(ServiceControllerStatus.Stopped, ServiceHelper.GetServiceStatus("Pelrevio"));
+                timers[1].Interval = 100;
+
+                PelrevioInstall.WaitUntil(() => ServiceHelper.GetServiceStatus("Pelrevio") == ServiceControllerStatus.Running, 60);
+                Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("Pelrevio"));
+            }
+            finally
+            {
+                // The handler enables its timer again when it ends: leave it on a long interval.
+                timers[1].Interval = int.MaxValue;
+                timers[1].Stop();
+            }
+        }
+    }
+}

@@ -49,11 +49,7 @@ namespace QuataTra.Tests
                 addedProductName = true;
             }
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            vault.Start(port, statePath);
+            int port = TestHost.StartVault(vault, statePath);
 
             APIKeyDatastore.FromString(JsonConvert.SerializeObject(new
             {

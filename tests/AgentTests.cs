@@ -52,11 +52,7 @@ namespace QuataTra.Tests
             ProgramBase();
             Settings("false", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");
             Settings("true", "IsDevelopment");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            vault.Start(port, statePath);
+            int port = TestHost.StartVault(vault, statePath);
             datacenter = "127.0.0.1:" + port;
 
             QuataTra.Common.Logger.Current.Info("Agent test");

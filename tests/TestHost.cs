@@ -16,5 +16,18 @@ namespace QuataTra.Tests
             Environment.SetEnvironmentVariable("WINDOWS_HOST_DIR", dir);
             return dir;
         }
+
+        /// <summary>
+        /// Starts the vault stand-in on a free loopback port and returns the port.
+        /// </summary>
+        public static int StartVault(VaultApi.VaultServer vault, string statePath)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            vault.Start(port, statePath);
+            return port;
+        }
     }
 }

@@ -159,11 +159,7 @@ namespace QuataTra.Tests
         public UpdaterTests()
         {
             statePath = Path.Combine(install.Host, "vault", "state.json");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            vault.Start(port, statePath);
+            int port = TestHost.StartVault(vault, statePath);
 
             // The keys the agent was installed with; the updater authorizes with them.
             APIKeyDatastore.FromString(JsonConvert.SerializeObject(new

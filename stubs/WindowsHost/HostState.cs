@@ -204,7 +204,11 @@ namespace WindowsHost
         // half-written file; one left by a killed process is dropped after ten seconds.
         private static T WithLock<T>(Func<T> action)
         {
-            var lockPath = Path.Combine(Folder, ".lock");
+            return Locked(Path.Combine(Folder, ".lock"), action);
+        }
+
+        public static T Locked<T>(string lockPath, Func<T> action)
+        {
             for (int i = 0; ; i++)
             {
                 FileStream lockFile;

@@ -68,25 +68,13 @@ namespace WindowsHost
         /// <summary>Reads the record, lets the change run on it and writes it back, under the service's own lock.</summary>
         public static T Change<T>(string folder, string name, Func<ServiceRecord, T> change)
         {
-            var lockPath = FileOf(folder, name) + ".lock";
-            for (int i = 0; ; i++)
+            return HostState.Locked(FileOf(folder, name) + ".lock", () =>
             {
-                FileStream lockFile;
-                try { lockFile = new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose); }
-                catch (IOException) when (i < 400)
-                {
-                    try { if (File.GetLastWriteTimeUtc(lockPath) < DateTime.UtcNow.AddSeconds(-10)) File.Delete(lockPath); } catch (IOException) { }
-                    Thread.Sleep(25);
-                    continue;
-                }
-                using (lockFile)
-                {
-                    var record = Read(folder, name);
-                    var result = change(record);
-                    HostState.WriteJson(FileOf(folder, name), record);
-                    return result;
-                }
-            }
+                var record = Read(folder, name);
+                var result = change(record);
+                HostState.WriteJson(FileOf(folder, name), record);
+                return result;
+            });
         }
 
         /// <summary>The state a caller sees: the recorded one while the recorded process lives, else Stopped.</summary>

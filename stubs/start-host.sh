@@ -19,10 +19,10 @@ export MONO_IOMAP=all
 mkdir -p "$WINDOWS_HOST_DIR/services"
 [ -f "$WINDOWS_HOST_DIR/directory.json" ] || cp "$root/stubs/WindowsHost/directory.json" "$WINDOWS_HOST_DIR/directory.json"
 
-# One file per service, in the form stubs/WindowsHost/ServiceProcess/ServiceMap.cs reads (ServiceRecord).
+# One file per service (written again when it names another exe), in the form stubs/WindowsHost/ServiceProcess/ServiceMap.cs reads (ServiceRecord).
 register() {
     local file="$WINDOWS_HOST_DIR/services/$1.json"
-    [ -f "$file" ] || printf '{"Name":"%s","PathName":"%s","StartMode":"Automatic","StartName":"LocalSystem","StartPassword":null,"ProcessId":0,"State":"Stopped","Commands":[]}\n' "$1" "$2" > "$file"
+    grep -qF "\"$2\"" "$file" 2>/dev/null || printf '{"Name":"%s","PathName":"%s","StartMode":"Automatic","StartName":"LocalSystem","StartPassword":null,"ProcessId":0,"State":"Stopped","Commands":[]}\n' "$1" "$2" > "$file"
 }
 register Pelrevio "$root/build/Pelrevio/pelrevio.exe"
 register PelrevioUpdater "$root/build/Pelrevio/Updater/GarbeVioUpdater.exe"

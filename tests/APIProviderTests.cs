@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuataTra.Client;
 using QuataTra.Common;
@@ -8,15 +6,9 @@ using QuataTra.Common.Constants;
 using QuataTra.Common.Encryption;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
-using System.Web;
-using VaultApi;
 using Xunit;
 
 namespace QuataTra.Tests
@@ -28,91 +20,22 @@ namespace QuataTra.Tests
     /// </summary>
     public class APIProviderTests : IDisposable
     {
-        private const string PelrevioKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Pelrevio";
-        private const string WindowsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-        private static readonly string[] PelrevioValues = { "APIKeys", "AccessToken", "RefreshToken", "TokenExpiry" };
-
-        private readonly VaultServer vault = new VaultServer();
-        private readonly string statePath = Path.Combine(Path.GetTempPath(), "vault-" + Guid.NewGuid().ToString("N"), "state.json");
-        private readonly Dictionary<string, object> savedValues = PelrevioValues.ToDictionary(x => x, x => Registry.GetValue(PelrevioKey, x, null));
-        private readonly bool addedProductName;
+        private readonly PelrevioRegistry registry = new PelrevioRegistry();
+        private readonly TestVault vault = new TestVault();
         private readonly APIProvider api;
 
         public APIProviderTests()
         {
-            DevelopmentSettings();
-            AgentTests.ProgramBase();
-            if (Registry.GetValue(WindowsKey, "ProductName", null) == null)
-            {
-                Registry.SetValue(WindowsKey, "ProductName", "Windows Server 2019 Standard");
-                Registry.SetValue(WindowsKey, "ReleaseId", "1809");
-                addedProductName = true;
-            }
-
-            int port = TestHost.StartVault(vault, statePath);
-
-            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new
-            {
-                Keys = new APIKeys() { Key = "K7F3Q9ZL2M8X", Secret = "S4X9V2B7N1C6Q3W8E5R0", Passphrase = "Example-Org-Key-2025", EncryptedPassphrase = "7d1f0c5e9a2b4c6d8e0f1a3b5c7d9e1f" },
-                Datacenter = "127.0.0.1:" + port,
-                ClientId = 101,
-                DomainName = "example.local",
-            }));
+            TestHost.Settings("true", "IsDevelopment");
+            TestHost.ProgramBase();
+            vault.StoreKeys();
             api = new APIProvider(null);
-        }
-
-        /// <summary>
-        /// The programs set IsDevelopment (plain http) in their App.config; here it goes into the test
-        /// host's config file in bin/. On Mono, System.Web's first use (HttpUtility) puts its web
-        /// configuration system in place, which in the test host's AppDomain (no entry assembly) finds
-        /// no appSettings; a fresh client configuration system is put back, reading the file anew.
-        /// </summary>
-        internal static void DevelopmentSettings()
-        {
-            HttpUtility.ParseQueryString("a=1").ToString();
-            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            Type clientSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            string error = null;
-            for (int i = 0; i < 2 && !AppConfig.IsDevelopment; i++)
-            {
-                if (i > 0)
-                    Assert.True(AppConfig.UpdateAppSetting(Path.ChangeExtension(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, null), "IsDevelopment", "true", ref error), error);
-                configSystem?.SetValue(null, Activator.CreateInstance(clientSystem, true));
-            }
-            Assert.True(AppConfig.IsDevelopment);
         }
 
         public void Dispose()
         {
-            vault.Stop();
-            foreach (var saved in savedValues)
-            {
-                if (saved.Value != null)
-                    Registry.SetValue(PelrevioKey, saved.Key, saved.Value);
-                else
-                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Pelrevio", true))
-                        key?.DeleteValue(saved.Key, false);
-            }
-            if (addedProductName)
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
-            Directory.Delete(Path.GetDirectoryName(statePath), true);
-        }
-
-        private JObject State()
-        {
-            return JObject.Parse(File.ReadAllText(statePath));
-        }
-
-        private void ChangeState(Action<JObject> change)
-        {
-            JObject state = State();
-            change(state);
-            File.WriteAllText(statePath, state.ToString());
-        }
-
-        private JObject Credential(long id)
-        {
-            return (JObject)State()["credentials"].First(x => (long)x["id"] == id);
+            vault.Dispose();
+            registry.Dispose();
         }
 
         private void Authorize()
@@ -128,25 +51,25 @@ namespace QuataTra.Tests
             Assert.True(api.Authorize(ref errorMsg).Success);
             Assert.Equal("Example Client", APIKeyDatastore.ClientName);
             Assert.Equal("1", APIKeyDatastore.OrganizationId);
-            Assert.Equal(State()["clients"][0]["legacy_token"].ToString(), APIKeyDatastore.Keys.ClientToken);
+            Assert.Equal(vault.State()["clients"][0]["legacy_token"].ToString(), APIKeyDatastore.Keys.ClientToken);
             Assert.True(api.Authenticate(ref errorMsg), errorMsg);
 
             // The access token has expired on both sides: it is refreshed with the refresh token.
             string accessToken = APIKeyDatastore.Keys.AccessToken, refreshToken = APIKeyDatastore.Keys.RefreshToken;
-            ChangeState(s => s["tokens"][0]["access_expires"] = "2020-01-01 00:00:00");
+            vault.Change(s => s["tokens"][0]["access_expires"] = "2020-01-01 00:00:00");
             APIKeyDatastore.Keys.TokenExpires = DateTime.UtcNow.AddMinutes(-1);
             Assert.True(api.Authenticate(ref errorMsg), errorMsg);
             Assert.NotEqual(accessToken, APIKeyDatastore.Keys.AccessToken);
             Assert.Equal(refreshToken, APIKeyDatastore.Keys.RefreshToken);
-            Assert.Equal(APIKeyDatastore.Keys.AccessToken, State()["tokens"][0]["access_token"].ToString());
+            Assert.Equal(APIKeyDatastore.Keys.AccessToken, vault.State()["tokens"][0]["access_token"].ToString());
             Assert.True(APIKeyDatastore.Keys.TokenExpires > DateTime.UtcNow);
 
             // The refresh token has expired too: the client is authorized anew.
-            ChangeState(s => s["tokens"][0]["refresh_expires"] = "2020-01-01 00:00:00");
+            vault.Change(s => s["tokens"][0]["refresh_expires"] = "2020-01-01 00:00:00");
             APIKeyDatastore.Keys.TokenExpires = DateTime.UtcNow.AddMinutes(-1);
             Assert.True(api.Authenticate(ref errorMsg), errorMsg);
             Assert.NotEqual(refreshToken, APIKeyDatastore.Keys.RefreshToken);
-            Assert.Equal(2, State()["tokens"].Count());
+            Assert.Equal(2, vault.State()["tokens"].Count());
         }
 
         [Fact]
@@ -164,7 +87,7 @@ namespace QuataTra.Tests
         public void PasswordListComesWholeAcrossPagesAndByFilter()
         {
             Authorize();
-            ChangeState(s =>
+            vault.Change(s =>
             {
                 var credentials = (JArray)s["credentials"];
                 for (int i = 1; i <= 300; i++)
@@ -177,7 +100,7 @@ namespace QuataTra.Tests
             Assert.Equal("Example Client", list.Results["1001"].Client_name);
 
             Assert.Equal(new[] { "bjones" }, api.GetListOfPasswords(false, null, PasswordIntegration.MIRROR_AD).Results.Values.Select(x => x.Username));
-            ChangeState(s => s["credentials"].First(x => (long)x["id"] == 1006)["state_id"] = "2");
+            vault.Change(s => s["credentials"].First(x => (long)x["id"] == 1006)["state_id"] = "2");
             Assert.Equal(new[] { "bjones" }, api.GetListOfPasswords("2", false, null, null).Results.Values.Select(x => x.Username));
 
             APIKeyDatastore.Keys.ClientToken = "WRONG";
@@ -198,11 +121,11 @@ namespace QuataTra.Tests
             string errorMsg = null;
 
             Assert.True(api.UpdateCredentialList(list, ref errorMsg), errorMsg);
-            Assert.Equal((int)StatusFlag.PASSWORD_MATCH, (int)Credential(1001)["updateflag"]);
-            Assert.Equal((int)StatusFlag.PASSWORD_MISMATCH, (int)Credential(1002)["updateflag"]);
-            Assert.Equal("Differs from example.local", (string)Credential(1002)["flagnote"]);
-            Assert.Equal("1736154000", (string)Credential(1002)["date_ad_check"]);
-            Assert.Equal("Old-Adm1n-Pass", (string)Credential(1002)["password"]);
+            Assert.Equal((int)StatusFlag.PASSWORD_MATCH, (int)vault.Credential(1001)["updateflag"]);
+            Assert.Equal((int)StatusFlag.PASSWORD_MISMATCH, (int)vault.Credential(1002)["updateflag"]);
+            Assert.Equal("Differs from example.local", (string)vault.Credential(1002)["flagnote"]);
+            Assert.Equal("1736154000", (string)vault.Credential(1002)["date_ad_check"]);
+            Assert.Equal("Old-Adm1n-Pass", (string)vault.Credential(1002)["password"]);
 
             list["1001"].Id = 999999;
             Assert.False(api.UpdateCredentialList(new Dictionary<string, APICredential> { ["999999"] = list["1001"] }, ref errorMsg));
@@ -217,17 +140,17 @@ namespace QuataTra.Tests
 
             var created = api.SavePassword_v2(credential, Secure.GetSecureString("Sql-Pass-1"), APIKeyDatastore.Keys.EncryptedPassphrase, ADSyncFlag.UpdateAD);
             Assert.True(created.Success, created.Message);
-            Assert.Equal("Sql-Pass-1", (string)Credential(created.Credential.Id)["password"]);
-            Assert.Equal("2", (string)Credential(created.Credential.Id)["ad"]);
+            Assert.Equal("Sql-Pass-1", (string)vault.Credential(created.Credential.Id)["password"]);
+            Assert.Equal("2", (string)vault.Credential(created.Credential.Id)["ad"]);
 
             credential.Id = created.Credential.Id;
             APIKeyDatastore.Keys.AccessToken = "STALE";
             var patched = api.SavePassword_v2(credential, Secure.GetSecureString("Sql-Pass-2"), APIKeyDatastore.Keys.EncryptedPassphrase, ADSyncFlag.UpdateAD);
             Assert.True(patched.Success, patched.Message);
             Assert.Equal(created.Credential.Id, patched.Credential.Id);
-            Assert.Equal("Sql-Pass-2", (string)Credential(created.Credential.Id)["password"]);
-            Assert.Equal(9, State()["credentials"].Count());
-            Assert.Equal(2, State()["tokens"].Count());
+            Assert.Equal("Sql-Pass-2", (string)vault.Credential(created.Credential.Id)["password"]);
+            Assert.Equal(9, vault.State()["credentials"].Count());
+            Assert.Equal(2, vault.State()["tokens"].Count());
         }
 
         [Fact]
@@ -240,7 +163,7 @@ namespace QuataTra.Tests
 
             Assert.True(saved.Status, saved.Error);
             Assert.True(saved.results[0].Is_Azure_Admin);
-            Assert.Equal("Cloud-Pass-1", (string)Credential(saved.results[0].Id.Value)["password"]);
+            Assert.Equal("Cloud-Pass-1", (string)vault.Credential(saved.results[0].Id.Value)["password"]);
 
             APIKeyDatastore.Keys.Passphrase = "WRONG";
             Assert.False(api.SavePassword_v1(credential, Secure.GetSecureString("x"), APIKeyDatastore.Keys.EncryptedPassphrase, ADSyncFlag.ReportMismatch).Status);
@@ -253,19 +176,19 @@ namespace QuataTra.Tests
             APICredential jdoe = api.GetListOfCredentials(true).Results["1001"];
             APILogReturn log = api.SaveLogs(jdoe, new APILogDetail() { Machine_Name = "WS01", Service_Name = "Spooler", Time = DateTime.Now, Message = "Logon updated", Status = "Success" });
             Assert.True(log.Status);
-            Assert.Equal("Spooler", (string)State()["logs"][0]["service_name"]);
+            Assert.Equal("Spooler", (string)vault.State()["logs"][0]["service_name"]);
 
             // No agent id yet: the error is not sent.
             api.SendErrorToPelrevio("Before the agent is known", "Test");
-            Assert.Empty(State()["errors"] ?? new JArray());
+            Assert.Empty(vault.State()["errors"] ?? new JArray());
 
             Assert.Equal("true", api.GetAgentConfig().Results["AlwaysUnlockAccounts"]);
             APIAgentJob jobs = api.GetAgentJobs();
             Assert.Equal(3, jobs.results.Count);
-            Assert.Equal((long)State()["agents"][0]["id"], api.AgentID);
+            Assert.Equal((long)vault.State()["agents"][0]["id"], api.AgentID);
 
             api.SendErrorToPelrevio("After the agent is known", "Test");
-            Assert.Equal(api.AgentID, (long)State()["errors"][0]["payload"]["AgentId"]);
+            Assert.Equal(api.AgentID, (long)vault.State()["errors"][0]["payload"]["AgentId"]);
 
             APIAgentCommand command = api.GetNextAgentCommand();
             Assert.Equal("UploadLogs", command.Results.Command);
@@ -273,9 +196,9 @@ namespace QuataTra.Tests
 
             string errorMsg = null;
             Assert.True(api.SendAgentCommandLogs(new List<APIAgentCommandLog> { new APIAgentCommandLog() { Command_Id = command.Results.Id, Agent_Id = api.AgentID.Value, Success = true, Message = "Uploaded" } }, ref errorMsg));
-            Assert.Equal("done", (string)State()["agent_commands"][0]["state"]);
+            Assert.Equal("done", (string)vault.State()["agent_commands"][0]["state"]);
             Assert.True(api.SendAgentConfigUpdateLogs(new List<APIAgentConfigUpdateLog> { new APIAgentConfigUpdateLog() { Agent_Id = api.AgentID.Value, Setting = "AgentMuted", Value = "false", Success = true } }, ref errorMsg));
-            Assert.Equal("AgentMuted", (string)State()["agent_config_logs"][0]["Setting"]);
+            Assert.Equal("AgentMuted", (string)vault.State()["agent_config_logs"][0]["Setting"]);
         }
 
         [Fact]
@@ -291,7 +214,7 @@ namespace QuataTra.Tests
 
             Assert.True(api.SendTemporaryPasswords(resets, ref errorMsg), errorMsg);
             Assert.Empty(api.GetPasswordResetList());
-            Assert.Equal("Temp-Pass-42", (string)Credential(1004)["password"]);
+            Assert.Equal("Temp-Pass-42", (string)vault.Credential(1004)["password"]);
         }
 
         [Fact]
@@ -303,15 +226,15 @@ namespace QuataTra.Tests
 
             List<WindowsUser> users = AuthenticationServices.GetAllUsersForDomain(AuthenticationServices.CurrentDomain, true);
             Assert.True(api.PopulateWindowsUserForClient("1", "101", false, users, ref errorMsg), errorMsg);
-            Assert.Equal(users.Count, State()["windows_users"]["101"].Count());
-            Assert.Contains(State()["windows_users"]["101"], x => ((string)x["user_name"]).EndsWith("\\jdoe"));
+            Assert.Equal(users.Count, vault.State()["windows_users"]["101"].Count());
+            Assert.Contains(vault.State()["windows_users"]["101"], x => ((string)x["user_name"]).EndsWith("\\jdoe"));
 
             List<WindowsUser> locked = AuthenticationServices.GetUsersForDomain(AuthenticationServices.CurrentDomain, true, true);
             Assert.True(api.PopulateWindowsUserForClient("1", "101", true, locked, ref errorMsg), errorMsg);
-            Assert.Contains("asmith", State()["locked_windows_users"]["101"].Select(x => ((string)x["user_name"]).Split('\\').Last()));
+            Assert.Contains("asmith", vault.State()["locked_windows_users"]["101"].Select(x => ((string)x["user_name"]).Split('\\').Last()));
 
             Assert.True(api.SendOUStructure("101", ref errorMsg), errorMsg);
-            Assert.Contains("Sales", State()["ou_structures"]["101"].ToString());
+            Assert.Contains("Sales", vault.State()["ou_structures"]["101"].ToString());
         }
 
         [Fact]
@@ -324,7 +247,7 @@ namespace QuataTra.Tests
 
             Assert.True(api.UploadAgentFiles(101, false));
 
-            byte[] zip = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(statePath), (string)State()["uploads"][0]["file"]));
+            byte[] zip = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(vault.StatePath), (string)vault.State()["uploads"][0]["file"]));
             Assert.StartsWith("PK", Encoding.ASCII.GetString(zip));
             Assert.Contains("garbevio.log.current.log", Encoding.ASCII.GetString(zip));
         }

@@ -15,17 +15,12 @@ using QuataTra.Common.Constants;
 using QuataTra.Common.Encryption;
 using QuataTra.Services.Base;
 using System;
-using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
-using VaultApi;
 using WindowsHost;
 using Xunit;
+using static QuataTra.Tests.TestHost;
 
 namespace QuataTra.Tests
 {
@@ -36,14 +31,11 @@ namespace QuataTra.Tests
     /// </summary>
     public class AgentTests : IDisposable
     {
-        internal const string Key = "K7F3Q9ZL2M8X", Secret = "S4X9V2B7N1C6Q3W8E5R0", OrgKey = "Example-Org-Key-2025", Phrase = "7d1f0c5e9a2b4c6d8e0f1a3b5c7d9e1f";
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 
         private readonly PelrevioRegistry registry = new PelrevioRegistry();
-        private readonly string hostDir = TestHost.Prepare();
-        private readonly VaultServer vault = new VaultServer();
-        private readonly string statePath = Path.Combine(Path.GetTempPath(), "vault-" + Guid.NewGuid().ToString("N"), "state.json");
-        private readonly string datacenter;
+        private readonly string hostDir = Prepare();
+        private readonly TestVault vault = new TestVault();
         private readonly MemoryAppender log = new MemoryAppender();
         private readonly IAgentService agent = AgentServiceFactory.GetInstance();
 
@@ -52,8 +44,6 @@ namespace QuataTra.Tests
             ProgramBase();
             Settings("false", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");
             Settings("true", "IsDevelopment");
-            int port = TestHost.StartVault(vault, statePath);
-            datacenter = "127.0.0.1:" + port;
 
             QuataTra.Common.Logger.Current.Info("Agent test");
             var hierarchy = (Hierarchy)LogManager.GetRepository();
@@ -66,38 +56,10 @@ namespace QuataTra.Tests
             agent.OnStop();
             ServiceHelper.StopService("PelrevioUpdater");
             ((Hierarchy)LogManager.GetRepository()).Root.RemoveAppender(log);
-            vault.Stop();
+            vault.Dispose();
             registry.Dispose();
-            Directory.Delete(Path.GetDirectoryName(statePath), true);
             if (Directory.Exists(Path.Combine(Bin, "Updater")))
                 Directory.Delete(Path.Combine(Bin, "Updater"), true);
-        }
-
-        /// <summary>
-        /// A program's base directory ends with a separator, and the code appends file names to it;
-        /// the test host's lacks it.
-        /// </summary>
-        internal static void ProgramBase()
-        {
-            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
-            if (!setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                setup.ApplicationBase += Path.DirectorySeparatorChar;
-        }
-
-        /// <summary>
-        /// The programs read these from their App.config; here they go into the test host's config file
-        /// in bin/. Once System.Web is in use, Mono reads settings through its web configuration, which
-        /// sees a program's own config file but not a test domain's: the client configuration, reading
-        /// the file afresh, is put back.
-        /// </summary>
-        private static void Settings(string value, params string[] keys)
-        {
-            string error = null;
-            foreach (string key in keys)
-                Assert.True(AppConfig.UpdateAppSetting(Path.ChangeExtension(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, null), key, value, ref error), error);
-            System.Web.HttpUtility.ParseQueryString("load=web");
-            Type client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(client, true));
         }
 
         private static JObject Cred(long id, string user, string password, string ad, string state = "1")
@@ -107,15 +69,13 @@ namespace QuataTra.Tests
 
         private void Credentials(params JObject[] credentials)
         {
-            JObject state = JObject.Parse(File.ReadAllText(statePath));
-            state["credentials"] = new JArray(credentials);
-            File.WriteAllText(statePath, state.ToString());
+            vault.Change(s => s["credentials"] = new JArray(credentials));
         }
 
         /// <summary>The flag the agent sent for a credential; null until it reports it.</summary>
         private int? Flag(long id)
         {
-            return (int?)JObject.Parse(File.ReadAllText(statePath))["credentials"].First(x => (long)x["id"] == id)["updateflag"];
+            return (int?)vault.Credential(id)["updateflag"];
         }
 
         private static void WaitFor(Func<bool> done)
@@ -148,17 +108,10 @@ namespace QuataTra.Tests
             return new APIKeys { Key = Key, Secret = "wrong-secret", Passphrase = OrgKey, EncryptedPassphrase = Phrase, ClientToken = "stale", AccessToken = "stale", RefreshToken = "stale", TokenExpires = DateTime.UtcNow.AddHours(-1) };
         }
 
-        /// <summary>The keys as a configured agent keeps them (as the configuration utility leaves them).</summary>
-        private void StoreKeys(string domain, APIKeys keys = null)
-        {
-            keys = keys ?? new APIKeys { Key = Key, Secret = Secret, Passphrase = OrgKey, EncryptedPassphrase = Phrase };
-            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Keys = keys, Datacenter = datacenter, ClientId = 101, DomainName = domain }));
-        }
-
         /// <summary>The twelve arguments in the order the configuration utility (ServiceControl) starts the agent with.</summary>
         private string[] InstallArgs(APIKeys k)
         {
-            return new[] { "101", "Example Client", k.EncryptedPassphrase, k.Key, k.Secret, k.Passphrase, datacenter, "example.local", k.ClientToken, k.AccessToken, k.RefreshToken, k.TokenExpires.Value.ToString() };
+            return new[] { "101", "Example Client", k.EncryptedPassphrase, k.Key, k.Secret, k.Passphrase, vault.Datacenter, "example.local", k.ClientToken, k.AccessToken, k.RefreshToken, k.TokenExpires.Value.ToString() };
         }
 
         [Fact]
@@ -166,7 +119,7 @@ namespace QuataTra.Tests
         {
             Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
             // As the configuration utility does: authorize the install key, then start the service.
-            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Datacenter = datacenter }));
+            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Datacenter = vault.Datacenter }));
             string error = null;
             APIKeys keys = new APIProvider(null).AuthorizeKeys(Key, Secret, OrgKey, 101, ref error);
             APIKeyDatastore.FromString("{}");
@@ -177,7 +130,7 @@ namespace QuataTra.Tests
             Assert.Contains(Logged(), l => l.StartsWith("Agent authorized"));
             // What the updater reads: the registry copy.
             JObject stored = JObject.Parse(new AESClientEncryptor().Decrypt((string)Registry.GetValue(PelrevioRegistry.Pelrevio, "APIKeys", null)).TrimEnd('\0'));
-            Assert.Equal(new[] { Key, Secret, OrgKey, Phrase, datacenter, "example.local", "101" },
+            Assert.Equal(new[] { Key, Secret, OrgKey, Phrase, vault.Datacenter, "example.local", "101" },
                 new[] { stored["Keys"]["Key"], stored["Keys"]["Secret"], stored["Keys"]["Passphrase"], stored["Keys"]["EncryptedPassphrase"], stored["Datacenter"], stored["DomainName"], stored["ClientId"] }.Select(x => (string)x));
         }
 
@@ -191,13 +144,22 @@ namespace QuataTra.Tests
             Thread.Sleep(1000);
             Assert.Contains(Logged(), l => l.StartsWith("Agent could not authenticate") && l.Contains("Invalid key or secret"));
             Assert.Null(Flag(1001));
+
+            // A first install has no tokens yet: the failed authorization alone must stop the cycle.
+            agent.OnStop();
+            var noTokens = WrongKeys();
+            noTokens.ClientToken = noTokens.AccessToken = noTokens.RefreshToken = "";
+            agent.OnStart(InstallArgs(noTokens));
+            Thread.Sleep(1000);
+            Assert.Equal(2, Logged().Count(l => l.StartsWith("Agent could not authenticate")));
+            Assert.Null(Flag(1001));
         }
 
         [Fact]
         public void StartWithASharedKeyKeepsItAsASecondaryAgentAndRunsNoCycle()
         {
             Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
-            StoreKeys("example.local");
+            vault.StoreKeys("example.local");
 
             agent.OnStart(new[] { "shared-key-of-dc2" });
 
@@ -215,7 +177,7 @@ namespace QuataTra.Tests
                 Cred(1005, "ghost", "Ghost-2024", "1"), Cred(1006, "cwhite", "Expired-2024", "1"), Cred(1007, "dnew", "Welcome-2024", "1"),
             };
             Credentials(report.Concat(Enumerable.Range(1, 100).Select(i => Cred(2000 + i, "gone" + i, "Gone-2024", "3"))).ToArray());
-            StoreKeys("example.local");
+            vault.StoreKeys("example.local");
 
             // Without arguments the agent uses the stored keys.
             agent.OnStart(new string[0]);
@@ -233,7 +195,7 @@ namespace QuataTra.Tests
         public void ReportCycleFlagsTheControllerUnreachableWhenItCannotBeBound()
         {
             Credentials(Cred(1001, "jdoe", "Winter-2024", "1"), Cred(1002, "admin", "Adm1n-Pass", "3"));
-            StoreKeys("offline.example");
+            vault.StoreKeys("offline.example");
 
             agent.OnStart(new string[0]);
 
@@ -247,7 +209,7 @@ namespace QuataTra.Tests
         {
             Settings("true", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");
             Credentials(Cred(1003, "svcbackup", "Backup-Service-2", "2"), Cred(1005, "mnew", "Created-2025", "2"), Cred(1001, "jdoe", "Winter-2024", "2", state: "0"));
-            StoreKeys("example.local");
+            vault.StoreKeys("example.local");
 
             agent.OnStart(new string[0]);
 
@@ -263,7 +225,7 @@ namespace QuataTra.Tests
         public void UpdateCycleFlagsAMissingUserWhenCreatingIsOff()
         {
             Credentials(Cred(1005, "mnew", "Created-2025", "2"));
-            StoreKeys("example.local");
+            vault.StoreKeys("example.local");
 
             agent.OnStart(new string[0]);
 
@@ -277,7 +239,7 @@ namespace QuataTra.Tests
         public void CycleSavesAFailedCredentialFetchToTheLocalLog()
         {
             ControllersFactory.Log.DeleteAll();
-            StoreKeys("example.local", new APIKeys { Key = Key, Secret = Secret, Passphrase = OrgKey, EncryptedPassphrase = "not-the-phrase" });
+            vault.StoreKeys("example.local", new APIKeys { Key = Key, Secret = Secret, Passphrase = OrgKey, EncryptedPassphrase = "not-the-phrase" });
 
             agent.OnStart(new string[0]);
 
@@ -296,7 +258,7 @@ namespace QuataTra.Tests
             Assert.True(ServiceHelper.StartService("PelrevioUpdater"));
             // The agent starts without access: a wrong secret and stale tokens.
             Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
-            StoreKeys("example.local", WrongKeys());
+            vault.StoreKeys("example.local", WrongKeys());
             agent.OnStart(new string[0]);
 
             agent.OnCustomCommand((int)QuataTraServices.ServiceCommands.FileUpdate);
@@ -328,53 +290,6 @@ namespace QuataTra.Tests
             Assert.Equal(new[] { "WS01", "Backup", "Success" }, new[] { updated.Machine_Name, updated.Service_Name, updated.Status });
             // Task Scheduler is not reachable here; that is logged.
             Assert.Contains(Logged(), l => l.StartsWith("Unable to search the scheduled tasks of WS01."));
-        }
-    }
-
-    /// <summary>
-    /// Keeps the HKLM\SOFTWARE\Pelrevio values that the agent's tests change and puts them back;
-    /// adds the Windows version values APIProvider reads when the machine has none.
-    /// </summary>
-    internal sealed class PelrevioRegistry : IDisposable
-    {
-        internal const string Pelrevio = @"HKEY_LOCAL_MACHINE\SOFTWARE\Pelrevio";
-        private const string Windows = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-        private static readonly string[] Names = { "APIKeys", "AccessToken", "RefreshToken", "TokenExpiry", "SharedKey", "MSILocation", "OriginalADListenerAddress" };
-        private readonly Dictionary<string, object> saved = Names.ToDictionary(n => n, n => Registry.GetValue(Pelrevio, n, null));
-        private readonly string[] sharedKeys;
-        private readonly bool addedWindows;
-
-        public PelrevioRegistry()
-        {
-            using (RegistryKey shared = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Pelrevio\SharedKeys"))
-                sharedKeys = shared == null ? new string[0] : shared.GetValueNames();
-            if (Registry.GetValue(Windows, "ProductName", null) == null)
-            {
-                Registry.SetValue(Windows, "ProductName", "Windows Server 2019 Standard");
-                Registry.SetValue(Windows, "ReleaseId", "1809");
-                addedWindows = true;
-            }
-        }
-
-        public void Dispose()
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Pelrevio"))
-            {
-                foreach (var value in saved)
-                {
-                    if (value.Value != null)
-                        key.SetValue(value.Key, value.Value);
-                    else
-                        key.DeleteValue(value.Key, false);
-                }
-                using (RegistryKey shared = key.OpenSubKey("SharedKeys", true))
-                {
-                    foreach (string name in shared == null ? new string[0] : shared.GetValueNames().Except(sharedKeys).ToArray())
-                        shared.DeleteValue(name);
-                }
-            }
-            if (addedWindows)
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
         }
     }
 }

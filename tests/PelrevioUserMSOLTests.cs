@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Microsoft.Win32;
 using QuataTra.Common;
 using QuataTra.Common.Encryption;
 using WindowsHost;
@@ -11,7 +10,7 @@ namespace QuataTra.Tests
     /// <summary>Azure AD users through the MSOnline cmdlets, on the sample tenant.</summary>
     public class PelrevioUserMSOLTests : IDisposable
     {
-        private readonly object previousMSOLDomain = Registry.GetValue(AuthenticationServices.SYRENIA_KEYPATH, "CurrentMSOLDomain", null);
+        private readonly PelrevioRegistry registry = new PelrevioRegistry();
 
         public PelrevioUserMSOLTests()
         {
@@ -21,13 +20,7 @@ namespace QuataTra.Tests
 
         public void Dispose()
         {
-            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Pelrevio", true))
-            {
-                if (previousMSOLDomain != null)
-                    key.SetValue("CurrentMSOLDomain", previousMSOLDomain);
-                else
-                    key?.DeleteValue("CurrentMSOLDomain", false);
-            }
+            registry.Dispose();
         }
 
         private static IPelrevioUser Admin(string password)

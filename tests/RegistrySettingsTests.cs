@@ -9,57 +9,36 @@ namespace QuataTra.Tests
     /// <summary>
     /// RegistrySettings and ServiceSettings in HKLM\SOFTWARE\Pelrevio; each test removes what it wrote.
     /// </summary>
-    public class RegistrySettingsTests
+    public class RegistrySettingsTests : IDisposable
     {
-        private const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Pelrevio";
+        private readonly PelrevioRegistry registry = new PelrevioRegistry();
 
-        private static void Restore(string subKey, string name, object value)
+        public void Dispose()
         {
-            if (value != null)
-                Registry.SetValue(Key + subKey, name, value);
-            else
-                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Pelrevio" + subKey, true))
-                    key?.DeleteValue(name, false);
+            registry.Dispose();
         }
 
         [Fact]
         public void SharedKeyOfAControllerIsAddedThenFound()
         {
             string controller = "TESTDC" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-            try
-            {
-                Assert.Null(ServiceSettings.GetSecondaryAgentSharedKey(controller));
-                string sharedKey = SharedKeyProtection.GenerateSharedKey();
+            Assert.Null(ServiceSettings.GetSecondaryAgentSharedKey(controller));
+            string sharedKey = SharedKeyProtection.GenerateSharedKey();
 
-                Assert.True(ServiceSettings.AddSecondaryAgentSharedKey(controller, sharedKey));
+            Assert.True(ServiceSettings.AddSecondaryAgentSharedKey(controller, sharedKey));
 
-                Assert.Equal(sharedKey, ServiceSettings.GetSecondaryAgentSharedKey(controller.ToLowerInvariant()));
-                Assert.NotEqual(sharedKey, Registry.GetValue(Key + @"\SharedKeys", controller, null));
-            }
-            finally
-            {
-                Restore(@"\SharedKeys", controller, null);
-            }
+            Assert.Equal(sharedKey, ServiceSettings.GetSecondaryAgentSharedKey(controller.ToLowerInvariant()));
+            Assert.NotEqual(sharedKey, Registry.GetValue(PelrevioRegistry.Pelrevio + @"\SharedKeys", controller, null));
         }
 
         [Fact]
         public void RevertFlagAndListenerAddressRoundTrip()
         {
-            object revert = Registry.GetValue(Key, "RevertToPreviousAgent", null);
-            object listener = Registry.GetValue(Key, "OriginalADListenerAddress", null);
-            try
-            {
-                RegistrySettings.RevertToPreviousAgent = true;
-                RegistrySettings.OriginalADListenerAddress = "10.0.0.5";
+            RegistrySettings.RevertToPreviousAgent = true;
+            RegistrySettings.OriginalADListenerAddress = "10.0.0.5";
 
-                Assert.True(RegistrySettings.RevertToPreviousAgent);
-                Assert.Equal("10.0.0.5", RegistrySettings.OriginalADListenerAddress);
-            }
-            finally
-            {
-                Restore("", "RevertToPreviousAgent", revert);
-                Restore("", "OriginalADListenerAddress", listener);
-            }
+            Assert.True(RegistrySettings.RevertToPreviousAgent);
+            Assert.Equal("10.0.0.5", RegistrySettings.OriginalADListenerAddress);
         }
 
         [Fact]

@@ -25,12 +25,12 @@ namespace QuataTra.Tests
 
         public SecondaryAgentInstallerTests()
         {
-            AgentTests.ProgramBase();
+            TestHost.ProgramBase();
             TestHost.Prepare();
             Directory.CreateDirectory(msiDir);
             File.WriteAllText(Path.Combine(msiDir, "Pelreviox64.msi"), "msi");
             Registry.SetValue(PelrevioRegistry.Pelrevio, "MSILocation", msiDir + Path.DirectorySeparatorChar);
-            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Keys = new APIKeys { Key = AgentTests.Key, Secret = AgentTests.Secret, Passphrase = AgentTests.OrgKey }, DomainName = "example.local" }));
+            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new { Keys = new APIKeys { Key = TestHost.Key, Secret = TestHost.Secret, Passphrase = TestHost.OrgKey }, DomainName = "example.local" }));
             Directory.CreateDirectory(Path.Combine(Bin, "Logs"));
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.Split(Path.PathSeparator).Contains(Bin))
@@ -49,7 +49,7 @@ namespace QuataTra.Tests
             SecondaryAgentInstaller.InstallSecondaryAgents();
 
             InstalledProduct installed = Assert.Single(InstalledProducts.Read());
-            Assert.Equal(new[] { "127.0.0.2", "DC2.example.local", AgentTests.OrgKey, "example.local", ServiceSettings.GetSecondaryAgentSharedKey("DC2.example.local") },
+            Assert.Equal(new[] { "127.0.0.2", "DC2.example.local", TestHost.OrgKey, "example.local", ServiceSettings.GetSecondaryAgentSharedKey("DC2.example.local") },
                 new[] { installed.Node, installed.Properties["SECONDARYID"], installed.Properties["ORGKEY"], installed.Properties["DOMAIN"], installed.Properties["SHAREDKEY"] });
 
             SecondaryAgentInstaller.UpdateCurrentSecondaryAgents();

@@ -1,24 +1,17 @@
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using QuataTra.Client;
 using QuataTra.Client.Common;
 using QuataTra.Common;
-using QuataTra.Common.Client;
 using QuataTra.Services.Base;
 using GarbeVioUpdater;
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
-using VaultApi;
 using WindowsHost;
 using Xunit;
 using Commands = QuataTra.Common.QuataTraServices.ServiceCommands;
@@ -36,9 +29,8 @@ namespace QuataTra.Tests
         private const string PelrevioKey = @"SOFTWARE\Pelrevio";
         private const string WindowsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
         private static readonly string DisplayKey = (RegHelper.UNINSTALL_KEYPATH + "\\" + RegHelper.PELREVIO_PRODUCTCODE).Replace(@"HKEY_LOCAL_MACHINE\", "");
-        private readonly Dictionary<string, object> savedValues;
+        private readonly PelrevioRegistry registry = new PelrevioRegistry();
         private readonly object savedDisplayVersion = Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + DisplayKey, RegHelper.REGVERSION_KEY, null);
-        private readonly bool addedHostOS;
         public readonly string Host, Dir, Updater;
 
         public PelrevioInstall()
@@ -54,15 +46,6 @@ namespace QuataTra.Tests
             CopyProgram(Path.Combine(build, "Updater"), Updater);
             Register("Pelrevio", Path.Combine(Dir, "pelrevio.exe"));
             Register("PelrevioUpdater", Path.Combine(Updater, "GarbeVioUpdater.exe"));
-
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PelrevioKey))
-                savedValues = key.GetValueNames().ToDictionary(x => x, x => key.GetValue(x));
-            if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + WindowsKey, "ProductName", null) == null)
-            {
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + WindowsKey, "ProductName", "Windows Server 2019 Standard");
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + WindowsKey, "ReleaseId", "1809");
-                addedHostOS = true;
-            }
             FlushRegistry();
         }
 
@@ -115,20 +98,11 @@ namespace QuataTra.Tests
             // Mono writes a process's registry changes when it exits: put the values back after that.
             WaitUntil(() => pids.All(x => !Directory.Exists("/proc/" + x)), 30);
 
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PelrevioKey))
-            {
-                foreach (string name in key.GetValueNames().Where(x => !savedValues.ContainsKey(x)))
-                    key.DeleteValue(name);
-                foreach (var saved in savedValues)
-                    key.SetValue(saved.Key, saved.Value);
-                key.Flush();
-            }
+            registry.Dispose();
             if (savedDisplayVersion == null)
                 Registry.LocalMachine.DeleteSubKeyTree(DisplayKey, false);
             else
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + DisplayKey, RegHelper.REGVERSION_KEY, savedDisplayVersion);
-            if (addedHostOS)
-                Registry.LocalMachine.DeleteSubKeyTree(WindowsKey, false);
             Directory.Delete(Host, true);
         }
 
@@ -153,29 +127,19 @@ namespace QuataTra.Tests
     public class UpdaterTests : IDisposable
     {
         private readonly PelrevioInstall install = new PelrevioInstall();
-        private readonly VaultServer vault = new VaultServer();
-        private readonly string statePath;
+        private readonly TestVault vault = new TestVault();
 
         public UpdaterTests()
         {
-            statePath = Path.Combine(install.Host, "vault", "state.json");
-            int port = TestHost.StartVault(vault, statePath);
-
             // The keys the agent was installed with; the updater authorizes with them.
-            APIKeyDatastore.FromString(JsonConvert.SerializeObject(new
-            {
-                Keys = new APIKeys() { Key = "K7F3Q9ZL2M8X", Secret = "S4X9V2B7N1C6Q3W8E5R0", Passphrase = "Example-Org-Key-2025" },
-                Datacenter = "127.0.0.1:" + port,
-                ClientId = 101,
-                DomainName = "example.local",
-            }));
+            vault.StoreKeys();
             PelrevioInstall.FlushRegistry();
         }
 
         public void Dispose()
         {
             install.Dispose();
-            vault.Stop();
+            vault.Dispose();
         }
 
         /// <summary>
@@ -190,10 +154,8 @@ namespace QuataTra.Tests
                 File.WriteAllText(Path.Combine(staging, file), version.ToString());
             }
             string zipName = "agent-" + version + ".zip";
-            ZipFile.CreateFromDirectory(staging, Path.Combine(Path.GetDirectoryName(statePath), zipName));
-            JObject state = JObject.Parse(File.ReadAllText(statePath));
-            state["versions"] = new JArray(new JObject { ["version"] = version.ToString(), ["stable"] = true, ["file"] = zipName });
-            File.WriteAllText(statePath, state.ToString());
+            ZipFile.CreateFromDirectory(staging, Path.Combine(Path.GetDirectoryName(vault.StatePath), zipName));
+            vault.Change(s => s["versions"] = new JArray(new JObject { ["version"] = version.ToString(), ["stable"] = true, ["file"] = zipName }));
         }
 
         private void Start(params string[] services)

@@ -16,7 +16,6 @@ namespace QuataTra.Client
         public string Setting { get; set; }
         public string Value { get; set; }
         public bool Success { get; set; }
-        public string Message { get; set; }
     }
 
     public class APIAgentJob
@@ -27,11 +26,7 @@ namespace QuataTra.Client
 
     public class APIAgentJobDetail
     {
-        public long id { get; set; }
         public long agent_id { get; set; }
-        public string job_name { get; set; }
-        public int interval { get; set; }
-        public bool enabled { get; set; }
     }
 
     public class APIAgentCommand : APIBase
@@ -42,10 +37,7 @@ namespace QuataTra.Client
     public class APIAgentCommandRow
     {
         public long Id { get; set; }
-        public long Agent_Id { get; set; }
         public string Command { get; set; }
-        public string Parameters { get; set; }
-        public string Date_Created { get; set; }
     }
 
     public class APIAgentCommandLog
@@ -59,7 +51,6 @@ namespace QuataTra.Client
     public class APIAgentLogUpload
     {
         public bool Success { get; set; }
-        public string Message { get; set; }
     }
 
     /// <summary>
@@ -67,8 +58,6 @@ namespace QuataTra.Client
     /// </summary>
     public class APIAgentUpgrade : APIBase
     {
-        public string Version { get; set; }
         public string URL { get; set; }
-        public string Message { get; set; }
     }
 }

@@ -1,16 +1,9 @@
 namespace QuataTra.Client
 {
     /// <summary>
-    /// A client authorization: its id and token.
+    /// A client authorization.
     /// </summary>
-    public class APIAuthorization : APIBase
+    public class APIAuthorization
     {
-        public APIAuthorizationDetail Results { get; set; }
-    }
-
-    public class APIAuthorizationDetail
-    {
-        public string Client_id { get; set; }
-        public string Token { get; set; }
     }
 }

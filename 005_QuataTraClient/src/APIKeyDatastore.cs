@@ -60,12 +60,11 @@ namespace QuataTra.Common.Client
         /// </summary>
         public static void FromString(string json)
         {
-            current = JsonConvert.DeserializeObject<Store>(json);
-            current.Keys = current.Keys ?? new APIKeys();
+            current = Parse(json);
             Save();
         }
 
-        public static void Save()
+        private static void Save()
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryPath))
             {
@@ -82,10 +81,15 @@ namespace QuataTra.Common.Client
                 {
                     return new Store();
                 }
-                Store store = JsonConvert.DeserializeObject<Store>(new AESClientEncryptor().Decrypt(value).TrimEnd('\0'));
-                store.Keys = store.Keys ?? new APIKeys();
-                return store;
+                return Parse(new AESClientEncryptor().Decrypt(value).TrimEnd('\0'));
             }
+        }
+
+        private static Store Parse(string json)
+        {
+            Store store = JsonConvert.DeserializeObject<Store>(json);
+            store.Keys = store.Keys ?? new APIKeys();
+            return store;
         }
     }
 }

@@ -4,8 +4,6 @@ namespace QuataTra.Client
 {
     public class APILogReturn : APIBase
     {
-        public long Id { get; set; }
-        public string Message { get; set; }
     }
 
     /// <summary>

@@ -13,8 +13,5 @@ namespace QuataTra.Client
     public class APIPasswordRotation
     {
         public long Id { get; set; }
-        public string Username { get; set; }
-        public int Rotation_Days { get; set; }
-        public string Date_Password_Change { get; set; }
     }
 }

@@ -19,7 +19,6 @@ namespace QuataTra.Client
     public class APIResetPassword
     {
         public long Id { get; set; }
-        public long Password_Id { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }
     }

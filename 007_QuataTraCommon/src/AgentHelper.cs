@@ -8,17 +8,6 @@ namespace QuataTra.Services
 {
     public class AgentHelper
     {
-        /// <summary>
-        /// The version of the running program (the updater), as HTTPMonitor.CurrentVersion gives it.
-        /// </summary>
-        public static Version CurrentVersion
-        {
-            get
-            {
-                return System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
-            }
-        }
-
         public static void UpateAgentCredentials()
         {
             try

@@ -12,7 +12,7 @@ namespace ADPasswordChangeService
     /// </summary>
     public static class RegistrySettings
     {
-        internal const string REGKEY_PELREVIO = @"HKEY_LOCAL_MACHINE\SOFTWARE\Pelrevio";
+        private const string REGKEY_PELREVIO = AuthenticationServices.SYRENIA_KEYPATH;
         private const string SUBKEY_PELREVIO = @"SOFTWARE\Pelrevio";
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace InterAgent.NetworkService
     /// </summary>
     public static class ServiceSettings
     {
-        private const string REGKEY_PELREVIO = @"HKEY_LOCAL_MACHINE\SOFTWARE\Pelrevio";
+        private const string REGKEY_PELREVIO = AuthenticationServices.SYRENIA_KEYPATH;
         private const string REGKEY_SHAREDKEYS = REGKEY_PELREVIO + @"\SharedKeys";
 
         public static bool IsPrimaryAgent

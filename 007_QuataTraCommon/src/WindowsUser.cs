@@ -22,7 +22,6 @@ namespace QuataTra.Common
         public string PhoneNumber { get; set; }
         public string Domain { get; set; }
         public bool IsEnabled { get; set; }
-        public bool IsLocked { get; set; }
         public bool IsMSOLUser { get; set; }
         public List<string> Groups { get; set; } = new List<string>();
         public List<string> OrganizationalUnits { get; set; } = new List<string>();
@@ -51,8 +50,7 @@ namespace QuataTra.Common
             this.LastName = user.LastName;
             this.PhoneNumber = user.PhoneNumber;
             this.Domain = user.UserPrincipalName.Substring(user.UserPrincipalName.IndexOf('@') + 1);
-            this.IsLocked = user.BlockCredential.GetValueOrDefault();
-            this.IsEnabled = !this.IsLocked;
+            this.IsEnabled = !user.BlockCredential.GetValueOrDefault();
             this.IsMSOLUser = true;
         }
 
@@ -107,7 +105,6 @@ namespace QuataTra.Common
             this.Email = user.EmailAddress;
             this.PhoneNumber = user.VoiceTelephoneNumber;
             this.IsEnabled = user.Enabled.GetValueOrDefault();
-            this.IsLocked = user.IsAccountLockedOut();
         }
 
         private static object GetValue(DirectoryEntry entry, string property)

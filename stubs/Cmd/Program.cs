@@ -1,5 +1,5 @@
 // Stand-in for the Windows command interpreter running WMIC against the Windows Installer products of
-// another computer: `cmd /c wmic /node:<ip> product where name="<name>" get <property>` and
+// another computer: `cmd /c wmic /node:<ip> product where name="<name>" get IdentifyingNumber` and
 // `... call uninstall`, answered from the installed products of the host state (products.json).
 using System;
 using System.Linq;
@@ -11,7 +11,7 @@ namespace Cmd
     {
         private static int Main(string[] args)
         {
-            // The words after /c, as Mono splits them: wmic /node:<ip> product where name=<name> get <property> | call uninstall
+            // The words after /c, as Mono splits them: wmic /node:<ip> product where name=<name> get IdentifyingNumber | call uninstall
             string[] words = args.SkipWhile(a => !string.Equals(a, "/c", StringComparison.OrdinalIgnoreCase)).Skip(1).ToArray();
             if (words.Length == 0 || !string.Equals(words[0], "wmic", StringComparison.OrdinalIgnoreCase))
             {
@@ -39,15 +39,14 @@ namespace Cmd
             string what = words[verb + 1];
             if (words[verb] == "get")
             {
-                var property = typeof(InstalledProduct).GetProperty(what, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                if (property == null || property.PropertyType != typeof(string))
+                if (!string.Equals(what, "IdentifyingNumber", StringComparison.OrdinalIgnoreCase))
                 {
                     Console.Error.WriteLine("Invalid GET Expression.");
                     return 1;
                 }
-                Console.WriteLine(property.Name);
+                Console.WriteLine("IdentifyingNumber");
                 foreach (var product in found)
-                    Console.WriteLine(property.GetValue(product));
+                    Console.WriteLine(product.IdentifyingNumber);
                 return 0;
             }
 

@@ -21,7 +21,6 @@ namespace SevenZip
 
     public enum OutArchiveFormat
     {
-        SevenZip,
         Zip
     }
 

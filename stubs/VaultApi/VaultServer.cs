@@ -338,9 +338,9 @@ namespace VaultApi
             NameValueCollection q = c.Query;
             if (!PassphraseMatches(c, client, q))
                 return V1Error("Your passphrase seems to be invalid");
-            int page = int.Parse(q["page"] ?? "1");
-            int limit = int.Parse(q["limit"] ?? "250");
-            string state = q["state"] ?? "1";
+            int page = int.Parse(q["page"]);
+            int limit = int.Parse(q["limit"]);
+            string state = q["state"];
             bool adOnly;
             bool.TryParse(q["ad_only"], out adOnly);
 

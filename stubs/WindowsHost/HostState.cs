@@ -183,23 +183,6 @@ namespace WindowsHost
             WithLock<object>(() => { File.WriteAllText(path, Json.Serialize(value)); return null; });
         }
 
-        public static string MachineName
-        {
-            get {
-                var name = Read().Machine?.Name;
-                return string.IsNullOrEmpty(name) ? Environment.MachineName : name;
-            }
-        }
-
-        /// <summary>The domain user, or the local one on a machine context; null when absent.</summary>
-        public static HostUser FindUser(HostDirectory dir, string name, bool machine)
-        {
-            var users = machine ? dir.Machine.Users : dir.Domain?.Users;
-            if (users == null || name == null) return null;
-            return users.Find(u => string.Equals(u.Sam, name, StringComparison.OrdinalIgnoreCase)
-                                || string.Equals(u.Upn, name, StringComparison.OrdinalIgnoreCase));
-        }
-
         // A lock file made with CreateNew (atomic across processes) keeps processes from reading a
         // half-written file; one left by a killed process is dropped after ten seconds.
         private static T WithLock<T>(Func<T> action)

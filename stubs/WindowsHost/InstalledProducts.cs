@@ -16,7 +16,7 @@ namespace WindowsHost
 
     public static class InstalledProducts
     {
-        public static string FileName { get { return Path.Combine(HostState.Folder, "products.json"); } }
+        private static string FileName { get { return Path.Combine(HostState.Folder, "products.json"); } }
 
         public static List<InstalledProduct> Read()
         {

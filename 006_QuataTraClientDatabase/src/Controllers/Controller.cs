@@ -111,8 +111,8 @@ namespace QuataTra.Client.Database.Controllers
                     }
                     catch
                     {
-                        // Runs the same creation as for a missing file, while the probing
-                        // connection is still inside its using block.
+                        // Closes the probing connection and deletes the damaged file, then runs
+                        // the same creation as for a missing file.
                         cn.Close();
                         File.Delete(DBPath);
                         Database.Database.DbCreator.CreateDatabase(ConnectionString, Resource.Database);

@@ -150,7 +150,7 @@ namespace System.Management.Automation
                         var group = t.Groups.Find(g => ObjectId("group:" + g.Name) == id);
                         if (group == null)
                             throw new CmdletError(string.Format("Group Not Found.  Group: {0}.", id));
-                        return group.Members.Select(m => t.Users.Find(u => SameName(u.Upn, m)))
+                        return group.Members.Select(m => t.Users.Find(u => DirectoryHost.Same(u.Upn, m)))
                             .Where(u => u != null).Select(u => new GroupMember { EmailAddress = u.Mail ?? u.Upn }).ToList();
                     }).Select(m => new PSObject(m)).ToCollection();
                 case "new-msoluser":
@@ -175,11 +175,6 @@ namespace System.Management.Automation
             return args.TryGetValue(name, out value) && value != null ? (T)LanguagePrimitives.ConvertTo(value, typeof(T)) : default(T);
         }
 
-        private static bool SameName(string a, string b)
-        {
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-        }
-
         private static Collection<T> ToCollection<T>(this IEnumerable<T> items)
         {
             return new Collection<T>(items.ToList());
@@ -190,8 +185,8 @@ namespace System.Management.Automation
             if (domain == null || string.IsNullOrEmpty(domain.Name))
                 throw new RuntimeException("Unable to find a default server with Active Directory Web Services running.");
             var identity = Arg<string>(args, "Identity");
-            var dn = ADDefaultDomainPasswordPolicy.DomainDN(domain.Name);
-            if (identity != null && !SameName(identity, domain.Name) && !SameName(identity, dn) && !SameName(identity, domain.Name.Split('.')[0]))
+            var dn = DirectoryHost.DomainDN(domain.Name);
+            if (identity != null && !DirectoryHost.Same(identity, domain.Name) && !DirectoryHost.Same(identity, dn) && !DirectoryHost.Same(identity, DirectoryHost.NetBiosName(domain)))
                 throw new RuntimeException(string.Format("Cannot find an object with identity: '{0}' under: '{1}'.", identity, dn));
         }
 
@@ -199,7 +194,7 @@ namespace System.Management.Automation
         {
             CheckIdentity(domain, args);
             var policy = new ADDefaultDomainPasswordPolicy(domain);
-            foreach (var arg in args.Where(a => !SameName(a.Key, "Identity")))
+            foreach (var arg in args.Where(a => !DirectoryHost.Same(a.Key, "Identity")))
             {
                 var property = typeof(ADDefaultDomainPasswordPolicy).GetProperty(arg.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (property == null || !property.CanWrite)
@@ -215,7 +210,7 @@ namespace System.Management.Automation
             if (credential == null)
                 throw new RuntimeException("Cannot process command because of one or more missing mandatory parameters: Credential.");
             session.SignedIn = null;
-            var user = HostState.Read().Tenant.Users.Find(u => SameName(u.Upn, credential.UserName));
+            var user = HostState.Read().Tenant.Users.Find(u => DirectoryHost.Same(u.Upn, credential.UserName));
             if (user == null)
                 errors.Add(new ErrorRecord(string.Format("Authentication Error: The user account {0} does not exist in the directory.", credential.UserName)));
             else if (user.BlockCredential || user.Password != PlainText(credential.Password))
@@ -245,7 +240,7 @@ namespace System.Management.Automation
 
         private static HostUser FindUser(HostTenant tenant, string upn)
         {
-            var user = tenant.Users.Find(u => SameName(u.Upn, upn));
+            var user = tenant.Users.Find(u => DirectoryHost.Same(u.Upn, upn));
             if (user == null)
                 throw new CmdletError(string.Format("User Not Found.  User: {0}.", upn));
             return user;
@@ -256,7 +251,7 @@ namespace System.Management.Automation
             var at = (upn ?? "").IndexOf('@');
             if (at < 1 || !tenant.Domains.Contains(upn.Substring(at + 1), StringComparer.OrdinalIgnoreCase))
                 throw new CmdletError("The domain portion of the UserPrincipalName property is invalid. You must use one of the verified domains in your company.");
-            if (tenant.Users.Exists(u => SameName(u.Upn, upn)))
+            if (tenant.Users.Exists(u => DirectoryHost.Same(u.Upn, upn)))
                 throw new CmdletError("Another object with the same value for property userPrincipalName already exists.");
             // Without -Password the service makes a random one that must be changed at first sign-in.
             var user = new HostUser
@@ -316,7 +311,7 @@ namespace Microsoft.ActiveDirectory.Management
         internal ADDefaultDomainPasswordPolicy(HostDomain domain)
         {
             var policy = domain.PasswordPolicy;
-            DistinguishedName = DomainDN(domain.Name);
+            DistinguishedName = DirectoryHost.DomainDN(domain.Name);
             ComplexityEnabled = policy.ComplexityEnabled;
             LockoutThreshold = policy.LockoutThreshold;
             MaxPasswordAge = TimeSpan.FromDays(policy.MaxPasswordAgeDays);
@@ -351,11 +346,6 @@ namespace Microsoft.ActiveDirectory.Management
             policy.MinPasswordLength = MinPasswordLength;
             policy.PasswordHistoryCount = PasswordHistoryCount;
             policy.ReversibleEncryptionEnabled = ReversibleEncryptionEnabled;
-        }
-
-        internal static string DomainDN(string domainName)
-        {
-            return "DC=" + string.Join(",DC=", domainName.Split('.'));
         }
     }
 }

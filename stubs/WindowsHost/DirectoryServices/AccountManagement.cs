@@ -13,18 +13,14 @@ namespace System.DirectoryServices.AccountManagement
     public enum ContextType
     {
         Machine = 0,
-        Domain = 1,
-        ApplicationDirectory = 2
+        Domain = 1
     }
 
     public enum IdentityType
     {
         SamAccountName = 0,
-        Name = 1,
         UserPrincipalName = 2,
-        DistinguishedName = 3,
-        Sid = 4,
-        Guid = 5
+        DistinguishedName = 3
     }
 
     public abstract class PrincipalException : SystemException
@@ -71,7 +67,7 @@ namespace System.DirectoryServices.AccountManagement
         public PrincipalContext(ContextType contextType, string name)
         {
             var dir = HostState.Read();
-            ContextType = contextType;
+            IsMachine = contextType == ContextType.Machine;
             if (contextType == ContextType.Domain)
             {
                 if (!DirectoryHost.HasDomain(dir) || (name != null && !DirectoryHost.IsDomainOrController(dir, name)))
@@ -79,25 +75,19 @@ namespace System.DirectoryServices.AccountManagement
                 Name = name ?? dir.Domain.Name;
                 DomainName = dir.Domain.Name;
             }
-            else if (contextType == ContextType.Machine)
+            else
             {
                 if (!DirectoryHost.IsLocalMachine(dir, name))
                     throw new PrincipalServerDownException("The network path was not found.");
                 Name = DirectoryHost.MachineName(dir);
             }
-            else
-            {
-                throw new NotSupportedException("Application directories are not served by this host.");
-            }
         }
 
-        public ContextType ContextType { get; private set; }
-
-        public string Name { get; private set; }
+        internal string Name { get; private set; }
 
         internal string DomainName { get; private set; }
 
-        internal bool IsMachine { get { return ContextType == ContextType.Machine; } }
+        internal bool IsMachine { get; private set; }
 
         /// <summary>False for an unknown user, a wrong password, a locked or a disabled account.</summary>
         public bool ValidateCredentials(string userName, string password)
@@ -140,17 +130,9 @@ namespace System.DirectoryServices.AccountManagement
         internal PrincipalContext context;
         internal bool persisted;
 
-        public PrincipalContext Context { get { return context; } }
-
         public abstract string Name { get; set; }
 
         public abstract string SamAccountName { get; set; }
-
-        public virtual string DisplayName { get; set; }
-
-        public virtual string Description { get; set; }
-
-        public virtual string UserPrincipalName { get; set; }
 
         public abstract string DistinguishedName { get; }
 
@@ -195,7 +177,6 @@ namespace System.DirectoryServices.AccountManagement
             {
                 case IdentityType.SamAccountName: return DirectoryHost.Same(sam, plainSam);
                 case IdentityType.UserPrincipalName: return DirectoryHost.Same(upn, value);
-                case IdentityType.Name: return DirectoryHost.Same(name, value);
                 case IdentityType.DistinguishedName: return DirectoryHost.Same(dn, value);
                 case null: return DirectoryHost.Same(sam, plainSam) || DirectoryHost.Same(upn, value) || DirectoryHost.Same(name, value) || DirectoryHost.Same(dn, value);
                 default: return false;
@@ -238,17 +219,7 @@ namespace System.DirectoryServices.AccountManagement
             persisted = true;
         }
 
-        public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
-        {
-            return Find(context, identityType, identityValue);
-        }
-
-        public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
-        {
-            return Find(context, null, identityValue);
-        }
-
-        private static UserPrincipal Find(PrincipalContext context, IdentityType? type, string value)
+        public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType type, string value)
         {
             if (context == null)
                 throw new ArgumentNullException("context");
@@ -295,22 +266,20 @@ namespace System.DirectoryServices.AccountManagement
             set { Set(u => u.Sam = value); }
         }
 
-        public override string DisplayName
+        public string DisplayName
         {
             get { return user.Name; }
-            set { Set(u => u.Name = value); }
         }
 
-        public override string Description
+        public string Description
         {
             get { return user.Description; }
             set { Set(u => u.Description = value); }
         }
 
-        public override string UserPrincipalName
+        public string UserPrincipalName
         {
             get { return context.IsMachine ? null : user.Upn; }
-            set { Set(u => u.Upn = value); }
         }
 
         public override string DistinguishedName
@@ -321,25 +290,21 @@ namespace System.DirectoryServices.AccountManagement
         public string GivenName
         {
             get { return user.GivenName; }
-            set { Set(u => u.GivenName = value); }
         }
 
         public string Surname
         {
             get { return user.Surname; }
-            set { Set(u => u.Surname = value); }
         }
 
         public string EmailAddress
         {
             get { return user.Mail; }
-            set { Set(u => u.Mail = value); }
         }
 
         public string VoiceTelephoneNumber
         {
             get { return user.Phone; }
-            set { Set(u => u.Phone = value); }
         }
 
         public bool? Enabled
@@ -361,7 +326,6 @@ namespace System.DirectoryServices.AccountManagement
         public DateTime? AccountExpirationDate
         {
             get { return DirectoryHost.Utc(user.AccountExpires); }
-            set { Set(u => u.AccountExpires = value); }
         }
 
         /// <summary>UTC; null when the password must be changed at next logon.</summary>
@@ -625,7 +589,7 @@ namespace System.DirectoryServices.AccountManagement
     public class ComputerPrincipal : Principal
     {
         private readonly HostComputer computer;
-        private string key;
+        private readonly string key;
 
         public ComputerPrincipal(PrincipalContext context)
         {
@@ -643,17 +607,7 @@ namespace System.DirectoryServices.AccountManagement
             persisted = true;
         }
 
-        public static ComputerPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
-        {
-            return Find(context, identityType, identityValue);
-        }
-
-        public static ComputerPrincipal FindByIdentity(PrincipalContext context, string identityValue)
-        {
-            return Find(context, null, identityValue);
-        }
-
-        private static ComputerPrincipal Find(PrincipalContext context, IdentityType? type, string value)
+        public static ComputerPrincipal FindByIdentity(PrincipalContext context, IdentityType type, string value)
         {
             if (context == null)
                 throw new ArgumentNullException("context");
@@ -681,42 +635,26 @@ namespace System.DirectoryServices.AccountManagement
             get { return computer.DistinguishedName; }
         }
 
-        /// <summary>Sets the machine account password at once (a saved computer) or on Save (a new one).</summary>
+        /// <summary>Sets the machine account password of the found computer at once.</summary>
         public void SetPassword(string newPassword)
         {
             if (newPassword == null)
                 throw new ArgumentNullException("newPassword");
             computer.Password = newPassword;
             computer.PasswordLastSet = DateTime.UtcNow;
-            if (persisted)
-            {
-                HostState.Change(dir =>
-                {
-                    var stored = dir.Domain.Computers.FirstOrDefault(c => DirectoryHost.Same(c.DistinguishedName, key));
-                    if (stored == null)
-                        throw new PrincipalOperationException("There is no such object on the server.");
-                    stored.Password = computer.Password;
-                    stored.PasswordLastSet = computer.PasswordLastSet;
-                });
-            }
-        }
-
-        /// <summary>A new computer is created under CN=Computers; a saved one has nothing left to write.</summary>
-        public override void Save()
-        {
-            if (persisted)
-                return;
-            if (string.IsNullOrEmpty(computer.Name))
-                throw new InvalidOperationException("A new computer needs a name.");
-            computer.DistinguishedName = "CN=" + computer.Name + ",CN=Computers," + DirectoryHost.DomainDN(context.DomainName);
             HostState.Change(dir =>
             {
-                if (dir.Domain.Computers.Any(c => DirectoryHost.Same(c.Name, computer.Name)))
-                    throw new PrincipalExistsException("The object already exists.");
-                dir.Domain.Computers.Add(computer);
+                var stored = dir.Domain.Computers.FirstOrDefault(c => DirectoryHost.Same(c.DistinguishedName, key));
+                if (stored == null)
+                    throw new PrincipalOperationException("There is no such object on the server.");
+                stored.Password = computer.Password;
+                stored.PasswordLastSet = computer.PasswordLastSet;
             });
-            key = computer.DistinguishedName;
-            persisted = true;
+        }
+
+        /// <summary>SetPassword has written at once: nothing is left to write.</summary>
+        public override void Save()
+        {
         }
 
         internal override IEnumerable<Principal> FindMatching(HostDirectory dir)

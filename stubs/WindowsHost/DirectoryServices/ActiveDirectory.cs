@@ -43,11 +43,6 @@ namespace System.DirectoryServices.ActiveDirectory
             return new Domain(dir.Domain);
         }
 
-        public override string ToString()
-        {
-            return Name;
-        }
-
         public void Dispose()
         {
         }
@@ -65,11 +60,6 @@ namespace System.DirectoryServices.ActiveDirectory
         public string Name { get; private set; }
 
         public Domain Domain { get; private set; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public class DomainControllerCollection : IEnumerable
@@ -80,10 +70,6 @@ namespace System.DirectoryServices.ActiveDirectory
         {
             this.controllers = controllers;
         }
-
-        public int Count { get { return controllers.Count; } }
-
-        public DomainController this[int index] { get { return controllers[index]; } }
 
         public IEnumerator GetEnumerator()
         {

@@ -10,8 +10,6 @@ namespace System.DirectoryServices
 {
     public enum SearchScope
     {
-        Base = 0,
-        OneLevel = 1,
         Subtree = 2
     }
 
@@ -19,13 +17,10 @@ namespace System.DirectoryServices
     {
         private readonly object[] values;
 
-        internal PropertyValueCollection(string name, object[] values)
+        internal PropertyValueCollection(object[] values)
         {
-            PropertyName = name;
             this.values = values ?? new object[0];
         }
-
-        public string PropertyName { get; private set; }
 
         /// <summary>Null when empty, the value when single, all values (object[]) when several.</summary>
         public object Value
@@ -33,17 +28,13 @@ namespace System.DirectoryServices
             get { return values.Length == 0 ? null : values.Length == 1 ? values[0] : values; }
         }
 
-        public int Count { get { return values.Length; } }
-
-        public object this[int index] { get { return values[index]; } }
-
         public IEnumerator GetEnumerator()
         {
             return values.GetEnumerator();
         }
     }
 
-    public class PropertyCollection : IEnumerable
+    public class PropertyCollection
     {
         private readonly Dictionary<string, object[]> props;
 
@@ -63,17 +54,8 @@ namespace System.DirectoryServices
             {
                 object[] values;
                 props.TryGetValue(propertyName, out values);
-                return new PropertyValueCollection(propertyName, values);
+                return new PropertyValueCollection(values);
             }
-        }
-
-        public int Count { get { return props.Count; } }
-
-        public ICollection PropertyNames { get { return props.Keys.ToList(); } }
-
-        public IEnumerator GetEnumerator()
-        {
-            return props.Select(p => new PropertyValueCollection(p.Key, p.Value)).GetEnumerator();
         }
     }
 
@@ -309,7 +291,7 @@ namespace System.DirectoryServices
         public string Path { get; private set; }
     }
 
-    public class SearchResultCollection : IEnumerable, IDisposable
+    public class SearchResultCollection : IEnumerable
     {
         private readonly List<SearchResult> results;
 
@@ -318,30 +300,22 @@ namespace System.DirectoryServices
             this.results = results;
         }
 
-        public int Count { get { return results.Count; } }
-
-        public SearchResult this[int index] { get { return results[index]; } }
-
         public IEnumerator GetEnumerator()
         {
             return results.GetEnumerator();
         }
-
-        public void Dispose()
-        {
-        }
     }
 
-    /// <summary>Answers the one filter that the code sends: (objectCategory=organizationalUnit).</summary>
-    public class DirectorySearcher : IDisposable
+    /// <summary>Answers the one filter and scope that the code sends: (objectCategory=organizationalUnit), Subtree.</summary>
+    public class DirectorySearcher
     {
+        private readonly DirectoryEntry searchRoot;
+
         public DirectorySearcher(DirectoryEntry searchRoot)
         {
-            SearchRoot = searchRoot;
+            this.searchRoot = searchRoot;
             SearchScope = SearchScope.Subtree;
         }
-
-        public DirectoryEntry SearchRoot { get; set; }
 
         public string Filter { get; set; }
 
@@ -352,52 +326,22 @@ namespace System.DirectoryServices
         public SearchResultCollection FindAll()
         {
             var filter = (Filter ?? "").Replace(" ", "").ToLowerInvariant();
-            if (filter != "(objectcategory=organizationalunit)" && filter != "(objectclass=organizationalunit)")
+            if (filter != "(objectcategory=organizationalunit)")
                 throw new NotSupportedException("This directory host answers only organizationalUnit searches, not " + Filter);
 
             string server, dn;
-            DirectoryEntry.SplitLdapPath(SearchRoot.Path, out server, out dn);
-            var root = DirectoryEntry.Resolve(SearchRoot.Path);
+            DirectoryEntry.SplitLdapPath(searchRoot.Path, out server, out dn);
+            var root = DirectoryEntry.Resolve(searchRoot.Path);
             if (root == null)
                 throw new COMException("The server is not operational.", unchecked((int)0x8007203A));
             var baseDN = (string)root.InvokeGet("distinguishedName");
             var prefix = "LDAP://" + (server == null ? "" : server + "/");
 
             var results = HostState.Read().Domain.OrganizationalUnits
-                .Where(ou => InScope(ou, baseDN))
+                .Where(ou => DirectoryHost.Same(ou, baseDN) || ou.EndsWith("," + baseDN, StringComparison.OrdinalIgnoreCase))
                 .Select(ou => new SearchResult(prefix + ou))
                 .ToList();
             return new SearchResultCollection(results);
-        }
-
-        private bool InScope(string dn, string baseDN)
-        {
-            switch (SearchScope)
-            {
-                case SearchScope.Base:
-                    return DirectoryHost.Same(dn, baseDN);
-                case SearchScope.OneLevel:
-                    return DirectoryHost.Same(Parent(dn), baseDN);
-                default:
-                    return DirectoryHost.Same(dn, baseDN) || dn.EndsWith("," + baseDN, StringComparison.OrdinalIgnoreCase);
-            }
-        }
-
-        // The DN after the first comma that is not escaped ("OU=a\,b,DC=x" -> "DC=x").
-        private static string Parent(string dn)
-        {
-            for (int i = 0; i < dn.Length; i++)
-            {
-                if (dn[i] == '\\')
-                    i++;
-                else if (dn[i] == ',')
-                    return dn.Substring(i + 1);
-            }
-            return "";
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

@@ -7,29 +7,15 @@ namespace System.DirectoryServices.Protocols
 {
     public enum AuthType
     {
-        Anonymous = 0,
-        Basic = 1,
-        Negotiate = 2,
-        Ntlm = 3,
-        Digest = 4,
-        Sicily = 5,
-        Dpa = 6,
-        Msn = 7,
-        External = 8,
-        Kerberos = 9
+        Negotiate = 2
     }
 
-    public class DirectoryException : Exception
-    {
-        public DirectoryException(string message) : base(message) { }
-    }
-
-    public class DirectoryOperationException : DirectoryException
+    public class DirectoryOperationException : Exception
     {
         public DirectoryOperationException(string message) : base(message) { }
     }
 
-    public class LdapException : DirectoryException
+    public class LdapException : Exception
     {
         public LdapException(int errorCode, string message) : base(message)
         {

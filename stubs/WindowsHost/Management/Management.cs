@@ -31,30 +31,18 @@ namespace System.Management
         }
     }
 
-    public class ConnectionOptions
-    {
-        public string Username { get; set; }
-        public string Password { get; set; }
-    }
-
     public class ManagementScope
     {
-        public ManagementScope(string path) : this(path, null) { }
-
-        public ManagementScope(string path, ConnectionOptions options)
+        public ManagementScope(string path)
         {
             Path = new ManagementPath(path);
-            Options = options;
         }
 
         public ManagementPath Path { get; set; }
-        public ConnectionOptions Options { get; set; }
-        public bool IsConnected { get; private set; }
 
         public void Connect()
         {
             ServiceMap.Folder(ManagementPath.Computer(Path.Path));
-            IsConnected = true;
         }
     }
 
@@ -68,28 +56,10 @@ namespace System.Management
         public string QueryString { get; set; }
     }
 
-    public class ManagementBaseObject : Component
-    {
-        internal Dictionary<string, object> properties;
-
-        public virtual object this[string propertyName]
-        {
-            get
-            {
-                object value;
-                if (!properties.TryGetValue(propertyName, out value))
-                    throw new ManagementException("Not found");
-                return value;
-            }
-            set { properties[propertyName] = value; }
-        }
-    }
-
-    public class ManagementObject : ManagementBaseObject
+    public class ManagementObject : Component
     {
         private readonly string computer, className, key;
-
-        public ManagementObject(string path) : this(new ManagementPath(path)) { }
+        private Dictionary<string, object> properties;
 
         /// <summary>An object path such as \\computer\root\cimv2:Win32_Service.Name='Pelrevio'.</summary>
         public ManagementObject(ManagementPath path)
@@ -110,7 +80,7 @@ namespace System.Management
             this.properties = new Dictionary<string, object>(properties, StringComparer.OrdinalIgnoreCase);
         }
 
-        public override object this[string propertyName]
+        public object this[string propertyName]
         {
             get
             {
@@ -121,9 +91,11 @@ namespace System.Management
                         throw new ManagementException("Not found");
                     properties = found.properties;
                 }
-                return base[propertyName];
+                object value;
+                if (!properties.TryGetValue(propertyName, out value))
+                    throw new ManagementException("Not found");
+                return value;
             }
-            set { base[propertyName] = value; }
         }
 
         /// <summary>Runs a WMI method; returns its ReturnValue (0 on success).</summary>
@@ -142,8 +114,6 @@ namespace System.Management
         {
             this.items = items;
         }
-
-        public int Count { get { return items.Count; } }
 
         public IEnumerator GetEnumerator()
         {

@@ -14,14 +14,15 @@ namespace WindowsHost
         public static List<ManagementObject> Instances(string computer, string className)
         {
             string folder = ServiceMap.Folder(computer);
-            if (Same(className, "Win32_Service"))
+            if (DirectoryHost.Same(className, "Win32_Service"))
                 return ServiceMap.All(folder).Select(s => Service(computer, folder, s)).ToList();
-            if (Same(className, "Win32_UserAccount"))
+            if (DirectoryHost.Same(className, "Win32_UserAccount"))
             {
                 if (folder != ServiceMap.Folder(null))
                     return new List<ManagementObject>();
-                string machine = HostState.MachineName;
-                return HostState.Read().Machine.Users.Select(u => new ManagementObject(computer, className, u.Sam, new Dictionary<string, object>
+                var dir = HostState.Read();
+                string machine = DirectoryHost.MachineName(dir);
+                return dir.Machine.Users.Select(u => new ManagementObject(computer, className, u.Sam, new Dictionary<string, object>
                 {
                     { "Name", u.Sam }, { "Domain", machine }, { "LocalAccount", true }, { "SIDType", (byte)1 },
                     { "Disabled", !u.Enabled }, { "Lockout", u.Locked }
@@ -46,16 +47,16 @@ namespace WindowsHost
         public static uint Invoke(string computer, string className, string key, string method, object[] args)
         {
             string folder = ServiceMap.Folder(computer);
-            if (!Same(className, "Win32_Service") || !ServiceMap.Exists(folder, key))
+            if (!DirectoryHost.Same(className, "Win32_Service") || !ServiceMap.Exists(folder, key))
                 throw new ManagementException("Not found");
-            if (Same(method, "ChangeStartMode"))
+            if (DirectoryHost.Same(method, "ChangeStartMode"))
             {
                 ServiceStartMode mode;
                 if (!Enum.TryParse(Convert.ToString(args[0]), true, out mode) || !Enum.IsDefined(typeof(ServiceStartMode), mode))
                     return 21;   // Invalid Parameter
                 return ServiceMap.Change(folder, key, r => { r.StartMode = mode.ToString(); return 0u; });
             }
-            if (Same(method, "Change"))
+            if (DirectoryHost.Same(method, "Change"))
             {
                 // Change(DisplayName, PathName, ServiceType, ErrorControl, StartMode, DesktopInteract,
                 //        StartName, StartPassword, LoadOrderGroup, LoadOrderGroupDependencies, ServiceDependencies)
@@ -69,11 +70,6 @@ namespace WindowsHost
                 });
             }
             throw new ManagementException("Invalid method");
-        }
-
-        private static bool Same(string a, string b)
-        {
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -15,15 +15,7 @@ namespace System.ServiceProcess
         Stopped = 1,
         StartPending = 2,
         StopPending = 3,
-        Running = 4,
-        ContinuePending = 5,
-        PausePending = 6,
-        Paused = 7
-    }
-
-    public class TimeoutException : SystemException
-    {
-        public TimeoutException(string message) : base(message) { }
+        Running = 4
     }
 
     public class ServiceController : Component
@@ -40,15 +32,6 @@ namespace System.ServiceProcess
         public ServiceControllerStatus Status
         {
             get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ServiceMap.StateOf(Record())); }
-        }
-
-        public void Refresh()
-        {
-        }
-
-        public void Start()
-        {
-            Start(new string[0]);
         }
 
         public void Start(string[] args)
@@ -82,12 +65,12 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
-            Queue("stop", "stop", "The service has not been started.");
+            Queue("stop", "stop");
         }
 
         public void ExecuteCommand(int command)
         {
-            Queue(command.ToString(), "control", "The service has not been started.");
+            Queue(command.ToString(), "control");
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
@@ -101,13 +84,13 @@ namespace System.ServiceProcess
             }
         }
 
-        private void Queue(string request, string verb, string notRunning)
+        private void Queue(string request, string verb)
         {
             Record();
             ServiceMap.Change(folder, ServiceName, r =>
             {
                 if (ServiceMap.StateOf(r) == "Stopped")
-                    throw Failure(verb, new Win32Exception(1062, notRunning));
+                    throw Failure(verb, new Win32Exception(1062, "The service has not been started."));
                 r.Commands.Add(request);
                 if (request == "stop")
                     r.State = "StopPending";

@@ -7,8 +7,6 @@ namespace System.ServiceProcess
 {
     public enum ServiceStartMode
     {
-        Boot = 0,
-        System = 1,
         Automatic = 2,
         Manual = 3,
         Disabled = 4
@@ -16,15 +14,12 @@ namespace System.ServiceProcess
 
     public enum ServiceAccount
     {
-        LocalService = 0,
-        NetworkService = 1,
-        LocalSystem = 2,
-        User = 3
+        LocalSystem = 2
     }
 
     public class ServiceProcessInstaller : Installer
     {
-        public ServiceAccount Account { get; set; } = ServiceAccount.User;
+        public ServiceAccount Account { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }
     }
@@ -33,6 +28,6 @@ namespace System.ServiceProcess
     {
         public string ServiceName { get; set; }
         public string Description { get; set; }
-        public ServiceStartMode StartType { get; set; } = ServiceStartMode.Manual;
+        public ServiceStartMode StartType { get; set; }
     }
 }

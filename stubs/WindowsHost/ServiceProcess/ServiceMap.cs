@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 
 namespace WindowsHost
 {
@@ -31,13 +30,14 @@ namespace WindowsHost
         /// <summary>The services folder of a computer: this one for null, ".", localhost or its own name.</summary>
         public static string Folder(string computer)
         {
-            if (string.IsNullOrEmpty(computer) || computer == "." || Same(computer, "localhost")
-                || Same(computer, Environment.MachineName) || Same(computer, HostState.MachineName))
+            if (string.IsNullOrEmpty(computer))
                 return HostState.ServicesFolder;
             var dir = HostState.Read();
+            if (DirectoryHost.IsLocalMachine(dir, computer))
+                return HostState.ServicesFolder;
             var known = (dir.Domain?.DomainControllers ?? new List<string>())
                 .Concat((dir.Domain?.Computers ?? new List<HostComputer>()).Select(c => c.Name));
-            var name = known.FirstOrDefault(k => Same(k, computer) || Same(k.Split('.')[0], computer.Split('.')[0]));
+            var name = known.FirstOrDefault(k => DirectoryHost.Same(k, computer) || DirectoryHost.Same(k.Split('.')[0], computer.Split('.')[0]));
             if (name == null)
                 throw new System.Runtime.InteropServices.COMException("The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", unchecked((int)0x800706BA));
             var folder = Path.Combine(HostState.ServicesFolder, name.Split('.')[0].ToUpperInvariant());
@@ -94,11 +94,6 @@ namespace WindowsHost
             {
                 return false;
             }
-        }
-
-        private static bool Same(string a, string b)
-        {
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

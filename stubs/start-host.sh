@@ -5,7 +5,7 @@
 # - the service control manager's map: services/Pelrevio.json and services/PelrevioUpdater.json
 #   pointing at the built programs (build/Pelrevio/pelrevio.exe, build/Pelrevio/Updater/GarbeVioUpdater.exe);
 # - the registry values APIProvider.HostOS reads (HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion);
-# - the second domain controller's name in /etc/hosts;
+# - the second domain controller's and the vault's development host names in /etc/hosts;
 # - the vault stand-in.
 # Run it from anywhere (as root, for /etc/hosts and Mono's HKLM); the programs then need the same
 # WINDOWS_HOST_DIR and MONO_IOMAP=all.
@@ -39,12 +39,15 @@ host_line() {
 host_line 127.0.0.1 "$(hostname).example.local"
 host_line 127.0.0.1 dc1.example.local
 host_line 127.0.0.2 dc2.example.local
+# The vault's development host (APIProvider.GetDataCenters) is this machine too.
+host_line 127.0.0.1 devserver.example
 
-# The vault stand-in on 127.0.0.1 (the seed's datacenter port 8081); its state is seeded when missing.
+# The vault stand-in on 127.0.0.1 (the seed's datacenter port 8081) and on the development host's
+# devserver.example:81; its state is seeded when missing.
 vault="$root/stubs/VaultApi/bin/Debug/net48/VaultApi.exe"
 if [ -f "$vault" ] && ! pgrep -f "VaultApi.exe ${VAULT_PORT:-8081}" >/dev/null; then
     mkdir -p "$WINDOWS_HOST_DIR/vault"
-    nohup mono "$vault" "${VAULT_PORT:-8081}" "$WINDOWS_HOST_DIR/vault/state.json" > "$WINDOWS_HOST_DIR/vault/vault.log" 2>&1 &
+    nohup mono "$vault" "${VAULT_PORT:-8081}" "$WINDOWS_HOST_DIR/vault/state.json" devserver.example:81 > "$WINDOWS_HOST_DIR/vault/vault.log" 2>&1 &
 fi
 
 echo "WINDOWS_HOST_DIR=$WINDOWS_HOST_DIR"

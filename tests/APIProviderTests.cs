@@ -1,3 +1,4 @@
+using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 using QuataTra.Client;
 using QuataTra.Common;
@@ -81,6 +82,11 @@ namespace QuataTra.Tests
             Assert.False(api.Authorize(ref errorMsg).Success);
             Assert.Equal("Invalid key or secret", errorMsg);
             Assert.Null(APIKeyDatastore.Keys.AccessToken);
+
+            // As the configuration utility authorizes an install key.
+            errorMsg = null;
+            Assert.Null(api.AuthorizeKeys(TestHost.Key, "WRONG", TestHost.OrgKey, 101, ref errorMsg));
+            Assert.Equal("Invalid key or secret", errorMsg);
         }
 
         [Fact]
@@ -178,9 +184,10 @@ namespace QuataTra.Tests
             Assert.True(log.Status);
             Assert.Equal("Spooler", (string)vault.State()["logs"][0]["service_name"]);
 
-            // No agent id yet: the error is not sent.
-            api.SendErrorToPelrevio("Before the agent is known", "Test");
-            Assert.Empty(vault.State()["errors"] ?? new JArray());
+            // No agent id yet: the error goes with agent id 0, its text whole.
+            api.SendErrorToPelrevio("disk 80% full & rising", "Test");
+            JToken sent = vault.State()["errors"][0];
+            Assert.Equal(new[] { "disk 80% full & rising", "disk 80% full & rising", "0" }, new[] { (string)sent["message"], (string)sent["payload"]["Error"], (string)sent["payload"]["AgentId"] });
 
             Assert.Equal("true", api.GetAgentConfig().Results["AlwaysUnlockAccounts"]);
             APIAgentJob jobs = api.GetAgentJobs();
@@ -188,7 +195,7 @@ namespace QuataTra.Tests
             Assert.Equal((long)vault.State()["agents"][0]["id"], api.AgentID);
 
             api.SendErrorToPelrevio("After the agent is known", "Test");
-            Assert.Equal(api.AgentID, (long)vault.State()["errors"][0]["payload"]["AgentId"]);
+            Assert.Equal(api.AgentID, (long)vault.State()["errors"][1]["payload"]["AgentId"]);
 
             APIAgentCommand command = api.GetNextAgentCommand();
             Assert.Equal("UploadLogs", command.Results.Command);
@@ -250,6 +257,44 @@ namespace QuataTra.Tests
             byte[] zip = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(vault.StatePath), (string)vault.State()["uploads"][0]["file"]));
             Assert.StartsWith("PK", Encoding.ASCII.GetString(zip));
             Assert.Contains("garbevio.log.current.log", Encoding.ASCII.GetString(zip));
+
+            // The whole folder leaves out the keys file.
+            Assert.True(APIDatastore.PersistNewAPIKeys(new APIKeys() { Client_Id = 101, Key = TestHost.Key, Secret = TestHost.Secret }));
+            try
+            {
+                Assert.True(api.UploadAgentFiles(101, true));
+            }
+            finally
+            {
+                APIDatastore.DeleteAPIKeyFile();
+            }
+            using (var folder = new ZipFile(Path.Combine(Path.GetDirectoryName(vault.StatePath), (string)vault.State()["uploads"][1]["file"])))
+            {
+                string[] names = folder.Cast<ZipEntry>().Select(e => e.Name).ToArray();
+                Assert.Contains("QuataTra.Client.dll", names);
+                Assert.DoesNotContain("Api.nfo", names);
+            }
+        }
+
+        [Fact]
+        public void GetDataCentersListsTheVaultsDatacenters()
+        {
+            // The development host is this machine (stubs/start-host.sh); a vault is started there
+            // unless the host's vault stand-in already answers on it.
+            TestVault development = null;
+            try
+            {
+                development = new TestVault("devserver.example:81");
+            }
+            catch (Exception) { }
+            try
+            {
+                Assert.Equal(new[] { "Local vault 127.0.0.1:8081" }, APIProvider.GetDataCenters().Select(d => d.Title + " " + d.Domain));
+            }
+            finally
+            {
+                development?.Dispose();
+            }
         }
 
         [Fact]

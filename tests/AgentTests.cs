@@ -42,7 +42,7 @@ namespace QuataTra.Tests
         public AgentTests()
         {
             ProgramBase();
-            Settings("false", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");
+            Settings("false", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate", "SyncNetworkServiceLogons");
             Settings("true", "IsDevelopment");
 
             QuataTra.Common.Logger.Current.Info("Agent test");
@@ -219,6 +219,27 @@ namespace QuataTra.Tests
                 new[] { Logon("svcbackup", "Backup-Service-2"), Logon("mnew", "Created-2025"), Logon("jdoe", "Winter-2024") });
             Assert.Equal(new int?[] { (int)StatusFlag.CREATE_USER_WITH_CURRENT_PASSWORD, (int)StatusFlag.USER_ACCOUNT_DISABLED }, new[] { Flag(1005), Flag(1001) });
             Assert.Contains(Logged(), l => l.StartsWith("Ensuring user: svcbackup is not locked."));
+        }
+
+        [Fact]
+        public void UpdateCycleOnTheAgentsOwnLockedAccountUnlocksItSetsThePasswordAndHandsItOnToServicesAndTheUpdater()
+        {
+            Settings("true", "SyncNetworkServiceLogons");
+            // The agent runs as asmith (locked in the sample directory), and so does a service on WS01.
+            HostState.WriteJson(ServiceMap.FileOf(HostState.ServicesFolder, "Pelrevio"), new ServiceRecord { Name = "Pelrevio", StartName = @"EXAMPLE\asmith" });
+            string ws01 = Path.Combine(HostState.ServicesFolder, "WS01");
+            Directory.CreateDirectory(ws01);
+            HostState.WriteJson(ServiceMap.FileOf(ws01, "Web"), new ServiceRecord { Name = "Web", StartName = @"EXAMPLE\asmith", StartPassword = "Locked-2024" });
+            Credentials(Cred(1003, "asmith", "Vault-Pass-2025", "2"));
+            vault.StoreKeys("example.local");
+            string creds = Path.Combine(Bin, "Updater", QuataTraServices.QuataTraMsgFile);
+
+            agent.OnStart(new string[0]);
+
+            WaitFor(() => new AESClientEncryptor().Decrypt(File.ReadAllLines(creds)[0]).TrimEnd('\0') == "asmith");
+            agent.OnStop();
+            Assert.Equal(LogonAttemptStatus.Success, Logon("asmith", "Vault-Pass-2025"));
+            Assert.Equal("Vault-Pass-2025", ServiceMap.Read(ws01, "Web").StartPassword);
         }
 
         [Fact]

@@ -93,13 +93,13 @@ namespace QuataTra.Tests
 
     public class CommonHelpersTests
     {
-        [Fact]
-        public void CmdArgsFromTheCommandLine()
+        /// <summary>What the expression gives in a program started with these command-line arguments.</summary>
+        private static string Evaluate(string expression, string arguments)
         {
             string common = typeof(CmdArgs).Assembly.Location;
             var start = new ProcessStartInfo("csharp")
             {
-                Arguments = $"-r:\"{common}\" -e \"print(string.Join(\\\"|\\\", QuataTra.Common.CmdArgs.GetArgument(QuataTra.Common.CmdArgs.ArgKey.ORGKEY), QuataTra.Common.CmdArgs.GetArgument(QuataTra.Common.CmdArgs.ArgKey.EXTRACTFILEPATH), QuataTra.Common.CmdArgs.GetArgument(QuataTra.Common.CmdArgs.ArgKey.DOMAIN) ?? \\\"none\\\"));\" -- PASSPHRASE=phrase ORGKEY= EXTRACTFILEPATH=backups",
+                Arguments = $"-r:\"{common}\" -e \"print({expression});\" -- {arguments}",
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
@@ -107,7 +107,30 @@ namespace QuataTra.Tests
             {
                 string output = process.StandardOutput.ReadToEnd().Trim();
                 process.WaitForExit();
-                Assert.Equal("phrase|" + Path.Combine("backups", CmdArgs.DEFAULT_FILENAME) + "|none", output);
+                return output;
+            }
+        }
+
+        [Fact]
+        public void CmdArgsFromTheCommandLine()
+        {
+            Assert.Equal("phrase|" + Path.Combine("backups", CmdArgs.DEFAULT_FILENAME) + "|none",
+                Evaluate("string.Join(\\\"|\\\", QuataTra.Common.CmdArgs.GetArgument(QuataTra.Common.CmdArgs.ArgKey.ORGKEY), QuataTra.Common.CmdArgs.GetArgument(QuataTra.Common.CmdArgs.ArgKey.EXTRACTFILEPATH), QuataTra.Common.CmdArgs.GetArgument(QuataTra.Common.CmdArgs.ArgKey.DOMAIN) ?? \\\"none\\\")",
+                    "PASSPHRASE=phrase ORGKEY= EXTRACTFILEPATH=backups"));
+        }
+
+        [Fact]
+        public void AnInstallIsSecondaryByItsArgumentUntilTheRegistrySays()
+        {
+            using (new PelrevioRegistry())
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Pelrevio"))
+                {
+                    key.DeleteValue("IsPrimaryAgent", false);
+                    key.Flush();
+                }
+
+                Assert.Equal("False", Evaluate("InterAgent.NetworkService.ServiceSettings.IsPrimaryAgent", "ISPRIMARY=False"));
             }
         }
 

@@ -55,6 +55,21 @@ namespace QuataTra.Tests
         }
 
         [Fact]
+        public void AParentFollowsItsChildren()
+        {
+            TestHost.Prepare();
+            var root = OUViewModel.IntializeOrgUnits().Single();
+            var staff = Node(root, "Staff");
+
+            Node(staff, "Sales").IsChecked = false;
+            Assert.Equal(new bool?[] { null, null }, new[] { staff.IsChecked, root.IsChecked });
+            Assert.Equal(new[] { "Domain Controllers", @"Staff\IT", "Service Accounts" }, OUViewModel.GetCheckedItems(root));
+
+            Node(staff, "Sales").IsChecked = true;
+            Assert.Equal(new bool?[] { true, true }, new[] { staff.IsChecked, root.IsChecked });
+        }
+
+        [Fact]
         public void GridRowShowsDatesWithoutMidnightTime()
         {
             var table = new EntityDataTable();

@@ -60,6 +60,33 @@ namespace QuataTra.Tests
         }
 
         [Fact]
+        public void APrimaryAgentInstallsTheSecondControllerAfterItsInstallAndUpdatesItWhenTheUpdateIsComplete()
+        {
+            TestHost.Settings("1", "SecondaryAgentCheckSeconds");
+            IAgentService agent = AgentServiceFactory.GetInstance();
+            try
+            {
+                using (var vault = new TestVault())
+                {
+                    agent.OnStart(new[] { "101", "Example Client", TestHost.Phrase, TestHost.Key, TestHost.Secret, TestHost.OrgKey, vault.Datacenter, "example.local", "", "", "", "2000-01-01 00:00:00" });
+                    PelrevioInstall.WaitUntil(() => InstalledProducts.Read().Count == 1, 60);
+                    InstalledProduct installed = Assert.Single(InstalledProducts.Read());
+                    Assert.Equal(new[] { "127.0.0.2", TestHost.OrgKey }, new[] { installed.Node, installed.Properties["ORGKEY"] });
+
+                    agent.OnCustomCommand((int)QuataTra.Common.QuataTraServices.ServiceCommands.AgentUpdateComplete);
+
+                    PelrevioInstall.WaitUntil(() => InstalledProducts.Read().Any(p => p.IdentifyingNumber != installed.IdentifyingNumber), 60);
+                    Assert.NotEqual(installed.IdentifyingNumber, Assert.Single(InstalledProducts.Read()).IdentifyingNumber);
+                }
+            }
+            finally
+            {
+                agent.OnStop();
+                TestHost.Settings("120", "SecondaryAgentCheckSeconds");
+            }
+        }
+
+        [Fact]
         public void GetArgsReportsEachMissingValue()
         {
             APIKeyDatastore.FromString("{}");

@@ -71,13 +71,14 @@ namespace QuataTra.Tests
         public readonly string StatePath = Path.Combine(Path.GetTempPath(), "vault-" + Guid.NewGuid().ToString("N"), "state.json");
         public readonly string Datacenter;
 
-        public TestVault()
+        /// <param name="moreAddresses">"host:port" addresses the vault answers on as well.</param>
+        public TestVault(params string[] moreAddresses)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            server.Start(port, StatePath);
+            server.Start(port, StatePath, moreAddresses);
             Datacenter = "127.0.0.1:" + port;
         }
 

@@ -250,17 +250,19 @@ namespace QuataTra.Tests
         [Fact]
         public void RevertToPreviousAgentRestoresTheHighestOlderBackup()
         {
-            foreach (string version in new[] { "1.0.0.0", "1.5.0.0" })
-            {
-                Directory.CreateDirectory(Path.Combine(install.Dir, "Backup", version, "Agent"));
-                File.WriteAllText(Path.Combine(install.Dir, "Backup", version, "Agent", "release.txt"), version);
-            }
+            // The agent (the recording service, 2.1.0.0, in its place) is newer than the updater and
+            // than the highest backup (2.0.0.0, the built agent).
+            string backup = Path.Combine(install.Dir, "Backup", "2.0.0.0", "Agent");
+            Directory.CreateDirectory(Path.Combine(install.Dir, "Backup", "1.5.0.0", "Agent"));
+            Directory.CreateDirectory(backup);
+            File.Copy(Path.Combine(install.Dir, "pelrevio.exe"), Path.Combine(backup, "pelrevio.exe"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestService.exe"), Path.Combine(install.Dir, "pelrevio.exe"), true);
             Start("Pelrevio", "PelrevioUpdater");
 
             Assert.True(ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.RevertToPreviousAgent));
 
             Assert.Contains("Agent update complete", PelrevioInstall.WaitFor(install.AgentLog, "Agent update complete", 60));
-            Assert.Equal("1.5.0.0", File.ReadAllText(Path.Combine(install.Dir, "release.txt")));
+            Assert.Equal(new Version(2, 0, 0, 0), install.AgentVersion);
             Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("Pelrevio"));
         }
 

@@ -110,5 +110,16 @@ namespace QuataTra.Tests
 
             Assert.Equal(new[] { "asmith" }, user.GetUsers(Domain, true, ref error, false).Select(u => u.SAMAccountName));
         }
+
+        [Fact]
+        public void AnEscapedCommaStaysInTheOUName()
+        {
+            WindowsHost.HostState.Change(d => d.Domain.Users.Single(u => u.Sam == "jdoe").OU = @"OU=R\,D,OU=Staff,DC=example,DC=local");
+            string error = null;
+
+            var jdoe = User("jdoe", "Winter-2024").GetAllUsers(Domain, ref error, false).Single(u => u.SAMAccountName == "jdoe");
+
+            Assert.Equal(new[] { "R,D", "Staff" }, jdoe.OrganizationalUnits);
+        }
     }
 }

@@ -175,6 +175,9 @@ namespace QuataTra.Controls
             if (updateChildren && _isChecked.HasValue)
                 Children.ForEach(c => c.SetIsChecked(_isChecked, true, false));
 
+            if (updateParent && _parent != null)
+                _parent.VerifyCheckState();
+
             OnPropertyChanged("IsChecked");
         }
 

@@ -95,7 +95,7 @@ namespace GarbeVioUpdater
                     case QuataTraServices.ServiceCommands.RevertToPreviousAgent:
                         QuataTra.Common.Logger.Current.Info("Revert to Previous Agent Command received.  Pelrevio service will reverted in 3 seconds.");
                         Thread.Sleep(3000);
-                        QuataTra.Migration.Services.RevertToPreviousAgent(new DirectoryInfo(HTTPMonitor.DirPelrevio), HTTPMonitor.CurrentVersion);
+                        QuataTra.Migration.Services.RevertToPreviousAgent(new DirectoryInfo(HTTPMonitor.DirPelrevio), new AgentBackupRestore(new DirectoryInfo(HTTPMonitor.DirPelrevio)).PelrevioVersion);
                         break;
                 }
 

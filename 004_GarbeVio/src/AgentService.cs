@@ -12,12 +12,14 @@ namespace GarbeVio
 {
     /// <summary>
     /// The agent: keeps the install keys, authenticates with the server and runs the credential
-    /// check of every integration type on a timer.
+    /// check of every integration type on a timer; a primary agent also installs and updates the
+    /// secondary agents.
     /// </summary>
     public class AgentService : IAgentService
     {
         private readonly object cycleLock = new object();
         private Timer cycleTimer;
+        private Timer secondaryAgentTimer;
 
         public static int CredentialCheckIntervalSeconds
         {
@@ -56,6 +58,10 @@ namespace GarbeVio
                 APIKeyDatastore.Datacenter = args[6];
                 APIKeyDatastore.DomainName = args[7];
                 Logger.Current.InfoFormat("Install keys stored for client {0}.", args[1]);
+
+                // A primary agent installs the agent on the other domain controllers once after its install.
+                if (ServiceSettings.IsPrimaryAgent)
+                    secondaryAgentTimer = new Timer(state => SecondaryAgentInstaller.InstallSecondaryAgents(), null, SecondaryAgentInstaller.SecondaryAgentCheckSeconds * 1000, Timeout.Infinite);
             }
 
             if (Authenticate())
@@ -68,6 +74,11 @@ namespace GarbeVio
             {
                 cycleTimer.Dispose();
                 cycleTimer = null;
+            }
+            if (secondaryAgentTimer != null)
+            {
+                secondaryAgentTimer.Dispose();
+                secondaryAgentTimer = null;
             }
 
             // Waits for a cycle that is still running.
@@ -90,6 +101,8 @@ namespace GarbeVio
                     break;
                 case QuataTraServices.ServiceCommands.AgentUpdateComplete:
                     Logger.Current.InfoFormat("Agent update complete. Running agent v{0}.", CredentialCheck.AppVersion);
+                    if (ServiceSettings.IsPrimaryAgent)
+                        ThreadPool.QueueUserWorkItem(state => SecondaryAgentInstaller.UpdateCurrentSecondaryAgents(true));
                     break;
                 default:
                     Logger.Current.InfoFormat("Unknown service command {0}.", command);

@@ -454,6 +454,8 @@ namespace GarbeVio
                     else
                     {
                         Logger.Current.InfoFormat("Change password for user: {0} was successful.", ppUser.WindowsUsername);
+                        UpdateNetworkCredentials(ppUser.Domain, ppUser.WindowsUsername, ppUser.Password, aPasswordItem);
+                        UpdateAgentLoginCredentials(ppUser.Domain, ppUser.WindowsUsername, ppUser.Password);
 
                         // Unlocking after a successful change is optional and depends on the
                         // AlwaysUnlockAccounts setting. Its result is ignored.

@@ -192,12 +192,13 @@ namespace QuataTra.Client
         }
 
         /// <summary>
-        /// Expects a reply object from Authorize. If local validation fails, Authorize returns null
-        /// and the property reads here throw.
+        /// Returns null when Authorize gives no reply or the server refuses; errorMsg then tells why.
         /// </summary>
         public APIKeys AuthorizeKeys(string key, string secret, string passphrase, long clientId, ref string errorMsg)
         {
             APIV2Authentication apiV2Authentication = Authorize(key, secret, passphrase, clientId, ref errorMsg);
+            if (apiV2Authentication == null || !apiV2Authentication.Success)
+                return null;
             return new APIKeys() { Key = key, Secret = secret, Passphrase = passphrase, EncryptedPassphrase = apiV2Authentication.Encrypted_passphrase, ClientToken = apiV2Authentication.Legacy_token, AccessToken = apiV2Authentication.Access_token, RefreshToken = apiV2Authentication.Refresh_token, TokenExpires = DateTime.Parse(apiV2Authentication.Expiry_time) };
         }
         #endregion
@@ -735,7 +736,7 @@ namespace QuataTra.Client
                 APIV2SendErrorPayload payloadObject = new APIV2SendErrorPayload()
                 {
                     Method = method,
-                    AgentId = this.AgentID.Value,
+                    AgentId = this.AgentID ?? 0,
                     ClientId = APIKeyDatastore.ClientId,
                     ClientName = APIKeyDatastore.ClientName,
                     OrganizationId = APIKeyDatastore.OrganizationId,
@@ -748,9 +749,7 @@ namespace QuataTra.Client
 
                 Uri uri = GetInitializedUri(transactionType, true);
                 string access_token = APIKeyDatastore.Keys.AccessToken;
-                // The message and payload are not URL-encoded, so '&' or '=' inside them split the
-                // form fields.
-                string postData = string.Format("message={0}&payload={1}&appToken={2}", message, JsonConvert.SerializeObject(payloadObject), AppKey);
+                string postData = string.Format("message={0}&payload={1}&appToken={2}", HttpUtility.UrlEncode(message), HttpUtility.UrlEncode(JsonConvert.SerializeObject(payloadObject)), AppKey);
 
                 PostURLResponse(uri.AbsoluteUri, postData, "POST", access_token);
             }
@@ -1090,7 +1089,7 @@ namespace QuataTra.Client
                 if (entireFolder)
                 {
                     // These two base-folder files are always left out of the archive.
-                    allFiles = baseDir.GetFiles().Where(x => x.Name != "plug_add.db" && x.Name != "api.nfo").ToList();
+                    allFiles = baseDir.GetFiles().Where(x => !string.Equals(x.Name, "plug_add.db", StringComparison.OrdinalIgnoreCase) && !string.Equals(x.Name, "api.nfo", StringComparison.OrdinalIgnoreCase)).ToList();
                     uploadFileName = string.Format("agentFolder_{0}_{1}.zip", clientID.ToString(), DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
 
                     if (updaterDir.Exists)

@@ -16,9 +16,12 @@ namespace InterAgent.NetworkService
         private const string REGKEY_PELREVIO = AuthenticationServices.SYRENIA_KEYPATH;
         private const string REGKEY_SHAREDKEYS = REGKEY_PELREVIO + @"\SharedKeys";
 
+        /// <summary>
+        /// The registry's value; before one is stored, the ISPRIMARY install argument (true when not given).
+        /// </summary>
         public static bool IsPrimaryAgent
         {
-            get { return Boolean.Parse((Registry.GetValue(REGKEY_PELREVIO, "IsPrimaryAgent", "true") ?? "true").ToString()); }
+            get { return Boolean.Parse((Registry.GetValue(REGKEY_PELREVIO, "IsPrimaryAgent", null) ?? CmdArgs.GetArgument(CmdArgs.ArgKey.ISPRIMARY) ?? "true").ToString()); }
             set { Registry.SetValue(REGKEY_PELREVIO, "IsPrimaryAgent", value.ToString()); }
         }
 

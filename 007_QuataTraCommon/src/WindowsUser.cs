@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace QuataTra.Common
 {
@@ -122,9 +123,10 @@ namespace QuataTra.Common
             if (string.IsNullOrEmpty(distinguishedName))
                 return new List<string>();
 
-            return distinguishedName.Split(',')
+            // An escaped comma ("\,") belongs to the name, as in AuthenticationServices' OU tree.
+            return Regex.Split(distinguishedName, @"(?<!\\),")
                 .Where(part => part.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                .Select(part => part.Substring(prefix.Length))
+                .Select(part => part.Substring(prefix.Length).Replace("\\,", ","))
                 .ToList();
         }
     }

@@ -27,9 +27,10 @@ namespace VaultApi
         private string statePath;
 
         /// <summary>
-        /// Serves on http://127.0.0.1:port/ from the state file, which is seeded when missing.
+        /// Serves on http://127.0.0.1:port/ and on each further address ("host:port") from the state
+        /// file, which is seeded when missing.
         /// </summary>
-        public void Start(int port, string statePath)
+        public void Start(int port, string statePath, params string[] moreAddresses)
         {
             this.statePath = Path.GetFullPath(statePath);
             if (!File.Exists(this.statePath))
@@ -43,6 +44,8 @@ namespace VaultApi
             }
             listener = new HttpListener();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            foreach (string address in moreAddresses)
+                listener.Prefixes.Add(string.Format("http://{0}/", address));
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }

@@ -334,9 +334,10 @@ namespace System.DirectoryServices.AccountManagement
             get { return user.MustChangePassword ? null : DirectoryHost.Utc(user.PasswordLastSet); }
         }
 
+        /// <summary>The account's current state, as the directory holds it now.</summary>
         public bool IsAccountLockedOut()
         {
-            return user.Locked;
+            return persisted ? Locate(HostState.Read()).Locked : user.Locked;
         }
 
         public void UnlockAccount()

@@ -34,6 +34,11 @@ namespace System.ServiceProcess
             get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ServiceMap.StateOf(Record())); }
         }
 
+        public void Start()
+        {
+            Start(new string[0]);
+        }
+
         public void Start(string[] args)
         {
             var record = Record();

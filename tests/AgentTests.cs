@@ -42,6 +42,8 @@ namespace QuataTra.Tests
         public AgentTests()
         {
             ProgramBase();
+            // The agent's log4net makes its Logs folder, where SecondaryAgentInstaller logs too.
+            Directory.CreateDirectory(Path.Combine(Bin, "Logs"));
             Settings("false", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate", "SyncNetworkServiceLogons");
             Settings("true", "IsDevelopment");
 

@@ -6,7 +6,7 @@ namespace QuataTra.Controls
 {
     /// <summary>
     /// One OU in the selection tree, with a tri-state check (true, false, null) that cascades from
-    /// a node down to its descendants.
+    /// a node down to its descendants, and that its parents follow.
     /// </summary>
     public class OUViewModel : INotifyPropertyChanged
     {

@@ -63,6 +63,7 @@ namespace QuataTra.Tests
         public void APrimaryAgentInstallsTheSecondControllerAfterItsInstallAndUpdatesItWhenTheUpdateIsComplete()
         {
             TestHost.Settings("1", "SecondaryAgentCheckSeconds");
+            TestHost.Settings("true", "IsDevelopment");
             IAgentService agent = AgentServiceFactory.GetInstance();
             try
             {

@@ -199,7 +199,7 @@ namespace QuataTra.Tests
 
             string log = PelrevioInstall.WaitFor(install.UpdaterLog, "Current version is the latest", 120);
             Assert.Contains("Current version is the latest", log);
-            Assert.Single(log.Split('\n').Where(x => x.Contains("Succesfully downloaded")));
+            Assert.Single(log.Split('\n'), x => x.Contains("Succesfully downloaded"));
             Assert.Equal(agentPid, install.Service("Pelrevio").ProcessId);
         }
 

@@ -48,8 +48,11 @@ namespace QuataTra.Tests
 
             Assert.False(compression.ExtractArchive(zip, Path.Combine(dir, "x")));
             using (var archive = new ZipFile(zip) { Password = "S3cret!" })
-            using (var reader = new StreamReader(archive.GetInputStream(archive.GetEntry("pelrevio.exe"))))
-                Assert.Equal("agent", reader.ReadToEnd());
+            {
+                Assert.Equal(256, archive.GetEntry("pelrevio.exe").AESKeySize);
+                using (var reader = new StreamReader(archive.GetInputStream(archive.GetEntry("pelrevio.exe"))))
+                    Assert.Equal("agent", reader.ReadToEnd());
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using QuataTra.Common;
 using QuataTra.Common.Encryption;
 using Xunit;
@@ -64,6 +65,10 @@ namespace QuataTra.Tests
             Assert.True(temporary.SetTemporaryPassword(Secure.GetSecureString("Temp-Pass-1"), ref error));
             Assert.True(User("jdoe", "Temp-Pass-1").UserChangePasswordNextLogin);
 
+            // A password that never expires is made to expire too.
+            Assert.True(User("svcbackup", "x").SetTemporaryPassword(Secure.GetSecureString("Temp-Pass-3"), ref error));
+            Assert.True(User("svcbackup", "Temp-Pass-3").UserChangePasswordNextLogin);
+
             // Below the domain's minimum length the directory refuses the password.
             Assert.False(User("jdoe", "x").SetCurrentPassword(ref error));
             Assert.NotEmpty(error);
@@ -82,6 +87,45 @@ namespace QuataTra.Tests
             string error = null;
             User("asmith", "Locked-2024").UnlockAccount(ref error);
             Assert.Equal(LogonAttemptStatus.Success, Logon("asmith", "Locked-2024"));
+            User("nobody", "x").UnlockAccount(ref error);
+        }
+
+        [Fact]
+        public void ADomainInTheNameIsWhereTheUserIsFound()
+        {
+            // The fallback domain is taken from the first user, as the agent's first check sets it.
+            typeof(PelrevioUserWindows).GetProperty("_AltDomain", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            User("jdoe", "Winter-2024");
+            string error = null;
+
+            var user = PelrevioUserFactory.GetPelrevioUser(@"EXAMPLE\jdoe", Secure.GetSecureString("Spring-2025"), "other.example");
+
+            Assert.True(user.SetCurrentPassword(ref error), error);
+            Assert.Equal(LogonAttemptStatus.Success, Logon("jdoe", "Spring-2025"));
+        }
+
+        [Fact]
+        public void AnEmailOutsideADomainIsTheLocalAccountNamedByItsFirstFiveCharacters()
+        {
+            WindowsHost.HostState.Change(d =>
+            {
+                d.Machine.Users.Add(new WindowsHost.HostUser { Sam = "johnsonk", Password = "Local-User-2" });
+                d.Machine.Users.Add(new WindowsHost.HostUser { Sam = "johns", Password = "Local-User-3" });
+                d.Machine.Users.Add(new WindowsHost.HostUser { Sam = "ann", Password = "Local-User-4" });
+            });
+            FieldInfo isADMember = typeof(AuthenticationServices).GetField("isADMember", BindingFlags.NonPublic | BindingFlags.Static);
+            object saved = isADMember.GetValue(null);
+            isADMember.SetValue(null, false);
+            try
+            {
+                Assert.Equal("johns", User("johnsmith@outlook.com", "x").WindowsUsername);
+                Assert.Equal("ann", User("ann@outlook.com", "x").WindowsUsername);
+                Assert.Equal("ann", PelrevioUserFactory.GetPelrevioUser("ann", Secure.GetSecureString("x"), Domain, false, true).WindowsUsername);
+            }
+            finally
+            {
+                isADMember.SetValue(null, saved);
+            }
         }
 
         [Fact]

@@ -100,8 +100,8 @@ namespace QuataTra.Common
         {
             try
             {
-                using (PrincipalContext context = GetPrincipalContext(domain))
-                    return UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, userName);
+                // The context stays open with the returned principal, which callers go on to use.
+                return UserPrincipal.FindByIdentity(GetPrincipalContext(domain), IdentityType.SamAccountName, userName);
             }
             catch (Exception)
             {
@@ -219,6 +219,7 @@ namespace QuataTra.Common
                     });
 
                     enumerator.MoveNext();
+                    allChildren.ForEach(x => x.Dispose());
                     localDirectory.Close();
                 }
             }
@@ -264,9 +265,8 @@ namespace QuataTra.Common
         public static UserPrincipal GetUser(PrincipalContext context, string username)
         {
             UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, username);
-            UserPrincipal upn = UserPrincipal.FindByIdentity(context, IdentityType.UserPrincipalName, username);
 
-            return (user == null) ? upn : (UserPrincipal)user;
+            return (user == null) ? UserPrincipal.FindByIdentity(context, IdentityType.UserPrincipalName, username) : user;
         }
 
         public static bool IsDomainAdmin(string domain, string userName)
@@ -425,6 +425,10 @@ namespace QuataTra.Common
 
                 PopulateOrgUnitRecursively(ref topLevelNode, null, orgUnit);
             }
+
+            results.Dispose();
+            mySearcher.Dispose();
+            entry.Dispose();
 
             return topLevelNode;
         }

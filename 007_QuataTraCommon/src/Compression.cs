@@ -31,7 +31,7 @@ namespace QuataTra.Common {
                     compressor.CompressFiles(destinationFile, sourceFiles);
                 } else {
                     compressor.ArchiveFormat = OutArchiveFormat.Zip;
-                    compressor.ZipEncryptionMethod = ZipEncryptionMethod.ZipCrypto;
+                    compressor.ZipEncryptionMethod = ZipEncryptionMethod.Aes256;
                     compressor.EncryptHeaders = true;
                     compressor.CompressFilesEncrypted(destinationFile, password, sourceFiles);
                 }
@@ -69,9 +69,11 @@ namespace QuataTra.Common {
         public bool ExtractArchive(string sourceFile, string targetFolder) {
             try {
                 SevenZipBase.SetLibraryPath(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? Environment.CurrentDirectory, "7z64.dll"));
-                SevenZipExtractor extractor = new SevenZipExtractor(sourceFile);
-                extractor.ExtractArchive(targetFolder);
-            } catch(Exception) {
+                using(SevenZipExtractor extractor = new SevenZipExtractor(sourceFile)) {
+                    extractor.ExtractArchive(targetFolder);
+                }
+            } catch(Exception ex) {
+                Logger.Current.ErrorFormat("Failed to extract archive {0}. Error: {1}", sourceFile, ex);
                 return false;
             }
             return true;

@@ -42,8 +42,9 @@ namespace QuataTra.Common {
                     }
                  
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.Current.ErrorFormat("Unable to reset the computer accounts. {0}", ex);
                 }
             
 

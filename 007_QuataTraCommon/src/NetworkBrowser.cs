@@ -45,9 +45,7 @@ namespace QuataTra.Common
                             {
                                 foreach (ComputerPrincipal computerFound in results)
                                 {
-                                    // A repeated name makes Add throw, which ends the loop in the
-                                    // catch below and keeps only the entries added so far.
-                                    dicMachines.Add(computerFound.Name, computerFound.DistinguishedName);
+                                    dicMachines[computerFound.Name] = computerFound.DistinguishedName;
                                 }
                             }
                         }

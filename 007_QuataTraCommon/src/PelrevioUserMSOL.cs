@@ -147,14 +147,16 @@ namespace QuataTra.Common
             {
                 try
                 {
-                    var pingSender = new System.Net.NetworkInformation.Ping();
-                    var reply = pingSender.Send(Domain);
-
-                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                    using (var pingSender = new System.Net.NetworkInformation.Ping())
                     {
-                        return true;
+                        var reply = pingSender.Send(Domain);
+
+                        if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                        {
+                            return true;
+                        }
+                        return false;
                     }
-                    return false;
                 }
                 catch (Exception) { return false; };
             }
@@ -163,14 +165,15 @@ namespace QuataTra.Common
 
         private string GetMicrosoftAccountFromEmail(string microsoftAccountEmail)
         {
+            string prefix = LogOnHelper.GetUserName(microsoftAccountEmail);
+            prefix = prefix.Substring(0, Math.Min(5, prefix.Length));
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_UserAccount"))
             {
                 using (var collection = searcher.Get())
                 {
-                    // Picks the first local account whose SID type is 1 and whose name starts with
-                    // the first five characters of the email. Input shorter than five characters
-                    // makes Substring throw.
-                    var account = collection.Cast<ManagementObject>().FirstOrDefault(u => (bool)u["LocalAccount"] && Int32.Parse(u["SIDType"].ToString()) == 1 && ((string)u["Name"]).StartsWith(microsoftAccountEmail.Substring(0, 5)));
+                    // Picks a local account whose SID type is 1 and whose name starts with the first
+                    // (up to) five characters of the email's name, one named exactly so first.
+                    var account = collection.Cast<ManagementObject>().Where(u => (bool)u["LocalAccount"] && Int32.Parse(u["SIDType"].ToString()) == 1 && ((string)u["Name"]).StartsWith(prefix)).OrderBy(u => (string)u["Name"] != prefix).FirstOrDefault();
                     if (account != null)
                         return account["Name"].ToString();
                     return null;
@@ -562,7 +565,7 @@ namespace QuataTra.Common
                 if (additionalCommand != null)
                     commands.Add(additionalCommand);
 
-                System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> results = null;
+                System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> results = new System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject>();
 
                 // The commands run in this runspace, built from the session state that imports the
                 // MSOL module. The outer runspace rs is only opened and closed around it.
@@ -581,7 +584,7 @@ namespace QuataTra.Common
 
                             // results is overwritten on every pass, so after both commands it
                             // holds the additional command's output. If the last Invoke throws,
-                            // results keeps the output of the previous command, or stays null if
+                            // results keeps the output of the previous command, or stays empty if
                             // the first command threw too.
                             results = pipeline.Invoke();
                             if (pipeline.Error.Count > 0)

@@ -252,22 +252,18 @@ namespace QuataTra.Common
             }
 
             this.Password = password;
-            // The lookup uses clientDomain, not the domain that may have been parsed from the
-            // username. FindUser falls back to _AltDomain if it fails.
-            this.UserPrincipal = this.FindUser(clientDomain, this.WindowsUsername);
+            // The lookup uses the domain resolved above. FindUser falls back to _AltDomain if it fails.
+            this.UserPrincipal = this.FindUser(this.Domain, this.WindowsUsername);
         }
 
         public UserPrincipal FindUser(string domain, string userName)
         {
             try
             {
-                using (PrincipalContext principalContext = this.GetPrincipalContext(domain))
-                {
-                    // FindByIdentity returns null when no account matches, so callers must expect
-                    // null as well as the fallback result. Disposing the context here leaves the
-                    // returned principal tied to a disposed context.
-                    return UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, userName);
-                }
+                // FindByIdentity returns null when no account matches, so callers must expect
+                // null as well as the fallback result. The context stays open with the returned
+                // principal, which later checks and changes go through.
+                return UserPrincipal.FindByIdentity(this.GetPrincipalContext(domain), IdentityType.SamAccountName, userName);
             }
             catch (Exception)
             {
@@ -341,13 +337,17 @@ namespace QuataTra.Common
 
         private string GetMicrosoftAccountFromEmail(string microsoftAccountEmail)
         {
+            // The local account takes the first five characters of the email's name; an account named
+            // exactly so comes before longer names that share them.
+            string prefix = LogOnHelper.GetUserName(microsoftAccountEmail);
+            prefix = prefix.Substring(0, Math.Min(5, prefix.Length));
             using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_UserAccount"))
             {
                 using (System.Management.ManagementObjectCollection collection = searcher.Get())
                 {
                     var microsftAccountObj = collection.Cast<System.Management.ManagementObject>()
-                        .FirstOrDefault(u => (bool)u["LocalAccount"] && int.Parse(u["SIDType"].ToString()) == 1 &&
-                        u["Name"].ToString().StartsWith(microsoftAccountEmail.Substring(0, 5)));
+                        .Where(u => (bool)u["LocalAccount"] && int.Parse(u["SIDType"].ToString()) == 1 &&
+                        u["Name"].ToString().StartsWith(prefix)).OrderBy(u => u["Name"].ToString() != prefix).FirstOrDefault();
 
                     if (microsftAccountObj != null)
                         return microsftAccountObj["Name"].ToString();
@@ -413,7 +413,7 @@ namespace QuataTra.Common
             }
             catch (Exception ex)
             {
-                Logger.Current.ErrorFormat("Unable to check if account is locked {0}. {1}", user.DisplayName, ex);
+                Logger.Current.ErrorFormat("Unable to check if account is locked {0}. {1}", user == null ? this.WindowsUsername : user.DisplayName, ex);
             }
             return false;
         }
@@ -428,7 +428,7 @@ namespace QuataTra.Common
             }
             catch (Exception ex)
             {
-                Logger.Current.ErrorFormat("Unable to check if account is disabled {0}. {1}", user.DisplayName, ex);
+                Logger.Current.ErrorFormat("Unable to check if account is disabled {0}. {1}", user == null ? this.WindowsUsername : user.DisplayName, ex);
             }
             return false;
         }
@@ -525,9 +525,9 @@ namespace QuataTra.Common
             if (this.GetIsUserLockedOrDisabled(this.UserPrincipal))
             {
                 Logger.Current.InfoFormat("User account {0} was locked.  Unlocking...", this.WindowsUsername);
-                // The account is unlocked and enabled, even if it was only disabled. The result is
-                // not returned and errorMsg is never set.
-                this.LockOrUnlockAccount(true, this.UserPrincipal, this.WindowsUsername);
+                // The account is unlocked and enabled, even if it was only disabled.
+                if (!this.LockOrUnlockAccount(true, this.UserPrincipal, this.WindowsUsername))
+                    errorMsg = string.Format("Unable to unlock account {0}.", this.WindowsUsername);
             }
         }
 
@@ -707,7 +707,10 @@ namespace QuataTra.Common
 
                             if (oneUsePassword)
                             {
+                                var dummy = userPrincipal.PasswordNeverExpires;
+                                userPrincipal.PasswordNeverExpires = false;
                                 userPrincipal.ExpirePasswordNow();
+                                userPrincipal.Save();
                             }
                         }
                     }
@@ -728,13 +731,16 @@ namespace QuataTra.Common
             {
                 try
                 {
-                    // Unlike the overload taking a domain, this one does not call Save after
-                    // ExpirePasswordNow.
                     user.SetPassword(password.ReadSecureString());
 
                     if (oneUsePassword)
                     {
+                        // As in the overload taking a domain: ExpirePasswordNow has no effect on an
+                        // account whose password never expires.
+                        var dummy = user.PasswordNeverExpires;
+                        user.PasswordNeverExpires = false;
                         user.ExpirePasswordNow();
+                        user.Save();
                     }
                     return true;
                 }
@@ -748,7 +754,10 @@ namespace QuataTra.Common
 
                             if (oneUsePassword)
                             {
+                                var dummy = userPrincipal.PasswordNeverExpires;
+                                userPrincipal.PasswordNeverExpires = false;
                                 userPrincipal.ExpirePasswordNow();
+                                userPrincipal.Save();
                             }
                         }
                     }
@@ -1032,6 +1041,7 @@ namespace QuataTra.Common
 
                     enumerator.MoveNext();
                     enumerator.Dispose();
+                    results.Dispose();
                 }
             }
             return userList;

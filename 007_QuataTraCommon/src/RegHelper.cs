@@ -14,12 +14,13 @@ namespace QuataTra.Common
         {
             try
             {
-                var reg = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                            .CreateSubKey((UNINSTALL_KEYPATH + "\\" + PELREVIO_PRODUCTCODE).Replace(Registry.LocalMachine.ToString() + "\\", ""));
-                
-                if (reg != null)
-                { 
-                    reg.SetValue(REGVERSION_KEY, newVersion);
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (var reg = baseKey.CreateSubKey((UNINSTALL_KEYPATH + "\\" + PELREVIO_PRODUCTCODE).Replace(Registry.LocalMachine.ToString() + "\\", "")))
+                {
+                    if (reg != null)
+                    {
+                        reg.SetValue(REGVERSION_KEY, newVersion);
+                    }
                 }
             }
             catch (Exception) { }
@@ -29,12 +30,13 @@ namespace QuataTra.Common
         {
             try
             {
-                var reg = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                           .CreateSubKey((UNINSTALL_KEYPATH + "\\" + PELREVIO_PRODUCTCODE).Replace(Registry.LocalMachine.ToString() + "\\", ""));
-
-                if (reg != null)
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (var reg = baseKey.OpenSubKey((UNINSTALL_KEYPATH + "\\" + PELREVIO_PRODUCTCODE).Replace(Registry.LocalMachine.ToString() + "\\", "")))
                 {
-                    return reg.GetValue(REGVERSION_KEY).ToString();
+                    if (reg != null)
+                    {
+                        return reg.GetValue(REGVERSION_KEY).ToString();
+                    }
                 }
 
                 return "";
@@ -46,12 +48,13 @@ namespace QuataTra.Common
         {
             try
             {
-                var reg = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                            .CreateSubKey((UNINSTALL_KEYPATH + "\\" + PELREVIO_EXTRACTOR_PRODUCTCODE).Replace(Registry.LocalMachine.ToString() + "\\", ""));
-
-                if (reg != null)
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (var reg = baseKey.CreateSubKey((UNINSTALL_KEYPATH + "\\" + PELREVIO_EXTRACTOR_PRODUCTCODE).Replace(Registry.LocalMachine.ToString() + "\\", "")))
                 {
-                    reg.SetValue(REGVERSION_KEY, newVersion);
+                    if (reg != null)
+                    {
+                        reg.SetValue(REGVERSION_KEY, newVersion);
+                    }
                 }
             }
             catch (Exception) { }

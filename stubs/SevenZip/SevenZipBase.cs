@@ -26,7 +26,8 @@ namespace SevenZip
 
     public enum ZipEncryptionMethod
     {
-        ZipCrypto
+        ZipCrypto,
+        Aes256
     }
 
     public class ProgressEventArgs : EventArgs

@@ -1,5 +1,5 @@
-// Stand-in for SevenZipSharp's SevenZipCompressor: writes a zip archive with SharpZipLib (ZipCrypto
-// when a password is given). As in SevenZipSharp, each file is stored under its path relative to the
+// Stand-in for SevenZipSharp's SevenZipCompressor: writes a zip archive with SharpZipLib (ZipCrypto or
+// AES-256, as ZipEncryptionMethod says, when a password is given). As in SevenZipSharp, each file is stored under its path relative to the
 // folder that all the files share, so sub-folders are kept.
 using System;
 using System.IO;
@@ -50,7 +50,10 @@ namespace SevenZip
                     var name = files[i].Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
                     FileCompressionStarted?.Invoke(this, new FileNameEventArgs(name, (byte)(i * 100 / files.Length)));
                     var info = new FileInfo(files[i]);
-                    zip.PutNextEntry(new ZipEntry(name) { DateTime = info.LastWriteTime, Size = info.Length });
+                    var entry = new ZipEntry(name) { DateTime = info.LastWriteTime, Size = info.Length };
+                    if (!string.IsNullOrEmpty(password) && ZipEncryptionMethod == ZipEncryptionMethod.Aes256)
+                        entry.AESKeySize = 256;
+                    zip.PutNextEntry(entry);
                     using (var input = info.OpenRead())
                         input.CopyTo(zip);
                     zip.CloseEntry();

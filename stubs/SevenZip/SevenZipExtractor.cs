@@ -1,11 +1,12 @@
 // Stand-in for SevenZipSharp's SevenZipExtractor: extracts a zip archive with SharpZipLib, keeping
-// the folders inside it. An encrypted archive cannot be opened here without its password.
+// the folders inside it. An encrypted archive cannot be opened here without its password. The archive
+// is open only while ExtractArchive runs, so Dispose has nothing to release.
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace SevenZip
 {
-    public class SevenZipExtractor : SevenZipBase
+    public class SevenZipExtractor : SevenZipBase, System.IDisposable
     {
         private readonly string archiveFullName;
 
@@ -33,6 +34,10 @@ namespace SevenZip
                         input.CopyTo(output);
                 }
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

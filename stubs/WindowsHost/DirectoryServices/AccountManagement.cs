@@ -89,6 +89,9 @@ namespace System.DirectoryServices.AccountManagement
 
         internal bool IsMachine { get; private set; }
 
+        /// <summary>As on Windows, a principal found through a disposed context can no longer be read live or changed.</summary>
+        internal bool Disposed { get; private set; }
+
         /// <summary>False for an unknown user, a wrong password, a locked or a disabled account.</summary>
         public bool ValidateCredentials(string userName, string password)
         {
@@ -98,6 +101,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public void Dispose()
         {
+            Disposed = true;
         }
     }
 
@@ -236,9 +240,16 @@ namespace System.DirectoryServices.AccountManagement
             pending.Add(change);
         }
 
+        private void CheckContext()
+        {
+            if (context.Disposed)
+                throw new ObjectDisposedException("PrincipalContext");
+        }
+
         // SetPassword, ExpirePasswordNow, UnlockAccount: written at once for a saved account.
         private void Now(Action<HostUser> change)
         {
+            CheckContext();
             change(user);
             if (persisted)
                 HostState.Change(dir => change(Locate(dir)));
@@ -337,6 +348,7 @@ namespace System.DirectoryServices.AccountManagement
         /// <summary>The account's current state, as the directory holds it now.</summary>
         public bool IsAccountLockedOut()
         {
+            CheckContext();
             return persisted ? Locate(HostState.Read()).Locked : user.Locked;
         }
 
@@ -374,6 +386,7 @@ namespace System.DirectoryServices.AccountManagement
         /// <summary>Writes the changed properties; a new user is created (domain users under CN=Users).</summary>
         public override void Save()
         {
+            CheckContext();
             if (persisted)
             {
                 if (pending.Count > 0)

@@ -291,7 +291,7 @@ namespace System.DirectoryServices
         public string Path { get; private set; }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         private readonly List<SearchResult> results;
 
@@ -304,10 +304,14 @@ namespace System.DirectoryServices
         {
             return results.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>Answers the one filter and scope that the code sends: (objectCategory=organizationalUnit), Subtree.</summary>
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry searchRoot;
 
@@ -322,6 +326,10 @@ namespace System.DirectoryServices
         public SearchScope SearchScope { get; set; }
 
         public int PageSize { get; set; }
+
+        public void Dispose()
+        {
+        }
 
         public SearchResultCollection FindAll()
         {

@@ -91,9 +91,10 @@ namespace QuataTra.Controls
                 string errorMessage = null;
                 // Short-circuit order matters: the credential is saved only after the login check
                 // passes.
-                if (CheckMSOLAdminLogin(ref errorMessage) && CreateOrUpdateMSOLAdminAccount(ref errorMessage) && RunService != null)
+                if (CheckMSOLAdminLogin(ref errorMessage) && CreateOrUpdateMSOLAdminAccount(ref errorMessage))
                 {
-                    RunService(this, new EventArgs());
+                    if (RunService != null)
+                        RunService(this, new EventArgs());
                     return true;
                 }
                 ControllersFactory.Log.Save("A valid AzureAD/Office 365 admin account is required", MessageType.Error);
@@ -108,11 +109,8 @@ namespace QuataTra.Controls
 
         private void BtnAuthenticate_Click(object sender, RoutedEventArgs e)
         {
-            // Authenticate already raises RunService on success, so a click raises it twice.
-            if (this.Authenticate() && RunService != null)
-            {
-                RunService(this, new EventArgs());
-            }
+            // Authenticate raises RunService on success.
+            this.Authenticate();
         }
 
         /// <summary>
@@ -300,8 +298,8 @@ namespace QuataTra.Controls
 
         private void cmbDomain_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // SelectedItem is null when the selection is cleared, and this line then throws.
-            AuthenticationServices.CurrentMSOLDomain = cmbDomain.SelectedItem.ToString();
+            // SelectedItem is null when the selection is cleared, and the domain is then cleared too.
+            AuthenticationServices.CurrentMSOLDomain = cmbDomain.SelectedItem?.ToString();
         }
     }
 }

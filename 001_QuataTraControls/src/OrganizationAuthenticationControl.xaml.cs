@@ -153,24 +153,25 @@ namespace QuataTra.Controls
 				// id are used and the typed Agent Install Key is ignored.
 				if (Environment.GetCommandLineArgs().Count() > 1)
 				{ 
+                    ClientId = APIKeyDatastore.ClientId;
                     this.ApiKeys = this.ApiProvider.AuthorizeKeys(APIKeyDatastore.Keys.Key, 
                         APIKeyDatastore.Keys.Secret, passphrase, APIKeyDatastore.ClientId, ref errorMsg);
 				}
                 else if (TbxAgentKey.Text.Contains(':'))
                 {
                     // Expected form is key:secret:clientId:datacenter. For "k:s:42:dc:8443", key
-                    // is "k", secret is "s", ClientId is 42 and Datacenter becomes "dc:8443".
+                    // is "k", secret is "s", ClientId is 42 and Datacenter becomes "dc:8443": the
+                    // split stops at the fourth part, so the datacenter keeps all its colons.
                     // Fewer than four parts, or a non-numeric client id, throws and is reported
                     // through the catch block.
-                    string[] splitKeys = TbxAgentKey.Text.Split(':');
+                    string[] splitKeys = TbxAgentKey.Text.Split(new[] { ':' }, 4);
                     var secret = splitKeys[1];
                     var key = splitKeys[0];
                     ClientId = long.Parse(splitKeys[2]);
 
                     APIKeyDatastore.Datacenter = splitKeys[3];
 
-                    // With more than four parts, the last part is appended to the datacenter after
-                    // a colon.
+                    // The fourth part is the last one, so nothing is appended here.
                     if (APIKeyDatastore.Datacenter != splitKeys.LastOrDefault())
                     {
                         APIKeyDatastore.Datacenter = APIKeyDatastore.Datacenter + ':' + splitKeys.LastOrDefault();
@@ -256,6 +257,7 @@ namespace QuataTra.Controls
 		#region Events
 		private void BtnAuthenticate_Click(object sender, RoutedEventArgs e)
 		{
+			this.Authenticated = false;
 			if (Authenticate(true))
 			{
                 var eventArgs = new SetApiKeysCommandsArgs()

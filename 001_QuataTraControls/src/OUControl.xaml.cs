@@ -4,6 +4,8 @@ using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using QuataTra.Client.Database.Controllers;
+using QuataTra.Client.Database.Entities;
 using QuataTra.Common;
 
 namespace QuataTra.Controls
@@ -35,11 +37,11 @@ namespace QuataTra.Controls
 
         private void BtnProceed_Click(object sender, RoutedEventArgs e)
         {
-            RecordCheckedOrgUnits();
-            RunService?.Invoke(this, new EventArgs());
+            if (RecordCheckedOrgUnits())
+                RunService?.Invoke(this, new EventArgs());
         }
 
-        private void RecordCheckedOrgUnits()
+        private bool RecordCheckedOrgUnits()
         {
             var orgUnits = OUViewModel.GetCheckedItems(orgUnitTree);
             string appConfigFilename = Path.Combine(PelrevioDir, "pelrevio.exe");
@@ -59,6 +61,9 @@ namespace QuataTra.Controls
                 QuataTra.Common.AppConfig.UpdateAppSetting(appConfigFilename, "FilterByOrgUnits", "false", ref error);
                 QuataTra.Common.AppConfig.UpdateAppSetting(appConfigFilename, "OrgUnitFilter", "", ref error);
             }
+            if (error != null)
+                ControllersFactory.Log.Save(error, MessageType.Error);
+            return error == null;
         }
 
         public string PelrevioDir => new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName;

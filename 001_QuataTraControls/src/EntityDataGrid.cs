@@ -14,8 +14,8 @@ using QuataTra.Common;
 namespace QuataTra.Controls
 {
     /// <summary>
-    /// Grid that exposes the entity behind the selected row; rows are expected to come from an
-    /// EntityDataTable.
+    /// Grid that exposes the entity behind the selected row; rows come from a list of entities or
+    /// from an EntityDataTable.
     /// </summary>
     public class EntityDataGrid : DataGrid
     {
@@ -30,17 +30,15 @@ namespace QuataTra.Controls
                 Entity selectedEntity = null;
                 if (this.SelectedItems.Count > 0)
                 {
-                    // Assumes the selected item is a DataRowView over an EntityDataRow; any other
-                    // item type makes this cast throw.
-                    selectedEntity = ((this.SelectedItems[0] as DataRowView).Row as EntityDataRow).Entity;
+                    // The selected item is an entity, or a DataRowView over an EntityDataRow.
+                    selectedEntity = this.SelectedItems[0] as Entity ?? ((this.SelectedItems[0] as DataRowView).Row as EntityDataRow).Entity;
                 }
                 return selectedEntity;
             }
         }
 
         /// <summary>
-        /// Binds the raw list directly, so SelectedEntity only works if the items are DataRowViews,
-        /// not plain entities.
+        /// Binds the raw list directly, so SelectedEntity returns the selected entity itself.
         /// </summary>
         public void InitEntities<T>(System.Collections.Generic.IList<T> entities)
         {

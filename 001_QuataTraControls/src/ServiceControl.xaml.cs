@@ -96,11 +96,10 @@ namespace QuataTra.Controls
             }
             else
             {
-                // Field order is key, secret, client id, datacenter. A datacenter value that
-                // itself contains a colon is split across parts 3 and last. Only the last part is
-                // appended back, so with "k:s:7:host:443" the Datacenter becomes "host:443". A
-                // middle part in a longer string would be dropped.
-                string[] decodedKeys = authorizeKey.Split(':');
+                // Field order is key, secret, client id, datacenter. The split stops at the fourth
+                // part, so a datacenter value that itself contains colons stays whole: with
+                // "k:s:7:host:443" the Datacenter is "host:443", and the last part is part 3.
+                string[] decodedKeys = authorizeKey.Split(new[] { ':' }, 4);
                 string secret = decodedKeys[1];
                 string key = decodedKeys[0];
                 // long.Parse throws on a missing or non-numeric third part. Fewer than four parts
@@ -408,9 +407,7 @@ namespace QuataTra.Controls
                         {
                             // A vault save error is only logged. The services are running, so
                             // setup still reports success.
-                            SavePelrevioServiceAccount(ref errorMessage);
-                            
-                            if (!string.IsNullOrEmpty(errorMessage)) 
+                            if (!SavePelrevioServiceAccount(ref errorMessage)) 
                             {
                                 Logger.Current.InfoFormat("Domain Login={0}, Domain={1}", Login, Domain);
                                 Logger.Current.Error($"Unable to store Service Account on Pelrevio. Please add manually.");
@@ -445,6 +442,7 @@ namespace QuataTra.Controls
                     return false;
                 }
             }
+            Mouse.OverrideCursor = Cursors.Arrow;
             return false;
         }
 
@@ -646,9 +644,8 @@ namespace QuataTra.Controls
                                         {
                                             // Re-checks up to seven times in total (the counter
                                             // runs from 0 to 5 inclusive), sleeping 5 s after each
-                                            // check, about 30 s overall. The notice fires whenever
-                                            // the counter reaches 5, which includes the case where
-                                            // the last check succeeded.
+                                            // check, about 30 s overall. The notice fires only when
+                                            // the account is still not seen as a domain admin.
                                             int i = 0;
                                             userType = CheckServiceLogin();
                                             while (!userType.Contains(UserType.DomainAdmin) && i <= 5)
@@ -658,7 +655,7 @@ namespace QuataTra.Controls
                                                 Thread.Sleep(5000);
                                                 i++;
                                             }
-                                            if (i >= 5 && !IsCommandLine)
+                                            if (!userType.Contains(UserType.DomainAdmin) && !IsCommandLine)
                                             {
 
                                                 MessageBox.Show("The domain controller API has accepted the request.  While the user has been created, it may take a while to reflect the new permissions on this user.  Please try again in 10 mins.");
@@ -738,10 +735,9 @@ namespace QuataTra.Controls
             {
                 listOfCredentials = null;
             }
-            // A message containing the code 69 means the vault already holds an identical
-            // credential, and that is treated as success. The check is a substring match on the
-            // message text. A null result or message would throw here.
-            if (result.Success || result.Message.Contains(NoUpdateOnIdenticalCredentialErrorCode.ToString())) 
+            // The code 69 means the vault already holds an identical credential, and that is
+            // treated as success. A null result would throw here.
+            if (result.Success || result.Code == NoUpdateOnIdenticalCredentialErrorCode) 
                 {
                     return true;
                 }

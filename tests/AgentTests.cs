@@ -207,6 +207,22 @@ namespace QuataTra.Tests
         }
 
         [Fact]
+        public void ACredentialTheServerNoLongerReturnsLeavesTheCheckList()
+        {
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"), Cred(1002, "admin", "Adm1n-Pass", "1"));
+            vault.StoreKeys("example.local");
+            agent.OnStart(new string[0]);
+            WaitFor(() => Flag(1002) != null);
+            agent.OnStop();
+            Assert.True(CredentialCheck.GlobalCheckList.ContainsKey("1002"));
+
+            Credentials(Cred(1001, "jdoe", "Winter-2024", "1"));
+            CredentialCheck.Run(PasswordIntegration.REPORT_MISMATCHES);
+
+            Assert.Equal(new[] { true, false }, new[] { "1001", "1002" }.Select(CredentialCheck.GlobalCheckList.ContainsKey));
+        }
+
+        [Fact]
         public void UpdateCycleSetsTheVaultPasswordCreatesMissingUsersDisablesRetiredOnesAndEnsuresUnlocked()
         {
             Settings("true", "AlwaysDisableUserAccounts", "AlwaysUnlockAccounts", "CreateMissingUsersWithPasswordUpdate");

@@ -219,7 +219,7 @@ namespace GarbeVio
                                 // expiry and the password expiry is reported. This keeps
                                 // Date_password_expires as the first date on which the credential
                                 // stops working.
-                                if (!passwordExpire.HasValue || (accountExpire < DateTime.Parse(passwordItem.Date_password_expires)))
+                                if (passwordItem.Date_password_expires == null || (accountExpire < DateTime.Parse(passwordItem.Date_password_expires)))
                                     passwordItem.Date_password_expires = accountExpire.Value.ToString("yyyy-MM-dd HH:mm:ss");
 
                                 // An expired account is flagged and skipped before the logon test.

@@ -27,11 +27,11 @@ namespace GarbeVio
         {
             get
             {
-                // A missing setting or an unparseable one both give 120. TryParse writes 0 to the
-                // out value on failure, so a non-numeric string yields 0, not 120.
+                // A missing setting or an unparseable one both give 120.
                 string strSecondaryAgentCheckSeconds = (ConfigurationManager.AppSettings["SecondaryAgentCheckSeconds"] == null) ? "120" : ConfigurationManager.AppSettings["SecondaryAgentCheckSeconds"].ToString();
                 int intSecondaryAgentCheckSeconds = 120;
-                int.TryParse(strSecondaryAgentCheckSeconds, out intSecondaryAgentCheckSeconds);
+                if (!int.TryParse(strSecondaryAgentCheckSeconds, out intSecondaryAgentCheckSeconds))
+                    intSecondaryAgentCheckSeconds = 120;
 
                 return intSecondaryAgentCheckSeconds;
             }
@@ -89,9 +89,9 @@ namespace GarbeVio
                 }
                 SecondaryAgentInstallLogger.Info("Finished install of secondary domain controllers.");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                SecondaryAgentInstallLogger.Info("Error while install secondary agents, contact you IT provider.");
+                SecondaryAgentInstallLogger.Info("Error while install secondary agents, contact you IT provider. " + ex);
             }
         }
         public static void UpdateCurrentSecondaryAgents(bool isMassAgentUpdate = false)
@@ -138,9 +138,9 @@ namespace GarbeVio
                 }
                 SecondaryAgentInstallLogger.Info("Finished update of secondary domain controllers.");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                SecondaryAgentInstallLogger.Info("Error while update secondary agents, contact you IT provider.");
+                SecondaryAgentInstallLogger.Info("Error while update secondary agents, contact you IT provider. " + ex);
             }
         }
 
@@ -296,10 +296,12 @@ namespace GarbeVio
             SecondaryAgentInstallLogger.Info("Using MSI: " + cmdArgs.MSILocation);
             
             process.Start();
-            // Stderr is read only after exit. If the child fills the redirected stderr or stdout
-            // pipe, it can block and WaitForExit never returns.
-            process.WaitForExit();
+            // Stdout is drained in the background and stderr is read to its end before the wait,
+            // so the child never blocks on a full pipe.
+            process.BeginOutputReadLine();
             string error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            process.Dispose();
             error = error.Trim('\r', '\n', ' ');
             // Anything written to stderr counts as an unclean exit, regardless of exit code.
             bool safeQuit = !(!String.IsNullOrEmpty(error));
@@ -419,6 +421,7 @@ namespace GarbeVio
             error = error.Trim('\r', '\n', ' ');
             // A clean result requires the process to start, print no stderr, and exit with code 0.
             bool success = result && !(!String.IsNullOrEmpty(error)) && process.ExitCode == 0;
+            process.Dispose();
 
             return success;
         }
@@ -444,6 +447,7 @@ namespace GarbeVio
             error = error.Trim('\r', '\n', ' ');
 
             bool success = result && !(!String.IsNullOrEmpty(error)) && process.ExitCode == 0;
+            process.Dispose();
             return success;
         }
         public static List<DomainControllerInfo> GetDomainControllerInfos()
@@ -455,10 +459,10 @@ namespace GarbeVio
             {
                 foreach (DomainController domainController in domain.DomainControllers)
                 {
-                    // rootDSE and dnsHostname are read for each controller but never used, and the
-                    // entry is not disposed.
+                    // rootDSE and dnsHostname are read for each controller but never used.
                     System.DirectoryServices.DirectoryEntry rootDSE = new System.DirectoryServices.DirectoryEntry("LDAP://rootDSE");
                     string dnsHostname = rootDSE.Properties["dnsHostname"].Value.ToString();
+                    rootDSE.Dispose();
                     // IPv4-mapped IPv6 addresses are dropped so the same host is not tried twice
                     // over one IPv4 address.
                     var ipaddresses = GetLocalIPs(domainController.Name).Where(x => !x.IsIPv4MappedToIPv6).ToList();

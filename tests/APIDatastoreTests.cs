@@ -22,8 +22,9 @@ namespace QuataTra.Tests
                 Assert.Equal(new object[] { 101L, "Example Client", TestHost.Key, TestHost.Secret, TestHost.Phrase },
                     new object[] { read.Client_Id, read.Client_Name, read.Key, read.Secret, read.EncryptedPassphrase });
 
+                // Nothing to write leaves the stored keys as they are.
                 Assert.False(APIDatastore.PersistNewAPIKeys(null));
-                Assert.False(APIDatastore.IsAPIKeyPersisted);
+                Assert.True(APIDatastore.IsAPIKeyPersisted);
             }
             finally
             {

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace QuataTra.Tests
@@ -122,6 +123,8 @@ namespace QuataTra.Tests
             list["1002"].UpdateFlag = StatusFlag.PASSWORD_MISMATCH;
             list["1002"].FlagNote = "Differs from example.local";
             list["1002"].Date_ad_check = "1736154000";
+            // A credential without a username goes along as well.
+            list["1001"].Username = null;
             foreach (APICredential credential in list.Values)
                 credential.Dispose();
             string errorMsg = null;
@@ -157,6 +160,13 @@ namespace QuataTra.Tests
             Assert.Equal("Sql-Pass-2", (string)vault.Credential(created.Credential.Id)["password"]);
             Assert.Equal(9, vault.State()["credentials"].Count());
             Assert.Equal(2, vault.State()["tokens"].Count());
+
+            // Keys handed in keep their stale token: one re-authorization, then the refusal comes back.
+            var save = Task.Run(() => api.SavePassword_v2(credential, Secure.GetSecureString("Sql-Pass-3"), APIKeyDatastore.Keys.EncryptedPassphrase, ADSyncFlag.UpdateAD, null, new APIKeys() { AccessToken = "STALE" }));
+            Assert.True(save.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(1007, save.Result.Code);
+            Assert.Equal(3, vault.State()["tokens"].Count());
+            Assert.Equal("Sql-Pass-2", (string)vault.Credential(created.Credential.Id)["password"]);
         }
 
         [Fact]

@@ -87,8 +87,8 @@ namespace QuataTra.Client
             get
             {
                 // Any username containing "@" reads as true even after the setter stores false; a
-                // null Username throws here.
-                return this.Username.Contains("@") || this.isAzure;
+                // null Username reads as no "@".
+                return (this.Username != null && this.Username.Contains("@")) || this.isAzure;
             }
             set
             {

@@ -86,11 +86,11 @@ namespace QuataTra.Client
             {
                 Logger.Current.InfoFormat("Persisting API keys...");
                 var path = AppDomain.CurrentDomain.BaseDirectory + "Api.nfo";
-                // The writer opens the file before apiKey is checked, so the null path still
-                // leaves a file behind.
-                using (StreamWriter sw = new StreamWriter(path))
+                // apiKey is checked before the writer opens the file, so a null apiKey or Key
+                // leaves an existing file as it is.
+                if(apiKey != null && apiKey.Key != null)
                 {
-                    if(apiKey != null && apiKey.Key != null)
+                    using (StreamWriter sw = new StreamWriter(path))
                     {
                         AESClientEncryptor encryptor = new AESClientEncryptor();
                         sw.WriteLine(encryptor.Encrypt(apiKey.Client_Id.ToString()));
@@ -100,8 +100,8 @@ namespace QuataTra.Client
                         sw.WriteLine(encryptor.Encrypt(apiKey.EncryptedPassphrase));
                         return true;
                     }
-                    return false;
                 }
+                return false;
             }
             catch (Exception ex)
             {

@@ -248,13 +248,13 @@ namespace QuataTra.Client
 
                 // Refresh_Token updates the stored keys first, so ValidateTokens checks the
                 // refreshed values, not the ones seen above.
-                bool success = ValidateTokens(APIKeyDatastore.Keys.RefreshToken, APIKeyDatastore.Keys.AccessToken, APIKeyDatastore.Keys.TokenExpires, ref errorMsg) && auth.Success;
+                bool success = ValidateTokens(APIKeyDatastore.Keys.RefreshToken, APIKeyDatastore.Keys.AccessToken, APIKeyDatastore.Keys.TokenExpires, ref errorMsg) && auth?.Success == true;
 
                 if (!success)
                 {
                     // auth.Message is appended after any messages ValidateTokens already added to
                     // errorMsg.
-                    errorMsg += auth.Message;
+                    errorMsg += auth?.Message;
                 }
 
                 return success;
@@ -771,8 +771,9 @@ namespace QuataTra.Client
         /// <param name="newPassword">String containing the new Active Directory password.</param>
         /// <param name="phrase">the encrypted passphrase that is sent along with the request</param>
         /// <param name="adFlag">The status of the attempted password change. Success or failure, etc.</param>
+        /// <param name="reauthorized">True on the one repeat after a re-authorization.</param>
         /// <returns></returns>
-        public APIV2PasswordSaveReturn SavePassword_v2(APICredential apiPassword, SecureString newPassword, string phrase, ADSyncFlag syncFlag, string domainName, APIKeys apiKeys = null)
+        public APIV2PasswordSaveReturn SavePassword_v2(APICredential apiPassword, SecureString newPassword, string phrase, ADSyncFlag syncFlag, string domainName, APIKeys apiKeys = null, bool reauthorized = false)
         {
             try
             {
@@ -843,14 +844,14 @@ namespace QuataTra.Client
                 if (!result.Success)
                 {
                     // On an invalid-token or bad-passphrase reply, the client is re-authorized. If
-                    // that succeeds, the whole save is repeated through this same method,
+                    // that succeeds, the whole save is repeated once through this same method,
                     // including the token check and the same reply handling. If re-authorization
-                    // fails, the original failed result is returned.
-                    if (result.Code == 1007 || result.Message == "Invalid Token" || result.Message.Contains("Your passphrase seems to be invalid"))
+                    // fails, or the repeat is refused again, the failed result is returned.
+                    if (!reauthorized && (result.Code == 1007 || result.Message == "Invalid Token" || result.Message?.Contains("Your passphrase seems to be invalid") == true))
                     {
                         Logger.Current.Info("Invalid token. Requesting a new one...");
-                        if (Authorize(ref errorMsg).Success)
-                            return this.SavePassword_v2(apiPassword, newPassword, phrase, syncFlag, domainName, apiKeys);
+                        if (Authorize(ref errorMsg)?.Success == true)
+                            return this.SavePassword_v2(apiPassword, newPassword, phrase, syncFlag, domainName, apiKeys, true);
                         else return result;
 
                     }
@@ -1567,14 +1568,15 @@ namespace QuataTra.Client
             // Write buffering is off, so ContentLength must equal exactly the bytes written:
             // header, file and trailer. Any mismatch fails the request.
             myReq.ContentLength = headb.Length + fileData.Length + tailb.Length;
-            Stream requestStream = myReq.GetRequestStream();
-            requestStream.Write(headb, 0, headb.Length);
+            using (Stream requestStream = myReq.GetRequestStream())
+            {
+                requestStream.Write(headb, 0, headb.Length);
 
-            // Write the file
-            requestStream.Write(fileData, 0, fileData.Length);
+                // Write the file
+                requestStream.Write(fileData, 0, fileData.Length);
 
-            requestStream.Write(tailb, 0, tailb.Length);
-            requestStream.Close();
+                requestStream.Write(tailb, 0, tailb.Length);
+            }
 
             string responseFromServer = null;
 
@@ -1619,9 +1621,8 @@ namespace QuataTra.Client
             // written because buffering is off.
             byte[] postBytes = Encoding.UTF8.GetBytes(postData);
             myReq.ContentLength = postBytes.Length;
-            Stream requestStream = myReq.GetRequestStream();
-            requestStream.Write(postBytes, 0, postBytes.Length);
-            requestStream.Close();
+            using (Stream requestStream = myReq.GetRequestStream())
+                requestStream.Write(postBytes, 0, postBytes.Length);
 
             using (WebResponse response = myReq.GetResponse())
             using (Stream respStream = response.GetResponseStream())

@@ -126,6 +126,12 @@ namespace QuataTra.Tests
                 new[] { loaded.Email, loaded.Password, loaded.Passphrase, loaded.NewKey, loaded.Secret, loaded.Domain });
             Assert.Equal(server.Id, loaded.Server.Id);
 
+            // With its server deleted the entry cannot be written back, and the caller is told.
+            ControllersFactory.Server.DeleteElement(server.Id);
+            var orphan = ControllersFactory.OrganizationAuthentication.GetElement(auth.Id);
+            Assert.Null(orphan.Server);
+            Assert.Throws<NullReferenceException>(() => ControllersFactory.OrganizationAuthentication.Save(orphan));
+
             ControllersFactory.OrganizationAuthentication.DeleteElement(auth.Id);
             Assert.Empty(ControllersFactory.OrganizationAuthentication.Load());
         }

@@ -106,7 +106,7 @@ namespace QuataTra.Client.Database.Controllers
                         using (var command = cn.CreateCommand())
                         {
                             command.CommandText = @"SELECT name FROM sqlite_master WHERE type = 'table'";
-                            command.ExecuteReader();
+                            command.ExecuteReader().Dispose();
                         }
                     }
                     catch

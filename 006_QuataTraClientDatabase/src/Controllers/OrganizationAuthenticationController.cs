@@ -130,6 +130,7 @@ namespace QuataTra.Client.Database.Controllers
             catch (Exception ex)
             {
                 Logger.Current.Error("Save errors " + Table + " ", ex);
+                throw;
             }
         }
 

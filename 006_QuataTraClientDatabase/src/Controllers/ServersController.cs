@@ -188,6 +188,7 @@ namespace QuataTra.Client.Database.Controllers
             catch (Exception ex)
             {
                 Logger.Current.Error("Save errors " + Table + " ", ex);
+                throw;
             }
         }
 

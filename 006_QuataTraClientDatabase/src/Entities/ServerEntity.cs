@@ -1,3 +1,7 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
 namespace QuataTra.Client.Database.Entities
 {
     /// <summary>
@@ -42,9 +46,12 @@ namespace QuataTra.Client.Database.Entities
         public void CreateHash()
         {
             string hashFormat = "{0}{1}{2}";
-            // string.GetHashCode is not guaranteed stable across processes or framework builds, so
-            // stored hashes may not match hashes computed later.
-            this.Hash = string.Format(hashFormat, this.Name, this.State, this.Domain).GetHashCode();
+            // The first four bytes of the text's SHA-256, the same in every process and framework
+            // build, so stored hashes match hashes computed later.
+            using (SHA256 sha = SHA256.Create())
+            {
+                this.Hash = BitConverter.ToInt32(sha.ComputeHash(Encoding.UTF8.GetBytes(string.Format(hashFormat, this.Name, this.State, this.Domain))), 0);
+            }
         }
 
         // Display name

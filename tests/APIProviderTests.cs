@@ -142,7 +142,7 @@ namespace QuataTra.Tests
         }
 
         [Fact]
-        public void SavePasswordV2CreatesThenPatchesAndReauthorizesOnAnInvalidToken()
+        public async Task SavePasswordV2CreatesThenPatchesAndReauthorizesOnAnInvalidToken()
         {
             Authorize();
             var credential = new APICredential() { Username = "svcsql", Description = "SQL service", Credential_name = "Windows User", Client_id = 101 };
@@ -163,8 +163,8 @@ namespace QuataTra.Tests
 
             // Keys handed in keep their stale token: one re-authorization, then the refusal comes back.
             var save = Task.Run(() => api.SavePassword_v2(credential, Secure.GetSecureString("Sql-Pass-3"), APIKeyDatastore.Keys.EncryptedPassphrase, ADSyncFlag.UpdateAD, null, new APIKeys() { AccessToken = "STALE" }));
-            Assert.True(save.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Equal(1007, save.Result.Code);
+            Assert.Same(save, await Task.WhenAny(save, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Equal(1007, (await save).Code);
             Assert.Equal(3, vault.State()["tokens"].Count());
             Assert.Equal("Sql-Pass-2", (string)vault.Credential(created.Credential.Id)["password"]);
         }

@@ -187,6 +187,39 @@ namespace QuataTra.Tests
         }
 
         [Fact]
+        public void AnUpdateRecordsTheVersionOfTheDownloadedAgent()
+        {
+            // The release's agent is the recording service, 2.1.0.0; the installed one is older.
+            Directory.CreateDirectory(Path.Combine(install.Host, "release", "Pelrevio"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestService.exe"), Path.Combine(install.Host, "release", "Pelrevio", "pelrevio.exe"));
+            Publish(new Version(9, 1, 0, 0), "Pelrevio/release.txt");
+            Start("Pelrevio", "PelrevioUpdater");
+
+            Assert.True(ServiceHelper.SendServiceMessage("PelrevioUpdater", Commands.ForceFileUpdateWithDelay));
+
+            string log = PelrevioInstall.WaitFor(install.UpdaterLog, "Sending message to SyncAgent", 60);
+            Assert.Equal(new Version(2, 1, 0, 0), install.AgentVersion);
+            Assert.Contains("Applying update version 2.1.0.0", log);
+            Assert.Contains("Attempting to update registry with version 2.1.0.0", log);
+        }
+
+        [Fact]
+        public void AnUpdateWhoseFilesCannotBeCopiedIsNotReportedAsApplied()
+        {
+            // Folders stand where the release's file goes (Mono copies a file into a folder of the
+            // target's name, and fails where that holds a folder of the file's name): every copy fails.
+            Directory.CreateDirectory(Path.Combine(install.Dir, "release.txt", "release.txt"));
+            Publish(new Version(9, 1, 0, 0), "Pelrevio/release.txt", "Updater/release.txt");
+            Start("Pelrevio", "PelrevioUpdater");
+
+            // The first check runs a minute after the start; the nine copy attempts take almost four more.
+            string log = PelrevioInstall.WaitFor(install.UpdaterLog, "Waiting for next version check cycle", 420);
+            Assert.Equal(9, log.Split('\n').Count(x => x.Contains("Attempting to update the service again")));
+            Assert.DoesNotContain("Sending message to SyncAgent", log);
+            Assert.Equal(ServiceControllerStatus.Running, ServiceHelper.GetServiceStatus("Pelrevio"));
+        }
+
+        [Fact]
         public void ForcedUpdateAppliesTheCurrentVersionThenTheTimedCheckOnlyLogs()
         {
             Publish(install.AgentVersion, "Pelrevio/release.txt");

@@ -258,6 +258,7 @@ namespace GarbeVioUpdater
             catch(Exception ex)
             {
                 QuataTra.Common.Logger.Current.ErrorFormat("An error occured cleaning folder {0}. {1}", path, ex.ToString());
+                throw;
             }
         }
 
@@ -268,10 +269,15 @@ namespace GarbeVioUpdater
             {
                 QuataTra.Common.Logger.Current.InfoFormat("Applying update version {0} to pelrevio. Stopping pelrevio service...", newVersion);
                 int loopCount = 0;
-                while(!ServiceHelper.StopService("Pelrevio") && loopCount <= 5)
+                bool stopped;
+                while(!(stopped = ServiceHelper.StopService("Pelrevio")) && loopCount <= 5)
                 {                    
                     Thread.Sleep(30000);
                     loopCount++;
+                }
+                if (!stopped)
+                {
+                    return false;
                 }
                 KillRelatedProcess("PelrevioAgentConfigUtility");
 
@@ -303,7 +309,7 @@ namespace GarbeVioUpdater
                         loopCount++;
                     }
                 }
-                return ServiceHelper.StartService("Pelrevio");
+                return ServiceHelper.StartService("Pelrevio") && done;
             }
             catch (Exception ex)
             {
@@ -323,7 +329,10 @@ namespace GarbeVioUpdater
                
                 foreach ( Process process in runningProcess )
                 {        
-                    process.Kill();                    
+                    using (process)
+                    {
+                        process.Kill();
+                    }
                 }
                  
             }

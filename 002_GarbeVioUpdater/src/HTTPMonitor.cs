@@ -43,7 +43,8 @@ namespace GarbeVioUpdater
                 }
                 
                 agent.BackupPelrevioFiles();
-                if (ApplyPelrevioUpdates(agent.PelrevioVersion))
+                string newAgentPath = TargetTempDirPelrevio + "pelrevio.exe";
+                if (ApplyPelrevioUpdates(File.Exists(newAgentPath) ? new Version(FileVersionInfo.GetVersionInfo(newAgentPath).FileVersion) : agent.PelrevioVersion))
                 {
                     QuataTra.Common.Logger.Current.InfoFormat("Sending message to SyncAgent to apply updates on this service...");
                     ServiceHelper.SendServiceMessage("Pelrevio", QuataTraServices.ServiceCommands.FileUpdate);
@@ -210,7 +211,7 @@ namespace GarbeVioUpdater
                 QuataTra.Common.Logger.Current.InfoFormat("Checking latest version {0} of agent against server...", currentVersion);
 
                 var agentUpdate = DefaultAPIProvider.CheckAgentUpdate(currentVersion.ToString(), forceUpdate);
-                if (agentUpdate != null)
+                if (agentUpdate != null && !string.IsNullOrEmpty(agentUpdate.URL))
                 {
                     ResponseFileInfo file = GetNewAgentFile(agentUpdate.URL);
                     if (file != null && !string.IsNullOrEmpty(file.Name) && file.Content != null)
@@ -292,6 +293,7 @@ namespace GarbeVioUpdater
             catch(Exception ex)
             {
                 QuataTra.Common.Logger.Current.ErrorFormat("An error occured cleaning folder {0}. {1}", path, ex.ToString());
+                throw;
             }
         }
 
@@ -303,10 +305,15 @@ namespace GarbeVioUpdater
             {
                 QuataTra.Common.Logger.Current.InfoFormat("Applying update version {0} to pelrevio. Stopping pelrevio service...", newVersion);
                 int loopCount = 0;
-                while(!ServiceHelper.StopService("Pelrevio") && loopCount <= 5)
+                bool stopped;
+                while(!(stopped = ServiceHelper.StopService("Pelrevio")) && loopCount <= 5)
                 {                    
                     Thread.Sleep(30000);
                     loopCount++;
+                }
+                if (!stopped)
+                {
+                    return false;
                 }
                 KillRelatedProcess("PelrevioAgentConfigUtility");
 
@@ -337,7 +344,7 @@ namespace GarbeVioUpdater
                         loopCount++;
                     }
                 }
-                return ServiceHelper.StartService("Pelrevio");
+                return ServiceHelper.StartService("Pelrevio") && done;
             }
             catch (Exception ex)
             {
@@ -358,7 +365,10 @@ namespace GarbeVioUpdater
                
                 foreach ( Process process in runningProcess )
                 {        
-                    process.Kill();                    
+                    using (process)
+                    {
+                        process.Kill();
+                    }
                 }
                  
             }
@@ -414,6 +424,7 @@ namespace GarbeVioUpdater
             }
             catch(Exception ex)
             {
+                QuataTra.Common.Logger.Current.ErrorFormat("An error occured downloading the agent update. {0}", ex.ToString());
                 return null;
             }
 

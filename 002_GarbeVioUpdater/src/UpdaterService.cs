@@ -128,8 +128,7 @@ namespace GarbeVioUpdater
             {
                 string pollMins = (ConfigurationManager.AppSettings["HTTPPollIntervalMinutes"] == null ? "60" : ConfigurationManager.AppSettings["HTTPPollIntervalMinutes"].ToString());
                 int mins = 60;
-                int.TryParse(pollMins, out mins);
-                return mins;
+                return int.TryParse(pollMins, out mins) ? mins : 60;
             }
         }
 

@@ -171,12 +171,6 @@ namespace QuataTra.Controls
 
                     APIKeyDatastore.Datacenter = splitKeys[3];
 
-                    // The fourth part is the last one, so nothing is appended here.
-                    if (APIKeyDatastore.Datacenter != splitKeys.LastOrDefault())
-                    {
-                        APIKeyDatastore.Datacenter = APIKeyDatastore.Datacenter + ':' + splitKeys.LastOrDefault();
-                    }
-
                     this.ApiKeys = this.ApiProvider.AuthorizeKeys(key, secret, passphrase, long.Parse(splitKeys[2]), ref errorMsg);
                 }
                 else

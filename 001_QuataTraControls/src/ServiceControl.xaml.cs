@@ -98,7 +98,7 @@ namespace QuataTra.Controls
             {
                 // Field order is key, secret, client id, datacenter. The split stops at the fourth
                 // part, so a datacenter value that itself contains colons stays whole: with
-                // "k:s:7:host:443" the Datacenter is "host:443", and the last part is part 3.
+                // "k:s:7:host:443" the Datacenter is "host:443".
                 string[] decodedKeys = authorizeKey.Split(new[] { ':' }, 4);
                 string secret = decodedKeys[1];
                 string key = decodedKeys[0];
@@ -106,11 +106,6 @@ namespace QuataTra.Controls
                 // throws IndexOutOfRangeException.
                 ClientId = long.Parse(decodedKeys[2]);
                 APIKeyDatastore.Datacenter = decodedKeys[3];
-
-                if (APIKeyDatastore.Datacenter != decodedKeys.LastOrDefault())
-                {
-                    APIKeyDatastore.Datacenter += ":" + decodedKeys.LastOrDefault();
-                }
 
                 this.ApiKeys = api.AuthorizeKeys(key, secret, shortDc, long.Parse(decodedKeys[2]), ref errorMsg);
             }

@@ -249,7 +249,7 @@ namespace QuataTra.Controls
                 return StartSecondaryAgentServices();
             }
             Mouse.OverrideCursor = Cursors.Wait;
-            if (!IsDomainAdminEntered()) 
+            if (!AreCredentialsEntered()) 
             {
                 Mouse.OverrideCursor = Cursors.Arrow;
                 return false;
@@ -441,7 +441,7 @@ namespace QuataTra.Controls
             return false;
         }
 
-        private bool IsDomainAdminEntered()
+        private bool AreCredentialsEntered()
         {
             if (string.IsNullOrEmpty(Login))
             {
@@ -468,7 +468,7 @@ namespace QuataTra.Controls
         /// </summary>
         private void BtnGenerateSecondaryCommmand_Click(object sender, RoutedEventArgs e)
         {
-            if (!IsDomainAdminEntered())
+            if (!AreCredentialsEntered())
             {
                 return;
             }

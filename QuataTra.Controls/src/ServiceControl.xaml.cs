@@ -84,15 +84,15 @@ namespace QuataTra.Controls
             string errorMsg = null;
             string authorizeKey = GetAPIKeysFromArgs();
             // Quotation marks arrive encoded as a placeholder token so they survive command-line
-            // quoting. Both the short datacenter and the key string are restored before use.
-            string shortDc = CmdArgs.GetArgument(CmdArgs.ArgKey.ORGKEY).Replace("~QuotationMarkReplacement~", "\"");
+            // quoting. Both the org key and the key string are restored before use.
+            string orgKey = CmdArgs.GetArgument(CmdArgs.ArgKey.ORGKEY).Replace("~QuotationMarkReplacement~", "\"");
             authorizeKey = authorizeKey.Replace("~QuotationMarkReplacement~", "\"");
 
             APIProvider api = new APIProvider(null);
             if (ServiceSettings.IsPrimaryAgent == false)
             {
                 APIKeyDatastore.FromString(authorizeKey);
-                this.ApiKeys = api.AuthorizeKeys(APIKeyDatastore.Keys.Key, APIKeyDatastore.Keys.Secret, shortDc, APIKeyDatastore.ClientId, ref errorMsg);
+                this.ApiKeys = api.AuthorizeKeys(APIKeyDatastore.Keys.Key, APIKeyDatastore.Keys.Secret, orgKey, APIKeyDatastore.ClientId, ref errorMsg);
             }
             else
             {
@@ -107,7 +107,7 @@ namespace QuataTra.Controls
                 ClientId = long.Parse(decodedKeys[2]);
                 APIKeyDatastore.Datacenter = decodedKeys[3];
 
-                this.ApiKeys = api.AuthorizeKeys(key, secret, shortDc, long.Parse(decodedKeys[2]), ref errorMsg);
+                this.ApiKeys = api.AuthorizeKeys(key, secret, orgKey, long.Parse(decodedKeys[2]), ref errorMsg);
             }
 
             // These come from APIKeyDatastore on both branches. On the primary branch, that

@@ -201,8 +201,8 @@ namespace QuataTra.Controls
             try
             {
                 bool primaryStart = ServiceHelper.ChangeStartMode("Pelrevio", System.ServiceProcess.ServiceStartMode.Automatic);
-                bool interAgentStart = ServiceHelper.ChangeStartMode("PelrevioUpdater", System.ServiceProcess.ServiceStartMode.Automatic);
-                if (primaryStart && interAgentStart)
+                bool updaterStart = ServiceHelper.ChangeStartMode("PelrevioUpdater", System.ServiceProcess.ServiceStartMode.Automatic);
+                if (primaryStart && updaterStart)
                 {
                     // SharedKey is set only by the command-line secondary path. Without it the
                     // service starts with no arguments.
@@ -210,8 +210,8 @@ namespace QuataTra.Controls
                         ServiceHelper.StartService("Pelrevio", new string[] { SharedKey }) : 
                         ServiceHelper.StartService("Pelrevio"));
                     
-                    bool interAgentServiceStarted = ServiceHelper.StartService("PelrevioUpdater");
-                    if (primaryServiceStarted == false || interAgentServiceStarted == false)
+                    bool updaterServiceStarted = ServiceHelper.StartService("PelrevioUpdater");
+                    if (primaryServiceStarted == false || updaterServiceStarted == false)
                     {
                         ControllersFactory.Log.Save("Unable to start the services", MessageType.Error);
                         Logger.Current.Warn("Unable able to Automatically start the Pelrevio Service and Updater Service. Please manually set start to Automatic and start the services.");
@@ -301,7 +301,7 @@ namespace QuataTra.Controls
                         // checked. A later failure can therefore leave the services holding the
                         // new account but disabled.
                         bool isPelrevioApplied = user.ChangeServiceCredentials("Pelrevio");
-                        bool isInterAgentApplied = user.ChangeServiceCredentials("PelrevioUpdater");
+                        bool isUpdaterApplied = user.ChangeServiceCredentials("PelrevioUpdater");
                         bool userHasLogonAsAService = user.CheckUserLogonAsAService();
                         if (!userHasLogonAsAService)
                         {
@@ -377,13 +377,13 @@ namespace QuataTra.Controls
                         // The updater is only reached once the main service has started. Its
                         // failure disables the updater and returns false, while the main service
                         // is left running.
-                        if (isInterAgentApplied & userHasLogonAsAService)
+                        if (isUpdaterApplied & userHasLogonAsAService)
                         {
-                            isInterAgentApplied = ServiceHelper.StartService("PelrevioUpdater");
+                            isUpdaterApplied = ServiceHelper.StartService("PelrevioUpdater");
                         }
                         else
                         {
-                            isInterAgentApplied = ServiceHelper.ChangeStartMode("PelrevioUpdater", ServiceStartMode.Disabled);
+                            isUpdaterApplied = ServiceHelper.ChangeStartMode("PelrevioUpdater", ServiceStartMode.Disabled);
                             if (!userHasLogonAsAService)
                             {
                                 string message = $"Cannot start the updater service.  Please confirm your account has \"Log on as a service\" rights on this server.";
@@ -398,7 +398,7 @@ namespace QuataTra.Controls
                             return false;
                         }
 
-                        if (isPelrevioApplied && isInterAgentApplied && userHasLogonAsAService)
+                        if (isPelrevioApplied && isUpdaterApplied && userHasLogonAsAService)
                         {
                             // A vault save error is only logged. The services are running, so
                             // setup still reports success.

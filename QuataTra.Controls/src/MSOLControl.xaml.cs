@@ -114,9 +114,9 @@ namespace QuataTra.Controls
         }
 
         /// <summary>
-        /// Raises Back, not a service start, despite its name.
+        /// Raises Back.
         /// </summary>
-        private void OnStartService()
+        private void OnBack()
         {
             if (Back != null)
             {
@@ -132,7 +132,7 @@ namespace QuataTra.Controls
 
         private void BtnBack_Click(object sender, RoutedEventArgs e)
         {
-            this.OnStartService();
+            this.OnBack();
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

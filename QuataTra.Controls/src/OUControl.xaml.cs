@@ -71,7 +71,7 @@ namespace QuataTra.Controls
         /// <summary>
         /// Hooked event to pass up to the host
         /// </summary>
-        private void OnStartService()
+        private void OnBack()
         {
             // Raises Back, not RunService; BtnBack_Click routes through here.
             Back?.Invoke(this, new EventArgs());
@@ -113,7 +113,7 @@ namespace QuataTra.Controls
 
         private void BtnBack_Click(object sender, RoutedEventArgs e)
         {
-            OnStartService();
+            OnBack();
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

@@ -278,7 +278,7 @@ namespace QuataTra.Controls
         /// <summary>
         /// Closes the window that hosts this control, not just the control.
         /// </summary>
-        private void BtnClear_Click(object sender, RoutedEventArgs e)
+        private void BtnClose_Click(object sender, RoutedEventArgs e)
         {
             var window = Window.GetWindow(this) as Window;
 
@@ -312,7 +312,7 @@ namespace QuataTra.Controls
         public void HideButtons()
 		{
 			BtnAuthenticate.Visibility = Visibility.Collapsed;
-			BtnClear.Visibility = Visibility.Collapsed;
+			BtnClose.Visibility = Visibility.Collapsed;
 		}
 
 		private void UserControl_Loaded(object sender, RoutedEventArgs e)

@@ -25,7 +25,6 @@ namespace QuataTra.Controls
         public MSOLControl()
         {
             InitializeComponent();
-            string[] args = Environment.GetCommandLineArgs();
             IsVisibleChanged += new DependencyPropertyChangedEventHandler(Control_IsVisibleChanged);
         }
 

@@ -225,8 +225,7 @@ namespace QuataTra.Controls
 				throw new Exception("Client not selected.");
 			}
 
-			var apiKeys = (APIKeys) null;
-			return apiKeys;
+			return null;
 		}
 
 		#region Methods
@@ -280,7 +279,7 @@ namespace QuataTra.Controls
         /// </summary>
         private void BtnClose_Click(object sender, RoutedEventArgs e)
         {
-            var window = Window.GetWindow(this) as Window;
+            var window = Window.GetWindow(this);
 
             window.Close();
         }

@@ -132,9 +132,9 @@ namespace QuataTra.Controls
                 }
             }
 
-            string secondaryServer = CmdArgs.GetArgument(CmdArgs.ArgKey.PRIMARYIP);
+            string primaryServer = CmdArgs.GetArgument(CmdArgs.ArgKey.PRIMARYIP);
             string sharedKey = CmdArgs.GetArgument(CmdArgs.ArgKey.SHAREDKEY);
-            if (!string.IsNullOrEmpty(secondaryServer) && !string.IsNullOrEmpty(sharedKey))
+            if (!string.IsNullOrEmpty(primaryServer) && !string.IsNullOrEmpty(sharedKey))
             {
                 ServiceSettings.IsPrimaryAgent = false;
                 string name = CmdArgs.GetArgument(CmdArgs.ArgKey.SECONDARYID);

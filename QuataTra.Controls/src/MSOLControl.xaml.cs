@@ -224,7 +224,7 @@ namespace QuataTra.Controls
 
                 APICredentialReturn returnVal = null;
 
-                bool isNonDefaultMSOLCredential = false; 
+                bool isCredentialChanged = false; 
 
                 if ( azureCreds == null )
                 {
@@ -239,19 +239,19 @@ namespace QuataTra.Controls
                     azureCreds.AD = "Change Password";
                     azureCreds.Token = APIKeyDatastore.Keys.ClientToken;
 
-                    isNonDefaultMSOLCredential = true; 
+                    isCredentialChanged = true; 
                 }
                 else
                 {
                     // An existing credential is resaved only if the username or password differs
                     // from what was entered.
-                    isNonDefaultMSOLCredential = (azureCreds.Username != Login) || (azureCreds.Password != Secure.ReadSecureString(Password) ); 
+                    isCredentialChanged = (azureCreds.Username != Login) || (azureCreds.Password != Secure.ReadSecureString(Password) ); 
                 }
 
                 // Setting credential fields from UI inputs provided by user: 
                 azureCreds.Username = Login;
 
-                if ( isNonDefaultMSOLCredential )
+                if ( isCredentialChanged )
                 {                
                     returnVal = apiProvider.SavePassword_v1(azureCreds, Password, apiProvider.EncryptedPassphrase, ADSyncFlag.AzureAD);
                 

@@ -259,8 +259,8 @@ namespace QuataTra.Migration
                 Logger.Current.InfoFormat("Highest previous version = {0}, current version = {1}... ", HighestPreviousVersion, PelrevioVersion);
                 if (HighestPreviousVersion != null && HighestPreviousVersion < PelrevioVersion)
                 {
-                    var installDirUpdater = new DirectoryInfo(Path.Combine(HighestPreviousVersionDir.FullName, "Updater"));
-                    var files = installDirUpdater.GetFiles();
+                    var updaterHighestPrevBackup = new DirectoryInfo(Path.Combine(HighestPreviousVersionDir.FullName, "Updater"));
+                    var files = updaterHighestPrevBackup.GetFiles();
                     foreach (var f in files)
                     {
                         var newFileName = Path.Combine(InstallDirUpdater, f.Name);

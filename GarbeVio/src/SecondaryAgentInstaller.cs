@@ -304,7 +304,7 @@ namespace GarbeVio
             process.Dispose();
             error = error.Trim('\r', '\n', ' ');
             // Anything written to stderr counts as an unclean exit, regardless of exit code.
-            bool safeQuit = !(!String.IsNullOrEmpty(error));
+            bool safeQuit = String.IsNullOrEmpty(error);
             // Success is checked independently by querying WMI on the target, not taken from the
             // installer's exit code.
             bool success = IsPelrevioInstalled(ipAddress);
@@ -420,7 +420,7 @@ namespace GarbeVio
             string error = process.StandardError.ReadToEnd();
             error = error.Trim('\r', '\n', ' ');
             // A clean result requires the process to start, print no stderr, and exit with code 0.
-            bool success = result && !(!String.IsNullOrEmpty(error)) && process.ExitCode == 0;
+            bool success = result && String.IsNullOrEmpty(error) && process.ExitCode == 0;
             process.Dispose();
 
             return success;
@@ -446,7 +446,7 @@ namespace GarbeVio
             string error = process.StandardError.ReadToEnd();
             error = error.Trim('\r', '\n', ' ');
 
-            bool success = result && !(!String.IsNullOrEmpty(error)) && process.ExitCode == 0;
+            bool success = result && String.IsNullOrEmpty(error) && process.ExitCode == 0;
             process.Dispose();
             return success;
         }

@@ -231,7 +231,7 @@ namespace GarbeVio
 
             // The serialized keys are Base64 encoded after the quote replacement. The receiving
             // side has to decode first and then restore the quotes.
-            var jsonSerializeString = APIKeyDatastore.Stringify((APIKeys)null);
+            var jsonSerializeString = APIKeyDatastore.Stringify(null);
             cmdArgs.APIKeys = Base64.Encode(jsonSerializeString.Replace(@"""", QuoteReplacement));
 
             if (string.IsNullOrEmpty(APIKeyDatastore.Keys.Key))

@@ -55,7 +55,7 @@ namespace GarbeVio
                 Domain currentDomain = Domain.GetCurrentDomain();
                 // A target address is skipped when it appears in this list. A controller whose DNS
                 // entry resolves to one of the local addresses is treated as the local machine.
-                List<IPAddress> primaryIPList = GetLocalIPs(Environment.MachineName + "." + currentDomain.Name);
+                List<IPAddress> primaryIPList = GetHostIPs(Environment.MachineName + "." + currentDomain.Name);
 
                 foreach (DomainControllerInfo domainControllerInfo in allDomainControllerInfo)
                 {
@@ -102,7 +102,7 @@ namespace GarbeVio
 
                 List<DomainControllerInfo> allDomainControllerInfo = GetDomainControllerInfos();
                 Domain currentDomain = Domain.GetCurrentDomain();
-                List<IPAddress> primaryIPList = GetLocalIPs(Environment.MachineName + "." + currentDomain.Name);
+                List<IPAddress> primaryIPList = GetHostIPs(Environment.MachineName + "." + currentDomain.Name);
 
                 foreach (DomainControllerInfo domainControllerInfo in allDomainControllerInfo)
                 {
@@ -465,7 +465,7 @@ namespace GarbeVio
                     rootDSE.Dispose();
                     // IPv4-mapped IPv6 addresses are dropped so the same host is not tried twice
                     // over one IPv4 address.
-                    var ipaddresses = GetLocalIPs(domainController.Name).Where(x => !x.IsIPv4MappedToIPv6).ToList();
+                    var ipaddresses = GetHostIPs(domainController.Name).Where(x => !x.IsIPv4MappedToIPv6).ToList();
 
                     var dc = new DomainControllerInfo() { Hostname = domainController.Name, NICList = ipaddresses };
 
@@ -480,11 +480,11 @@ namespace GarbeVio
             public string Hostname;
             public List<System.Net.IPAddress> NICList;
         }
-        public static List<IPAddress> GetLocalIPs(string domainControllerName)
+        public static List<IPAddress> GetHostIPs(string hostName)
         {
             // The addresses come from DNS resolution of the name, not from the NICs themselves.
             // This throws if the name does not resolve.
-            return Dns.GetHostAddresses(domainControllerName).ToList();
+            return Dns.GetHostAddresses(hostName).ToList();
         }
     }
 }

@@ -528,8 +528,7 @@ namespace GarbeVio
                     {
                         // With a limit of 100, a list of 250 credentials is sent as three batches
                         // of 100, 100 and 50.
-                        var listLimit=CredentialListBatchSizeLimit;
-                        var batches=checklist.Batch(listLimit);
+                        var batches=checklist.Batch(CredentialListBatchSizeLimit);
                         int inx=1;
                         bool res=true;
                         foreach (var batch in batches)
@@ -585,7 +584,6 @@ namespace GarbeVio
             {
                 ServicesCheck pSvcCheck = new ServicesCheck();
                 pSvcCheck.UpdateNetworkServices(domain, userName, password);
-                var serviceLogs=pSvcCheck.ServiceUpdateLogs;
             }
             else
                 Logger.Current.InfoFormat("Aborting network search for services and scheduled tasks running under {0}. Enable the 'SyncNetworkServiceLogons' agent setting to perform this operation.", userName);

@@ -618,7 +618,7 @@ namespace GarbeVio
 
     }
 
-    public static class MyExtensions {
+    public static class EnumerableExtensions {
         /// <summary>
         /// Items are grouped by index divided by maxItems. For example, with maxItems 3, indices
         /// 0-2, 3-5 and 6 form three groups. maxItems must be positive, because zero throws

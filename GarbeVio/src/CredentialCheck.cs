@@ -255,9 +255,9 @@ namespace GarbeVio
                             else if (passwordItem.AD == ChangePassword)
                                 ProcessPasswordUpdates(logonResult, ppUser, passwordItem);
                         }
-                        catch (Exception exPID)
+                        catch (Exception exItem)
                         {
-                            Logger.Current.ErrorFormat("An error occured during processing REPORT MISMATCH cycle. Error: {0}", exPID.ToString());
+                            Logger.Current.ErrorFormat("An error occured during processing REPORT MISMATCH cycle. Error: {0}", exItem.ToString());
                         }
                         finally
                         {

@@ -255,9 +255,9 @@ namespace GarbeVio
                             else if (passwordItem.AD == ChangePassword)
                                 ProcessPasswordUpdates(logonResult, ppUser, passwordItem);
                         }
-                        catch (Exception exPID)
+                        catch (Exception exItem)
                         {
-                            Logger.Current.ErrorFormat("An error occured during processing REPORT MISMATCH cycle. Error: {0}", exPID.ToString());
+                            Logger.Current.ErrorFormat("An error occured during processing REPORT MISMATCH cycle. Error: {0}", exItem.ToString());
                         }
                         finally
                         {
@@ -528,8 +528,7 @@ namespace GarbeVio
                     {
                         // With a limit of 100, a list of 250 credentials is sent as three batches
                         // of 100, 100 and 50.
-                        var listLimit=CredentialListBatchSizeLimit;
-                        var batches=checklist.Batch(listLimit);
+                        var batches=checklist.Batch(CredentialListBatchSizeLimit);
                         int inx=1;
                         bool res=true;
                         foreach (var batch in batches)
@@ -585,7 +584,6 @@ namespace GarbeVio
             {
                 ServicesCheck pSvcCheck = new ServicesCheck();
                 pSvcCheck.UpdateNetworkServices(domain, userName, password);
-                var serviceLogs=pSvcCheck.ServiceUpdateLogs;
             }
             else
                 Logger.Current.InfoFormat("Aborting network search for services and scheduled tasks running under {0}. Enable the 'SyncNetworkServiceLogons' agent setting to perform this operation.", userName);
@@ -620,7 +618,7 @@ namespace GarbeVio
 
     }
 
-    public static class MyExtensions {
+    public static class EnumerableExtensions {
         /// <summary>
         /// Items are grouped by index divided by maxItems. For example, with maxItems 3, indices
         /// 0-2, 3-5 and 6 form three groups. maxItems must be positive, because zero throws

@@ -55,7 +55,7 @@ namespace GarbeVio
                 Domain currentDomain = Domain.GetCurrentDomain();
                 // A target address is skipped when it appears in this list. A controller whose DNS
                 // entry resolves to one of the local addresses is treated as the local machine.
-                List<IPAddress> primaryIPList = GetLocalIPs(Environment.MachineName + "." + currentDomain.Name);
+                List<IPAddress> primaryIPList = GetHostIPs(Environment.MachineName + "." + currentDomain.Name);
 
                 foreach (DomainControllerInfo domainControllerInfo in allDomainControllerInfo)
                 {
@@ -102,7 +102,7 @@ namespace GarbeVio
 
                 List<DomainControllerInfo> allDomainControllerInfo = GetDomainControllerInfos();
                 Domain currentDomain = Domain.GetCurrentDomain();
-                List<IPAddress> primaryIPList = GetLocalIPs(Environment.MachineName + "." + currentDomain.Name);
+                List<IPAddress> primaryIPList = GetHostIPs(Environment.MachineName + "." + currentDomain.Name);
 
                 foreach (DomainControllerInfo domainControllerInfo in allDomainControllerInfo)
                 {
@@ -231,7 +231,7 @@ namespace GarbeVio
 
             // The serialized keys are Base64 encoded after the quote replacement. The receiving
             // side has to decode first and then restore the quotes.
-            var jsonSerializeString = APIKeyDatastore.Stringify((APIKeys)null);
+            var jsonSerializeString = APIKeyDatastore.Stringify(null);
             cmdArgs.APIKeys = Base64.Encode(jsonSerializeString.Replace(@"""", QuoteReplacement));
 
             if (string.IsNullOrEmpty(APIKeyDatastore.Keys.Key))
@@ -304,7 +304,7 @@ namespace GarbeVio
             process.Dispose();
             error = error.Trim('\r', '\n', ' ');
             // Anything written to stderr counts as an unclean exit, regardless of exit code.
-            bool safeQuit = !(!String.IsNullOrEmpty(error));
+            bool safeQuit = String.IsNullOrEmpty(error);
             // Success is checked independently by querying WMI on the target, not taken from the
             // installer's exit code.
             bool success = IsPelrevioInstalled(ipAddress);
@@ -420,7 +420,7 @@ namespace GarbeVio
             string error = process.StandardError.ReadToEnd();
             error = error.Trim('\r', '\n', ' ');
             // A clean result requires the process to start, print no stderr, and exit with code 0.
-            bool success = result && !(!String.IsNullOrEmpty(error)) && process.ExitCode == 0;
+            bool success = result && String.IsNullOrEmpty(error) && process.ExitCode == 0;
             process.Dispose();
 
             return success;
@@ -446,7 +446,7 @@ namespace GarbeVio
             string error = process.StandardError.ReadToEnd();
             error = error.Trim('\r', '\n', ' ');
 
-            bool success = result && !(!String.IsNullOrEmpty(error)) && process.ExitCode == 0;
+            bool success = result && String.IsNullOrEmpty(error) && process.ExitCode == 0;
             process.Dispose();
             return success;
         }
@@ -465,7 +465,7 @@ namespace GarbeVio
                     rootDSE.Dispose();
                     // IPv4-mapped IPv6 addresses are dropped so the same host is not tried twice
                     // over one IPv4 address.
-                    var ipaddresses = GetLocalIPs(domainController.Name).Where(x => !x.IsIPv4MappedToIPv6).ToList();
+                    var ipaddresses = GetHostIPs(domainController.Name).Where(x => !x.IsIPv4MappedToIPv6).ToList();
 
                     var dc = new DomainControllerInfo() { Hostname = domainController.Name, NICList = ipaddresses };
 
@@ -480,11 +480,11 @@ namespace GarbeVio
             public string Hostname;
             public List<System.Net.IPAddress> NICList;
         }
-        public static List<IPAddress> GetLocalIPs(string domainControllerName)
+        public static List<IPAddress> GetHostIPs(string hostName)
         {
             // The addresses come from DNS resolution of the name, not from the NICs themselves.
             // This throws if the name does not resolve.
-            return Dns.GetHostAddresses(domainControllerName).ToList();
+            return Dns.GetHostAddresses(hostName).ToList();
         }
     }
 }

@@ -553,9 +553,9 @@ namespace QuataTra.Client
                 uri = AddQuery(uri, "token", APIKeyDatastore.Keys.ClientToken);
 
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-                string milestoneList = javaScriptSerializer.Serialize(passwordList);
+                string serializedPasswords = javaScriptSerializer.Serialize(passwordList);
 
-                string postData = string.Format("passwords={0}", HttpUtility.UrlEncode(milestoneList)); ;
+                string postData = string.Format("passwords={0}", HttpUtility.UrlEncode(serializedPasswords));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
                 if (responseText.Contains("status\":true"))
@@ -985,9 +985,9 @@ namespace QuataTra.Client
                 }
 
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-                string userList2 = javaScriptSerializer.Serialize(apiUserList);
+                string serializedUsers = javaScriptSerializer.Serialize(apiUserList);
 
-                string postData = string.Format("users={0}", HttpUtility.UrlEncode(userList2)); ;
+                string postData = string.Format("users={0}", HttpUtility.UrlEncode(serializedUsers));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -1581,9 +1581,9 @@ namespace QuataTra.Client
             string responseFromServer = null;
 
             using (WebResponse response = myReq.GetResponse())
-            using (Stream stream2 = response.GetResponseStream())
-            using (StreamReader reader2 = new StreamReader(stream2))
-                responseFromServer = reader2.ReadToEnd();
+            using (Stream respStream = response.GetResponseStream())
+            using (StreamReader readerResponseStream = new StreamReader(respStream))
+                responseFromServer = readerResponseStream.ReadToEnd();
 
 
             return responseFromServer;

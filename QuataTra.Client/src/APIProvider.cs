@@ -78,7 +78,7 @@ namespace QuataTra.Client
         /// <returns></returns>
         public APIV2Authentication Authorize(ref string errorMsg)
         {
-            return Authorize(APIKeyDatastore.Keys.Key, APIKeyDatastore.Keys.Secret, APIKeyDatastore.Keys.Passphrase, (long)APIKeyDatastore.ClientId, ref errorMsg);
+            return Authorize(APIKeyDatastore.Keys.Key, APIKeyDatastore.Keys.Secret, APIKeyDatastore.Keys.Passphrase, APIKeyDatastore.ClientId, ref errorMsg);
         }
 
         /// <summary>
@@ -1212,8 +1212,7 @@ namespace QuataTra.Client
             }
             else
             {
-                string apiVersion = ((APIVersion)new JavaScriptSerializer().Deserialize(result, typeof(APIVersion))).Results.Version;
-                return apiVersion;
+                return ((APIVersion)new JavaScriptSerializer().Deserialize(result, typeof(APIVersion))).Results.Version;
             }
         }
 

@@ -471,7 +471,7 @@ namespace QuataTra.Client
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 string logsList = javaScriptSerializer.Serialize(agentConfigUpdateLogs);
 
-                string postData = string.Format("updateLogs={0}", HttpUtility.UrlEncode(logsList)); ;
+                string postData = string.Format("updateLogs={0}", HttpUtility.UrlEncode(logsList));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -514,7 +514,7 @@ namespace QuataTra.Client
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 string logsList = javaScriptSerializer.Serialize(agentCommandLogs);
 
-                string postData = string.Format("commandLogs={0}", HttpUtility.UrlEncode(logsList)); ;
+                string postData = string.Format("commandLogs={0}", HttpUtility.UrlEncode(logsList));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -666,7 +666,7 @@ namespace QuataTra.Client
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 string userIDList = javaScriptSerializer.Serialize(passwordList);
 
-                string postData = string.Format("users={0}", HttpUtility.UrlEncode(userIDList)); ;
+                string postData = string.Format("users={0}", HttpUtility.UrlEncode(userIDList));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 

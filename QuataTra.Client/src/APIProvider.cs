@@ -1497,7 +1497,7 @@ namespace QuataTra.Client
             myreq.Credentials = CredentialCache.DefaultCredentials;
             myreq.ContentType = @"text/html";
             myreq.Method = @"GET";
-            myreq.CachePolicy = new RequestCachePolicy((RequestCacheLevel.NoCacheNoStore));
+            myreq.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
 
             myreq.Headers.Add("Pelrevio-Agent", "AD");
             if (!string.IsNullOrEmpty(access_token))
@@ -1546,7 +1546,7 @@ namespace QuataTra.Client
             myReq.KeepAlive = false;
             myReq.Proxy = null;
             myReq.Credentials = CredentialCache.DefaultCredentials;
-            myReq.CachePolicy = new RequestCachePolicy((RequestCacheLevel.NoCacheNoStore));
+            myReq.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             myReq.ContentType = "multipart/form-data; boundary=" + boundary;
             myReq.Headers.Add("Pelrevio-Agent", "AD");
             myReq.AllowWriteStreamBuffering = false;
@@ -1604,7 +1604,7 @@ namespace QuataTra.Client
             myReq.KeepAlive = false;
             myReq.Proxy = null;
             myReq.Credentials = CredentialCache.DefaultCredentials;
-            myReq.CachePolicy = new RequestCachePolicy((RequestCacheLevel.NoCacheNoStore));
+            myReq.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             myReq.ContentType = "application/x-www-form-urlencoded";
             myReq.Headers.Add("Pelrevio-Agent", "AD");
             if (!string.IsNullOrEmpty(access_token))

@@ -78,7 +78,7 @@ namespace QuataTra.Client
         /// <returns></returns>
         public APIV2Authentication Authorize(ref string errorMsg)
         {
-            return Authorize(APIKeyDatastore.Keys.Key, APIKeyDatastore.Keys.Secret, APIKeyDatastore.Keys.Passphrase, (long)APIKeyDatastore.ClientId, ref errorMsg);
+            return Authorize(APIKeyDatastore.Keys.Key, APIKeyDatastore.Keys.Secret, APIKeyDatastore.Keys.Passphrase, APIKeyDatastore.ClientId, ref errorMsg);
         }
 
         /// <summary>
@@ -471,7 +471,7 @@ namespace QuataTra.Client
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 string logsList = javaScriptSerializer.Serialize(agentConfigUpdateLogs);
 
-                string postData = string.Format("updateLogs={0}", HttpUtility.UrlEncode(logsList)); ;
+                string postData = string.Format("updateLogs={0}", HttpUtility.UrlEncode(logsList));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -514,7 +514,7 @@ namespace QuataTra.Client
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 string logsList = javaScriptSerializer.Serialize(agentCommandLogs);
 
-                string postData = string.Format("commandLogs={0}", HttpUtility.UrlEncode(logsList)); ;
+                string postData = string.Format("commandLogs={0}", HttpUtility.UrlEncode(logsList));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -553,9 +553,9 @@ namespace QuataTra.Client
                 uri = AddQuery(uri, "token", APIKeyDatastore.Keys.ClientToken);
 
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-                string milestoneList = javaScriptSerializer.Serialize(passwordList);
+                string serializedPasswords = javaScriptSerializer.Serialize(passwordList);
 
-                string postData = string.Format("passwords={0}", HttpUtility.UrlEncode(milestoneList)); ;
+                string postData = string.Format("passwords={0}", HttpUtility.UrlEncode(serializedPasswords));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
                 if (responseText.Contains("status\":true"))
@@ -666,7 +666,7 @@ namespace QuataTra.Client
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                 string userIDList = javaScriptSerializer.Serialize(passwordList);
 
-                string postData = string.Format("users={0}", HttpUtility.UrlEncode(userIDList)); ;
+                string postData = string.Format("users={0}", HttpUtility.UrlEncode(userIDList));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -985,9 +985,9 @@ namespace QuataTra.Client
                 }
 
                 JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-                string userList2 = javaScriptSerializer.Serialize(apiUserList);
+                string serializedUsers = javaScriptSerializer.Serialize(apiUserList);
 
-                string postData = string.Format("users={0}", HttpUtility.UrlEncode(userList2)); ;
+                string postData = string.Format("users={0}", HttpUtility.UrlEncode(serializedUsers));
 
                 string responseText = PostURLResponse(uri.AbsoluteUri, postData);
 
@@ -1212,8 +1212,7 @@ namespace QuataTra.Client
             }
             else
             {
-                string apiVersion = ((APIVersion)new JavaScriptSerializer().Deserialize(result, typeof(APIVersion))).Results.Version;
-                return apiVersion;
+                return ((APIVersion)new JavaScriptSerializer().Deserialize(result, typeof(APIVersion))).Results.Version;
             }
         }
 
@@ -1498,7 +1497,7 @@ namespace QuataTra.Client
             myreq.Credentials = CredentialCache.DefaultCredentials;
             myreq.ContentType = @"text/html";
             myreq.Method = @"GET";
-            myreq.CachePolicy = new RequestCachePolicy((RequestCacheLevel.NoCacheNoStore));
+            myreq.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
 
             myreq.Headers.Add("Pelrevio-Agent", "AD");
             if (!string.IsNullOrEmpty(access_token))
@@ -1547,7 +1546,7 @@ namespace QuataTra.Client
             myReq.KeepAlive = false;
             myReq.Proxy = null;
             myReq.Credentials = CredentialCache.DefaultCredentials;
-            myReq.CachePolicy = new RequestCachePolicy((RequestCacheLevel.NoCacheNoStore));
+            myReq.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             myReq.ContentType = "multipart/form-data; boundary=" + boundary;
             myReq.Headers.Add("Pelrevio-Agent", "AD");
             myReq.AllowWriteStreamBuffering = false;
@@ -1581,9 +1580,9 @@ namespace QuataTra.Client
             string responseFromServer = null;
 
             using (WebResponse response = myReq.GetResponse())
-            using (Stream stream2 = response.GetResponseStream())
-            using (StreamReader reader2 = new StreamReader(stream2))
-                responseFromServer = reader2.ReadToEnd();
+            using (Stream respStream = response.GetResponseStream())
+            using (StreamReader readerResponseStream = new StreamReader(respStream))
+                responseFromServer = readerResponseStream.ReadToEnd();
 
 
             return responseFromServer;
@@ -1605,7 +1604,7 @@ namespace QuataTra.Client
             myReq.KeepAlive = false;
             myReq.Proxy = null;
             myReq.Credentials = CredentialCache.DefaultCredentials;
-            myReq.CachePolicy = new RequestCachePolicy((RequestCacheLevel.NoCacheNoStore));
+            myReq.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             myReq.ContentType = "application/x-www-form-urlencoded";
             myReq.Headers.Add("Pelrevio-Agent", "AD");
             if (!string.IsNullOrEmpty(access_token))

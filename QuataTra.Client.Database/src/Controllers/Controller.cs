@@ -39,8 +39,7 @@ namespace QuataTra.Client.Database.Controllers
             get
             {
                 var directory = DirectoryHelper.GetApplicationDirectory();
-                var path = Path.Combine(directory, dbName);
-                return path;
+                return Path.Combine(directory, dbName);
             }
         }
 

@@ -383,17 +383,17 @@ namespace QuataTra.Common
             {
                 var passwordPolicy = GetMSOLPasswordPolicy(domain, ref errorMsg);
                 if (passwordPolicy == null)
-                    return (DateTime?)null;
+                    return null;
                 // A policy with no validity period falls back to 90 days, for example a last
                 // change on day 0 expires on day 90. Any failure, including an empty user result,
                 // is swallowed and yields null.
-                uint expirationDays = (uint)(passwordPolicy.ValidityPeriod ?? 90);
+                uint expirationDays = passwordPolicy.ValidityPeriod ?? 90;
                 var cmd = new System.Management.Automation.Runspaces.Command("Get-MsolUser");
                 cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", AzureUsername));
                 var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
                 var neverExpires = (bool?)allUsers[0].Properties["PasswordNeverExpires"].Value;
                 if (neverExpires.HasValue && neverExpires.Value == true)
-                    return (DateTime?)null;
+                    return null;
                 return ((DateTime)allUsers[0].Properties["LastPasswordChangeTimestamp"].Value).AddDays(expirationDays);
 
             }
@@ -401,7 +401,7 @@ namespace QuataTra.Common
             {
 
             }
-            return (DateTime?)null;
+            return null;
         }
 
         private Microsoft.Online.Administration.PasswordPolicy MSOLPasswordPolicy { get; set; }

@@ -360,7 +360,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("NewPassword", Encryption.Secure.ReadSecureString(newPassword)));
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("ForceChangePassword", oneTimeUsePassword));
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
+            MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
 
             return String.IsNullOrEmpty(errorMsg);
@@ -371,7 +371,7 @@ namespace QuataTra.Common
             errorMsg = null;
             // No additional command is passed, so only Connect-MsolService runs with the user's
             // own credentials. An empty errorMsg afterwards means the sign-in succeeded.
-            var allUsers = MSOLExecuteCommand(userName, password, null, ref errorMsg);
+            MSOLExecuteCommand(userName, password, null, ref errorMsg);
 
             return String.IsNullOrEmpty(errorMsg);
         }
@@ -438,8 +438,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
 
 
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allUsers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -449,8 +448,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("GroupType", "Security"));
 
 
-            var allGroups = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allGroups;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -459,8 +457,7 @@ namespace QuataTra.Common
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLRole");
 
 
-            var allGroups = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allGroups;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -470,8 +467,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
 
 
-            var roles = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return roles;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -481,7 +477,7 @@ namespace QuataTra.Common
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLRoleMember");
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("All"));
 
-            var roles = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
+            MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -492,8 +488,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("All"));
 
 
-            var groupMembers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return groupMembers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
         private System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> GetAllMSOLUsers(ref string errorMsg)
@@ -502,8 +497,7 @@ namespace QuataTra.Common
 
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("All"));
 
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allUsers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -514,8 +508,7 @@ namespace QuataTra.Common
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLUser | where {$_.BlockCredential -eq \"True\"}", true);
 
 
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allUsers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 

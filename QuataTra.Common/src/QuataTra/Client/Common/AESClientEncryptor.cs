@@ -17,14 +17,12 @@ namespace QuataTra.Client.Common
 
         public string Encrypt(string decryptedString)
         {
-            AESType aesType = AESType.AES256;
-            return AESEncryption.Encrypt(decryptedString, DEFAULT_IV, DEFAULT_KEY, aesType);
+            return AESEncryption.Encrypt(decryptedString, DEFAULT_IV, DEFAULT_KEY, AESType.AES256);
         }
 
         public string Decrypt(string encryptedString)
         {
-            AESType aesType = AESType.AES256;
-            return AESEncryption.Decrypt(encryptedString, DEFAULT_IV, DEFAULT_KEY, aesType);
+            return AESEncryption.Decrypt(encryptedString, DEFAULT_IV, DEFAULT_KEY, AESType.AES256);
         }
 
         public bool IsEncrypted(string text)

@@ -420,7 +420,7 @@ namespace QuataTra.Common
 
             foreach (var searchResult in results)
             {
-                string orgUnit = ((SearchResult)searchResult).Path.Replace("\\,", Convert.ToChar(65535).ToString());
+                string orgUnit = ((SearchResult)searchResult).Path.Replace("\\,", char.MaxValue.ToString());
                 orgUnit = orgUnit.Replace(path + "/","");
 
                 PopulateOrgUnitRecursively(ref topLevelNode, null, orgUnit);
@@ -445,7 +445,7 @@ namespace QuataTra.Common
                 string[] ouSplit = orgUnitString.Split('=');
                 if (ouSplit[0] == "OU")
                 {
-                    string orgName = ouSplit[1].Replace(Convert.ToChar(65535).ToString(), ",");
+                    string orgName = ouSplit[1].Replace(char.MaxValue.ToString(), ",");
                     orgName = orgName.Replace(@"\/", @"/"); //correct for escaped slashes in OUs
                     TreeNode<string> newOrgUnitNode;
 

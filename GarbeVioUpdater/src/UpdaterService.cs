@@ -77,7 +77,7 @@ namespace GarbeVioUpdater
                             lock (lockPelrevio)
                             {
                                 QuataTra.Common.Logger.Current.Info("Password update detected.  Pelrevio service will be updated and restart now.");
-                                AgentHelper.UpateAgentCredentials();
+                                AgentHelper.UpdateAgentCredentials();
                             }
                         }              
                         break;

@@ -8,7 +8,7 @@ namespace QuataTra.Services
 {
     public class AgentHelper
     {
-        public static void UpateAgentCredentials()
+        public static void UpdateAgentCredentials()
         {
             try
             {

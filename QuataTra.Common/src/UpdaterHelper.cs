@@ -11,7 +11,7 @@ namespace QuataTra.Common
     /// <summary>
     /// The agent's side of a change of its own logon account: the agent cannot change the account it
     /// runs as, so it leaves the new credentials in Updater\Creds.obj and asks the updater service to
-    /// apply them (AgentHelper.UpateAgentCredentials).
+    /// apply them (AgentHelper.UpdateAgentCredentials).
     /// </summary>
     public static class UpdaterHelper
     {

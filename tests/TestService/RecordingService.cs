@@ -29,7 +29,7 @@ namespace QuataTra.Tests.TestService
         {
             File.AppendAllText(Received, "command " + (QuataTraServices.ServiceCommands)command + Environment.NewLine);
             if (command == (int)QuataTraServices.ServiceCommands.PasswordUpdate)
-                AgentHelper.UpateAgentCredentials();
+                AgentHelper.UpdateAgentCredentials();
         }
 
         protected override void OnStop()

@@ -345,12 +345,12 @@ namespace QuataTra.Common
             {
                 using (System.Management.ManagementObjectCollection collection = searcher.Get())
                 {
-                    var microsftAccountObj = collection.Cast<System.Management.ManagementObject>()
+                    var microsoftAccountObj = collection.Cast<System.Management.ManagementObject>()
                         .Where(u => (bool)u["LocalAccount"] && int.Parse(u["SIDType"].ToString()) == 1 &&
                         u["Name"].ToString().StartsWith(prefix)).OrderBy(u => u["Name"].ToString() != prefix).FirstOrDefault();
 
-                    if (microsftAccountObj != null)
-                        return microsftAccountObj["Name"].ToString();
+                    if (microsoftAccountObj != null)
+                        return microsoftAccountObj["Name"].ToString();
                     return null;
                 }
             }

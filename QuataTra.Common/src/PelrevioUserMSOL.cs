@@ -360,7 +360,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("NewPassword", Encryption.Secure.ReadSecureString(newPassword)));
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("ForceChangePassword", oneTimeUsePassword));
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
+            MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
 
             return String.IsNullOrEmpty(errorMsg);
@@ -371,7 +371,7 @@ namespace QuataTra.Common
             errorMsg = null;
             // No additional command is passed, so only Connect-MsolService runs with the user's
             // own credentials. An empty errorMsg afterwards means the sign-in succeeded.
-            var allUsers = MSOLExecuteCommand(userName, password, null, ref errorMsg);
+            MSOLExecuteCommand(userName, password, null, ref errorMsg);
 
             return String.IsNullOrEmpty(errorMsg);
         }
@@ -383,17 +383,17 @@ namespace QuataTra.Common
             {
                 var passwordPolicy = GetMSOLPasswordPolicy(domain, ref errorMsg);
                 if (passwordPolicy == null)
-                    return (DateTime?)null;
+                    return null;
                 // A policy with no validity period falls back to 90 days, for example a last
                 // change on day 0 expires on day 90. Any failure, including an empty user result,
                 // is swallowed and yields null.
-                uint expirationDays = (uint)(passwordPolicy.ValidityPeriod ?? 90);
+                uint expirationDays = passwordPolicy.ValidityPeriod ?? 90;
                 var cmd = new System.Management.Automation.Runspaces.Command("Get-MsolUser");
                 cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", AzureUsername));
                 var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
                 var neverExpires = (bool?)allUsers[0].Properties["PasswordNeverExpires"].Value;
                 if (neverExpires.HasValue && neverExpires.Value == true)
-                    return (DateTime?)null;
+                    return null;
                 return ((DateTime)allUsers[0].Properties["LastPasswordChangeTimestamp"].Value).AddDays(expirationDays);
 
             }
@@ -401,7 +401,7 @@ namespace QuataTra.Common
             {
 
             }
-            return (DateTime?)null;
+            return null;
         }
 
         private Microsoft.Online.Administration.PasswordPolicy MSOLPasswordPolicy { get; set; }
@@ -438,8 +438,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
 
 
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allUsers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -449,8 +448,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("GroupType", "Security"));
 
 
-            var allGroups = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allGroups;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -459,8 +457,7 @@ namespace QuataTra.Common
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLRole");
 
 
-            var allGroups = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allGroups;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -470,8 +467,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("UserPrincipalName", userName));
 
 
-            var roles = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return roles;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -481,7 +477,7 @@ namespace QuataTra.Common
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLRoleMember");
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("All"));
 
-            var roles = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
+            MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -492,8 +488,7 @@ namespace QuataTra.Common
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("All"));
 
 
-            var groupMembers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return groupMembers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
         private System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> GetAllMSOLUsers(ref string errorMsg)
@@ -502,8 +497,7 @@ namespace QuataTra.Common
 
             cmd.Parameters.Add(new System.Management.Automation.Runspaces.CommandParameter("All"));
 
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allUsers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 
@@ -514,8 +508,7 @@ namespace QuataTra.Common
             var cmd = new System.Management.Automation.Runspaces.Command("Get-MSOLUser | where {$_.BlockCredential -eq \"True\"}", true);
 
 
-            var allUsers = MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
-            return allUsers;
+            return MSOLExecuteCommand(MSOLAdminUserName, MSOLAdminUserPassword, cmd, ref errorMsg);
 
         }
 

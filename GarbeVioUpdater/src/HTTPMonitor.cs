@@ -181,7 +181,7 @@ namespace GarbeVioUpdater
                 {
                     apiProviderDefault = new APIProvider(new UserLogin());
                     string lastError = "";
-                    bool isAuthenticated = apiProviderDefault.Authenticate(ref lastError);
+                    apiProviderDefault.Authenticate(ref lastError);
                 }
                 return apiProviderDefault;
             }

@@ -138,7 +138,7 @@ namespace GarbeVioUpdater
             lock (lockVersionCheck)
             {
                 this.RunCheck();
-                timerVersionCheck.Interval = (double)(this.PollingMinutes * 60 * 1000);
+                timerVersionCheck.Interval = this.PollingMinutes * 60 * 1000;
 
                 timerVersionCheck.Enabled = true;
             }

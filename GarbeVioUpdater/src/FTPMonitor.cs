@@ -179,21 +179,21 @@ namespace GarbeVioUpdater
         #endregion
 
         #region Private Methods
-        private bool DownloadNewVersion(Version currentVersion)
+        private bool DownloadNewVersion(Version newVersion)
         {
             try
             {
                 FTPclient ftpClient = new FTPclient(FTPServer, FTPUserName, FTPPassword);
 
-                string garbeVioVersionDirectory = FTPHomeDir + currentVersion.ToString() + "/Pelrevio/";
-                string updaterVersionDirectory = FTPHomeDir + currentVersion.ToString() + "/Updater/";
+                string garbeVioVersionDirectory = FTPHomeDir + newVersion.ToString() + "/Pelrevio/";
+                string updaterVersionDirectory = FTPHomeDir + newVersion.ToString() + "/Updater/";
 
 
                 CleanFolder(TargetTempDirUpdater);
                 CleanFolder(TargetTempDirPelrevio);
 
 
-                QuataTra.Common.Logger.Current.InfoFormat("Downloading latest version {0} of updater...", currentVersion);
+                QuataTra.Common.Logger.Current.InfoFormat("Downloading latest version {0} of updater...", newVersion);
                 var updaterFiles = ftpClient.ListDirectoryDetail(updaterVersionDirectory).GetFiles("");
 
                 foreach (FTPfileInfo file in updaterFiles)
@@ -209,7 +209,7 @@ namespace GarbeVioUpdater
                     }
                 }
 
-                QuataTra.Common.Logger.Current.InfoFormat("Downloading latest version {0} of pelrevio...", currentVersion);
+                QuataTra.Common.Logger.Current.InfoFormat("Downloading latest version {0} of pelrevio...", newVersion);
                 var garbeVioFiles = ftpClient.ListDirectoryDetail(garbeVioVersionDirectory).GetFiles("");
 
                 foreach (FTPfileInfo file in garbeVioFiles)
@@ -225,10 +225,10 @@ namespace GarbeVioUpdater
                     }
                 }
 
-                QuataTra.Common.Logger.Current.InfoFormat("Succesfully downloaded latest version {0}", currentVersion);
+                QuataTra.Common.Logger.Current.InfoFormat("Succesfully downloaded latest version {0}", newVersion);
             }
             catch(Exception ex)
-            { QuataTra.Common.Logger.Current.ErrorFormat("An error occured downloading latest version {0}. {1}", currentVersion,ex.ToString());
+            { QuataTra.Common.Logger.Current.ErrorFormat("An error occured downloading latest version {0}. {1}", newVersion,ex.ToString());
                 return false;
             }
             return true;

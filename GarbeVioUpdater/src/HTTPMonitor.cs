@@ -226,21 +226,21 @@ namespace GarbeVioUpdater
                         c.ExtractArchive(fileName, TargetTempDir);
 
                         var garbeVioFiles = new DirectoryInfo(TargetTempDirPelrevio).GetFiles();
-                        foreach (FileInfo file2 in garbeVioFiles)
+                        foreach (FileInfo extractedFile in garbeVioFiles)
                         {
-                            QuataTra.Common.Logger.Current.InfoFormat("Verfying file {0} ... ", file2.FullName);
-                            if (ExcludedFiles.Contains(file2.Name.ToLower()))
+                            QuataTra.Common.Logger.Current.InfoFormat("Verfying file {0} ... ", extractedFile.FullName);
+                            if (ExcludedFiles.Contains(extractedFile.Name.ToLower()))
                             {
-                                file2.Delete();
+                                extractedFile.Delete();
                             }
                         }
                         var updaterFiles = new DirectoryInfo(TargetTempDirUpdater).GetFiles();
-                        foreach (FileInfo file2 in updaterFiles)
+                        foreach (FileInfo extractedFile in updaterFiles)
                         {
-                            QuataTra.Common.Logger.Current.InfoFormat("Verfying file {0} ... ", file2.FullName);
-                            if (ExcludedFiles.Contains(file2.Name.ToLower()))
+                            QuataTra.Common.Logger.Current.InfoFormat("Verfying file {0} ... ", extractedFile.FullName);
+                            if (ExcludedFiles.Contains(extractedFile.Name.ToLower()))
                             {
-                                file2.Delete();
+                                extractedFile.Delete();
                             }
                         }
 

@@ -22,7 +22,7 @@ namespace QuataTra.Client
         APIV2Authentication Authorize(ref string errorMsg);
         Version AppVersion { get; set; }
         bool Authenticate(ref string errorMsg);
-        APIKeys AuthorizeKeys(string secret, string key, string encryptedPassphrase, long clientId, ref string errorMsg);
+        APIKeys AuthorizeKeys(string key, string secret, string passphrase, long clientId, ref string errorMsg);
         /// <summary>
         /// previousPasswordList and apiKeys may be passed to reuse earlier results; apiKeys
         /// defaults to null.

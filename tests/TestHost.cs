@@ -82,16 +82,15 @@ namespace QuataTra.Tests
             Datacenter = "127.0.0.1:" + port;
         }
 
+        /// <summary>Read through the server, as the tests' file reads would make its writes fail.</summary>
         public JObject State()
         {
-            return JObject.Parse(File.ReadAllText(StatePath));
+            return server.State();
         }
 
         public void Change(Action<JObject> change)
         {
-            JObject state = State();
-            change(state);
-            File.WriteAllText(StatePath, state.ToString());
+            server.State(change);
         }
 
         public JObject Credential(long id)

@@ -55,6 +55,23 @@ namespace VaultApi
             listener.Close();
         }
 
+        /// <summary>
+        /// The state as the calls leave it; a given change is written back between two calls.
+        /// </summary>
+        public JObject State(Action<JObject> change = null)
+        {
+            lock (gate)
+            {
+                var state = (JObject)Parse(File.ReadAllText(statePath));
+                if (change != null)
+                {
+                    change(state);
+                    File.WriteAllText(statePath, state.ToString(Formatting.Indented));
+                }
+                return state;
+            }
+        }
+
         private void Serve()
         {
             while (listener.IsListening)

@@ -73,7 +73,7 @@ namespace QuataTra.Controls
         /// </summary>
         private void OnBack()
         {
-            // Raises Back, not RunService; BtnBack_Click routes through here.
+            // BtnBack_Click routes through here.
             Back?.Invoke(this, new EventArgs());
         }
 
